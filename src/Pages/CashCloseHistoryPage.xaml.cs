@@ -1,0 +1,336 @@
+using Microsoft.Maui.Controls.Shapes;
+using RestaurantPosMAUI.Data;
+using RestaurantPosMAUI.Services;
+using RestaurantPosMAUI.Shared.Presentation;
+using RestaurantPosMAUI.ViewModels;
+
+namespace RestaurantPosMAUI.Pages;
+
+public partial class CashCloseHistoryPage : ContentPage
+{
+    private CashCloseHistoryPage HistoryPageRoot = null!;
+
+    public CashCloseHistoryPage()
+    {
+        InitializeComponent();
+
+        var api = new ApiService();
+        var settings = new ConfigurationService();
+        var repository = new SqliteRepository();
+
+        // The view model gets the error handler and the cache callback as delegates, so it can
+        // report errors and apply the local copy without referring to the page.
+        BindingContext = new CashCloseHistoryViewModel(
+            new CashMovementService(api, settings),
+            HandleApiError,
+            repository,
+            ApplyLocalCache);
+    }
+
+    private void InitializeComponent()
+    {
+        HistoryPageRoot = this;
+        if (StyleId == null)
+        {
+            StyleId = "HistoryPageRoot";
+        }
+
+        Shell.SetNavBarIsVisible(this, false);
+        SetValue(BackgroundColorProperty, FindResource("PageBackground"));
+
+        var backButton = new Button
+        {
+            Text = "←",
+            TextColor = Colors.White,
+            CornerRadius = 12,
+            WidthRequest = 44,
+            HeightRequest = 44,
+            Padding = new Thickness(0)
+        };
+        backButton.SetValue(BackgroundColorProperty, FindResource("Primary"));
+        backButton.Clicked += OnBackClicked;
+
+        var titleLabel = new Label { Text = "Historial de cierres", FontFamily = "PoppinsBold", FontSize = 24 };
+        titleLabel.SetValue(Label.TextColorProperty, FindResource("PrimaryText"));
+
+        var subtitleLabel = new Label { Text = "Cierres administrativos y movimientos liquidados", FontSize = 13 };
+        subtitleLabel.SetValue(Label.TextColorProperty, FindResource("SecondaryText"));
+
+        var titleStack = new VerticalStackLayout { Spacing = 2, Children = { titleLabel, subtitleLabel } };
+
+        var header = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto)
+            },
+            ColumnSpacing = 12
+        };
+        header.Add(backButton, 0);
+        header.Add(titleStack, 1);
+        header.Add(CreateActionButton("Actualizar", "RefreshCommand", 12, 44, 18), 2);
+
+        var columnHeaders = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(new GridLength(0.7, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(1.2, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(0.8, GridUnitType.Star))
+            }
+        };
+        string[] headerTitles = { "Cierre", "Período", "Cerrado", "Total", "Movs.", "Ver" };
+        for (var column = 0; column < headerTitles.Length; column++)
+        {
+            columnHeaders.Add(new Label
+            {
+                Text = headerTitles[column],
+                FontFamily = "PoppinsBold",
+                FontSize = 12,
+                TextColor = Colors.White
+            }, column);
+        }
+
+        var headerBorder = new Border
+        {
+            Padding = new Thickness(16, 12),
+            StrokeThickness = 0,
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18, 18, 0, 0) },
+            Content = columnHeaders
+        };
+        headerBorder.SetValue(BackgroundColorProperty, FindResource("Primary"));
+
+        var closesList = new CollectionView
+        {
+            EmptyView = "No hay cierres registrados.",
+            ItemTemplate = new DataTemplate(CreateCloseRowTemplate)
+        };
+        closesList.SetBinding(ItemsView.ItemsSourceProperty, new Binding("Closes"));
+
+        var pageInfoLabel = new Label
+        {
+            HorizontalTextAlignment = TextAlignment.Center,
+            VerticalOptions = LayoutOptions.Center,
+            FontSize = 13
+        };
+        pageInfoLabel.SetBinding(Label.TextProperty, new Binding("PageInfo"));
+
+        var pager = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto)
+            },
+            Padding = new Thickness(12, 10)
+        };
+        pager.SetValue(BackgroundColorProperty, FindResource("SurfaceMuted"));
+        pager.Add(CreateActionButton("Anterior", "PreviousPageCommand", 10, 36, 14), 0);
+        pager.Add(pageInfoLabel, 1);
+        pager.Add(CreateActionButton("Siguiente", "NextPageCommand", 10, 36, 14), 2);
+
+        var closesCardContent = new Grid
+        {
+            RowDefinitions =
+            {
+                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Star),
+                new RowDefinition(GridLength.Auto)
+            }
+        };
+        closesCardContent.Add(headerBorder, 0, 0);
+        closesCardContent.Add(closesList, 0, 1);
+        closesCardContent.Add(pager, 0, 2);
+
+        var historyColumn = new Grid
+        {
+            RowDefinitions =
+            {
+                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Star)
+            },
+            RowSpacing = 12
+        };
+        historyColumn.Add(header, 0, 0);
+        historyColumn.Add(CreateCard(new Thickness(0), closesCardContent), 0, 1);
+
+        var detailTitle = new Label { Text = "Detalle del cierre", FontFamily = "PoppinsBold", FontSize = 18 };
+        detailTitle.SetValue(Label.TextColorProperty, FindResource("PrimaryText"));
+
+        var closeIdLabel = new Label { FontFamily = "PoppinsBold", FontSize = 14 };
+        closeIdLabel.SetBinding(Label.TextProperty, new Binding("SelectedClose.Id", stringFormat: "Cierre #{0}"));
+
+        var closedByLabel = CreateDetailLabel("SelectedClose.ClosedByUser", "Por: {0}");
+        closedByLabel.SetValue(Label.TextColorProperty, FindResource("SecondaryText"));
+
+        var movementCountLabel = CreateDetailLabel("SelectedClose.MovementCount", "Movimientos liquidados: {0}");
+        movementCountLabel.SetValue(Label.TextColorProperty, FindResource("SecondaryText"));
+
+        var expectedCashLabel = CreateDetailLabel(
+            "SelectedClose.ExpectedCash",
+            "Efectivo esperado: {0}",
+            FindResource("PesoCurrency") as IValueConverter);
+
+        var differenceLabel = CreateDetailLabel(
+            "SelectedClose.CashDifference",
+            "Diferencia: {0}",
+            FindResource("PesoCurrency") as IValueConverter);
+
+        var summary = new VerticalStackLayout
+        {
+            Spacing = 4,
+            Children = { closeIdLabel, closedByLabel, movementCountLabel, expectedCashLabel, differenceLabel }
+        };
+        summary.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasSelectedClose"));
+
+        var movementsEmptyLabel = new Label
+        {
+            Text = "Seleccioná un cierre para ver los movimientos incluidos.",
+            FontSize = 12,
+            HorizontalTextAlignment = TextAlignment.Center,
+            Margin = new Thickness(12)
+        };
+        movementsEmptyLabel.SetValue(Label.TextColorProperty, FindResource("SecondaryText"));
+
+        var movementsList = new CollectionView
+        {
+            EmptyView = movementsEmptyLabel,
+            ItemTemplate = new DataTemplate(CreateMovementRowTemplate)
+        };
+        movementsList.SetBinding(ItemsView.ItemsSourceProperty, new Binding("SelectedCloseMovements"));
+
+        var settlementNote = new Label
+        {
+            FontSize = 11,
+            LineBreakMode = LineBreakMode.WordWrap,
+            Text = "Cada movimiento listado fue marcado con SettledInCloseId al confirmar el cierre y no puede liquidarse nuevamente."
+        };
+        settlementNote.SetValue(Label.TextColorProperty, FindResource("SecondaryText"));
+
+        var detailContent = new Grid
+        {
+            RowDefinitions =
+            {
+                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Star),
+                new RowDefinition(GridLength.Auto)
+            },
+            RowSpacing = 10
+        };
+        detailContent.Add(detailTitle, 0, 0);
+        detailContent.Add(summary, 0, 1);
+        detailContent.Add(movementsList, 0, 2);
+        detailContent.Add(settlementNote, 0, 3);
+
+        var root = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(new GridLength(360))
+            },
+            ColumnSpacing = 16,
+            Padding = new Thickness(16)
+        };
+        root.Add(historyColumn, 0);
+        root.Add(CreateCard(new Thickness(16), detailContent), 1);
+
+        Content = root;
+    }
+
+    private static object? FindResource(string key)
+    {
+        // Returns null when there is no current application or the key is missing, so a missing
+        // style key leaves the property unset instead of throwing.
+        return Application.Current is not null && Application.Current.Resources.TryGetValue(key, out var value)
+            ? value
+            : null;
+    }
+
+    private static Button CreateActionButton(string text, string commandPath, int cornerRadius, double height, double horizontalPadding)
+    {
+        var button = new Button
+        {
+            Text = text,
+            TextColor = Colors.White,
+            FontFamily = "PoppinsBold",
+            CornerRadius = cornerRadius,
+            HeightRequest = height,
+            Padding = new Thickness(horizontalPadding, 0)
+        };
+        // Binds by name against the binding context, so each command path must match a command the
+        // view model exposes.
+        button.SetBinding(Button.CommandProperty, new Binding(commandPath));
+        button.SetValue(VisualElement.BackgroundColorProperty, FindResource("Primary"));
+        return button;
+    }
+
+    private static Border CreateCard(Thickness padding, View content)
+    {
+        var card = new Border
+        {
+            Padding = padding,
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18) },
+            Content = content
+        };
+        card.SetValue(VisualElement.BackgroundColorProperty, FindResource("CardBackground"));
+        card.SetValue(Border.StrokeProperty, FindResource("BorderColor"));
+        return card;
+    }
+
+    private static Label CreateDetailLabel(string path, string format, IValueConverter? converter = null)
+    {
+        var label = new Label { FontSize = 12 };
+        // The format and converter apply together: the converter formats the value first, then the
+        // result fills the {0} placeholder.
+        label.SetBinding(Label.TextProperty, new Binding(path, converter: converter, stringFormat: format));
+        return label;
+    }
+
+    private void OnBackClicked(object? sender, EventArgs e)
+    {
+        BackNavigation.NavigateBackToSelf(this, () => new MainPage());
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+
+        // Reloading on every appearance keeps the list current after returning from other pages;
+        // the type check skips the load if the binding context was replaced.
+        if (BindingContext is CashCloseHistoryViewModel viewModel)
+        {
+            viewModel.LoadClosesCommand.Execute(null);
+        }
+    }
+
+    /// <summary>
+    /// Passed to the view model as a callback, so cached closes reach it through the page's current
+    /// binding context.
+    /// </summary>
+    private void ApplyLocalCache(IReadOnlyList<CashRegisterClose>? closes, string? cacheDateUtc)
+    {
+        if (BindingContext is CashCloseHistoryViewModel viewModel)
+        {
+            viewModel.ApplyCachedData(closes, cacheDateUtc);
+        }
+    }
+
+    private async Task HandleApiError(ApiException ex)
+    {
+        // Unauthorized responses return without showing an alert; every other API error shows one.
+        if (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        {
+            return;
+        }
+
+        await App.FeedbackService.ShowAlertAsync(ex, "Cajero", "No se pudo cargar el historial de cierres.");
+    }
+}

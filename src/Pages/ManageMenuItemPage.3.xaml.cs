@@ -1,0 +1,19 @@
+using RestaurantPosMAUI.ViewModels;
+
+namespace RestaurantPosMAUI.Pages;
+
+public partial class ManageMenuItemPage : ContentPage
+{
+	public ManageMenuItemPage()
+	{
+		InitializeComponent();
+	}
+	
+	protected override bool OnBackButtonPressed()
+	{
+		var viewModel = BindingContext as ManageMenuItemViewModel;
+		viewModel?.GoBackCommand.Execute(null);
+		// Returning true blocks default back navigation, so only GoBackCommand leaves the page.
+		return true;
+	}
+}

@@ -1,0 +1,1267 @@
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Graphics;
+using RestaurantPosMAUI.ViewModels;
+
+namespace RestaurantPosMAUI.Pages;
+
+public partial class TablesPage : ContentPage
+{
+	[MemberNotNull(nameof(TablesPageRoot))]
+	private void InitializeComponent()
+	{
+		var nameScope = (NameScope)(NameScope.GetNameScope(this) ?? new NameScope());
+		NameScope.SetNameScope(this, nameScope);
+		((INameScope)nameScope).RegisterName("TablesPageRoot", this);
+		if (StyleId is null)
+			StyleId = "TablesPageRoot";
+		TablesPageRoot = this;
+
+		Shell.SetNavBarIsVisible(this, false);
+		SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("PageBackground"));
+
+		var rootGrid = new Grid
+		{
+			RowDefinitions =
+			{
+				new RowDefinition(GridLength.Auto),
+				new RowDefinition(GridLength.Star),
+			},
+			Padding = new Thickness(16),
+			RowSpacing = 16,
+		};
+
+		// Header
+		var headerGrid = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Auto),
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Auto),
+			},
+			ColumnSpacing = 12,
+		};
+		Grid.SetRow(headerGrid, 0);
+
+		var menuButton = new Button
+		{
+			Text = "☰",
+			TextColor = Colors.White,
+			FontSize = 18,
+			CornerRadius = 12,
+			WidthRequest = 44,
+			HeightRequest = 44,
+			Padding = new Thickness(0),
+			VerticalOptions = LayoutOptions.Center,
+		};
+		Grid.SetColumn(menuButton, 0);
+		menuButton.Clicked += OnToggleMenuClicked;
+		menuButton.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("Primary"));
+		headerGrid.Children.Add(menuButton);
+
+		var titleStack = new VerticalStackLayout
+		{
+			Spacing = 2,
+		};
+		Grid.SetColumn(titleStack, 1);
+
+		var titleLabel = new Label
+		{
+			Text = "Mesas",
+			FontFamily = "PoppinsBold",
+			FontSize = 24,
+		};
+		titleLabel.SetValue(Label.TextColorProperty, GetStaticResource("PrimaryText"));
+		titleStack.Children.Add(titleLabel);
+
+		var statusLabel = new Label
+		{
+			FontSize = 13,
+		};
+		statusLabel.SetBinding(Label.TextProperty, nameof(TablesViewModel.StatusMessage));
+		statusLabel.SetValue(Label.TextColorProperty, GetStaticResource("SecondaryText"));
+		titleStack.Children.Add(statusLabel);
+		headerGrid.Children.Add(titleStack);
+
+		var refreshButton = new Button
+		{
+			Text = "Actualizar",
+			TextColor = Colors.White,
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 44,
+			Padding = new Thickness(18, 0),
+			VerticalOptions = LayoutOptions.Center,
+		};
+		Grid.SetColumn(refreshButton, 2);
+		refreshButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.RefreshCommand));
+		refreshButton.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("Primary"));
+		headerGrid.Children.Add(refreshButton);
+		rootGrid.Children.Add(headerGrid);
+
+		// Tables
+		var tablesBorder = new Border
+		{
+			StrokeThickness = 1,
+			Padding = new Thickness(16),
+			StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18) },
+			Shadow = new Shadow
+			{
+				Brush = new SolidColorBrush(Color.FromRgb(31, 41, 55)),
+				Radius = 14f,
+				Opacity = 0.06f,
+				Offset = new Point(0, 4),
+			},
+		};
+		Grid.SetRow(tablesBorder, 1);
+		tablesBorder.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("CardBackground"));
+		tablesBorder.SetValue(Border.StrokeProperty, GetStaticResource("BorderColor"));
+
+		var tablesView = new CollectionView
+		{
+			SelectionMode = SelectionMode.None,
+			ItemsLayout = new GridItemsLayout(ItemsLayoutOrientation.Vertical)
+			{
+				Span = 4,
+				HorizontalItemSpacing = 12,
+				VerticalItemSpacing = 12,
+			},
+		};
+		tablesView.SetBinding(ItemsView.ItemsSourceProperty, nameof(TablesViewModel.Tables));
+
+		var tablesTemplate = new DataTemplate();
+		tablesTemplate.LoadTemplate = new TablesPage.mq
+		{
+			_scope0 = nameScope,
+			_scope1 = nameScope,
+			_scope2 = nameScope,
+			_scope3 = nameScope,
+			_scope4 = nameScope,
+			_scope5 = nameScope,
+			_scope6 = nameScope,
+			_scope7 = nameScope,
+			_scope8 = nameScope,
+			_scope9 = nameScope,
+			_scope10 = nameScope,
+			_scope11 = nameScope,
+			_scope12 = nameScope,
+			_scope13 = nameScope,
+			_scope14 = nameScope,
+			_scope15 = nameScope,
+			_scope16 = nameScope,
+			_scope17 = nameScope,
+			_scope18 = nameScope,
+			_scope19 = nameScope,
+			_scope20 = nameScope,
+			_scope21 = nameScope,
+			_scope22 = nameScope,
+			_scope23 = nameScope,
+			_scope24 = nameScope,
+			_scope25 = nameScope,
+			_scope26 = nameScope,
+			_scope27 = nameScope,
+			_scope28 = nameScope,
+			_scope29 = nameScope,
+			_scope30 = nameScope,
+			_scope31 = nameScope,
+			_scope32 = nameScope,
+			_scope33 = nameScope,
+			_scope34 = nameScope,
+			_scope35 = nameScope,
+			_scope36 = nameScope,
+			_scope37 = nameScope,
+			_scope38 = nameScope,
+			_scope39 = nameScope,
+			_scope40 = nameScope,
+			_scope41 = nameScope,
+			_scope42 = nameScope,
+			_scope43 = nameScope,
+			_scope44 = nameScope,
+			_scope45 = nameScope,
+			_scope46 = nameScope,
+			_scope47 = nameScope,
+			_scope48 = nameScope,
+			_scope49 = nameScope,
+			_scope50 = nameScope,
+			_scope51 = nameScope,
+			_scope52 = nameScope,
+			_scope53 = nameScope,
+			_scope54 = nameScope,
+			_scope55 = nameScope,
+			_scope56 = nameScope,
+			_scope57 = nameScope,
+			_scope58 = nameScope,
+			_scope59 = nameScope,
+			_scope60 = nameScope,
+			_scope61 = nameScope,
+			_scope62 = nameScope,
+			_scope63 = nameScope,
+			_scope64 = nameScope,
+			_scope65 = nameScope,
+			_scope66 = nameScope,
+			_scope67 = nameScope,
+			_scope68 = nameScope,
+			_scope69 = nameScope,
+			_scope70 = nameScope,
+			_scope71 = nameScope,
+			_scope72 = nameScope,
+			_scope73 = nameScope,
+			_scope74 = nameScope,
+			_scope75 = nameScope,
+			_scope76 = nameScope,
+			_scope77 = nameScope,
+			_scope78 = nameScope,
+			_scope79 = nameScope,
+			_scope80 = nameScope,
+			_scope81 = nameScope,
+			_scope82 = nameScope,
+			_scope83 = nameScope,
+			_scope84 = nameScope,
+			_scope85 = nameScope,
+			_scope86 = nameScope,
+			_scope87 = nameScope,
+			_scope88 = nameScope,
+			_scope89 = nameScope,
+			_scope90 = nameScope,
+			_scope91 = nameScope,
+			_scope92 = nameScope,
+			_scope93 = nameScope,
+			_scope94 = nameScope,
+			_scope95 = nameScope,
+			_scope96 = nameScope,
+			_scope97 = nameScope,
+			_scope98 = nameScope,
+			_scope99 = nameScope,
+			_scope100 = nameScope,
+			_scope101 = nameScope,
+			_scope102 = nameScope,
+			_scope103 = nameScope,
+			_scope104 = nameScope,
+			_scope105 = nameScope,
+			_scope106 = nameScope,
+			_scope107 = nameScope,
+			_scope108 = nameScope,
+			_scope109 = nameScope,
+			_scope110 = nameScope,
+			_scope111 = nameScope,
+			_scope112 = nameScope,
+			_scope113 = nameScope,
+			_scope114 = nameScope,
+			_scope115 = nameScope,
+			_scope116 = nameScope,
+			_scope117 = nameScope,
+			_scope118 = nameScope,
+			_scope119 = nameScope,
+			_scope120 = nameScope,
+			_scope121 = nameScope,
+			_scope122 = nameScope,
+			_scope123 = nameScope,
+			_scope124 = nameScope,
+			_scope125 = nameScope,
+			_scope126 = nameScope,
+			_scope127 = nameScope,
+			_scope128 = nameScope,
+			_scope129 = nameScope,
+			_scope130 = nameScope,
+			_scope131 = nameScope,
+			_scope132 = nameScope,
+			_scope133 = nameScope,
+			_scope134 = nameScope,
+			_scope135 = nameScope,
+			_scope136 = nameScope,
+			_scope137 = nameScope,
+			_scope138 = nameScope,
+			_scope139 = nameScope,
+			_scope140 = nameScope,
+			_scope141 = nameScope,
+			_scope142 = nameScope,
+			_scope143 = nameScope,
+			_scope144 = nameScope,
+			_scope145 = nameScope,
+			_scope146 = nameScope,
+			_scope147 = nameScope,
+			_scope148 = nameScope,
+			_scope149 = nameScope,
+			_scope150 = nameScope,
+			_scope151 = nameScope,
+			_scope152 = nameScope,
+			_scope153 = nameScope,
+			_scope154 = nameScope,
+			_scope155 = nameScope,
+			_scope156 = nameScope,
+			_scope157 = nameScope,
+			_scope158 = nameScope,
+			_scope159 = nameScope,
+			_scope160 = nameScope,
+			_scope161 = nameScope,
+			_scope162 = nameScope,
+			_scope163 = nameScope,
+			_scope164 = nameScope,
+			_scope165 = nameScope,
+			_scope166 = nameScope,
+			_scope167 = nameScope,
+			_scope168 = nameScope,
+			_scope169 = nameScope,
+			_scope170 = nameScope,
+			_scope171 = nameScope,
+			_scope172 = nameScope,
+			_scope173 = nameScope,
+			_scope174 = nameScope,
+			_scope175 = nameScope,
+			_scope176 = nameScope,
+			_scope177 = nameScope,
+			_scope178 = nameScope,
+			_scope179 = nameScope,
+			_scope180 = nameScope,
+			_scope181 = nameScope,
+			_scope182 = nameScope,
+			_scope183 = nameScope,
+			_scope184 = nameScope,
+			_scope185 = nameScope,
+			_scope186 = nameScope,
+			_scope187 = nameScope,
+			_scope188 = nameScope,
+			_scope189 = nameScope,
+			_scope190 = nameScope,
+			_scope191 = nameScope,
+			_scope192 = nameScope,
+			_scope193 = nameScope,
+			_scope194 = nameScope,
+			_scope195 = nameScope,
+			_scope196 = nameScope,
+			_scope197 = nameScope,
+			_scope198 = nameScope,
+			_scope199 = nameScope,
+			_scope200 = nameScope,
+			_scope201 = nameScope,
+			_scope202 = nameScope,
+			_scope203 = nameScope,
+			_scope204 = nameScope,
+			_scope205 = nameScope,
+			_scope206 = nameScope,
+			_scope207 = nameScope,
+			_scope208 = nameScope,
+			_scope209 = nameScope,
+			_scope210 = nameScope,
+			_scope211 = nameScope,
+			_scope212 = nameScope,
+			_scope213 = nameScope,
+			_scope214 = nameScope,
+			_scope215 = nameScope,
+			_scope216 = nameScope,
+			_scope217 = nameScope,
+			_scope218 = nameScope,
+			_scope219 = nameScope,
+			_scope220 = nameScope,
+			_scope221 = nameScope,
+			_scope222 = nameScope,
+			_scope223 = nameScope,
+			_scope224 = nameScope,
+			_scope225 = nameScope,
+			_scope226 = nameScope,
+			_scope227 = nameScope,
+			_scope228 = nameScope,
+			_scope229 = nameScope,
+			_scope230 = nameScope,
+			_scope231 = nameScope,
+			_scope232 = nameScope,
+			_scope233 = nameScope,
+			_scope234 = nameScope,
+			_scope235 = nameScope,
+			_scope236 = nameScope,
+			_scope237 = nameScope,
+			_scope238 = nameScope,
+			_scope239 = nameScope,
+			_scope240 = nameScope,
+			_scope241 = nameScope,
+			_scope242 = nameScope,
+			_scope243 = nameScope,
+			_scope244 = nameScope,
+			_scope245 = nameScope,
+			_scope246 = nameScope,
+			_scope247 = nameScope,
+			_scope248 = nameScope,
+			_scope249 = nameScope,
+			_scope250 = nameScope,
+			_scope251 = nameScope,
+			_scope252 = nameScope,
+			_scope253 = nameScope,
+			_scope254 = nameScope,
+			_scope255 = nameScope,
+			_scope256 = nameScope,
+			_scope257 = nameScope,
+			_scope258 = nameScope,
+			_scope259 = nameScope,
+			_scope260 = nameScope,
+			_scope261 = nameScope,
+			_scope262 = nameScope,
+			_scope263 = nameScope,
+			_scope264 = nameScope,
+			_scope265 = nameScope,
+			_scope266 = nameScope,
+			_scope267 = nameScope,
+			_scope268 = nameScope,
+			_scope269 = nameScope,
+			_scope270 = nameScope,
+			_scope271 = nameScope,
+			_scope272 = nameScope,
+			_scope273 = nameScope,
+			_scope274 = nameScope,
+			_scope275 = nameScope,
+			_scope276 = nameScope,
+			_scope277 = nameScope,
+			_scope278 = nameScope,
+			_scope279 = nameScope,
+			_scope280 = nameScope,
+			_scope281 = nameScope,
+			_scope282 = nameScope,
+			_scope283 = nameScope,
+			_scope284 = nameScope,
+			_scope285 = nameScope,
+			_scope286 = nameScope,
+			_scope287 = nameScope,
+			_scope288 = nameScope,
+			_scope289 = nameScope,
+			_scope290 = nameScope,
+			_scope291 = nameScope,
+			_scope292 = nameScope,
+			_scope293 = nameScope,
+			_scope294 = nameScope,
+			_scope295 = nameScope,
+			_scope296 = nameScope,
+			_scope297 = nameScope,
+			_scope298 = nameScope,
+			_scope299 = nameScope,
+			_scope300 = nameScope,
+			_scope301 = nameScope,
+			_scope302 = nameScope,
+			_scope303 = nameScope,
+			_scope304 = nameScope,
+			_scope305 = nameScope,
+			_scope306 = nameScope,
+			_scope307 = nameScope,
+			_scope308 = nameScope,
+			_scope309 = nameScope,
+			_scope310 = nameScope,
+			_scope311 = nameScope,
+			_scope312 = nameScope,
+			_scope313 = nameScope,
+			_scope314 = nameScope,
+			_scope315 = nameScope,
+			_scope316 = nameScope,
+			_scope317 = nameScope,
+			_scope318 = nameScope,
+			_scope319 = nameScope,
+			_scope320 = nameScope,
+			_scope321 = nameScope,
+			_scope322 = nameScope,
+			_scope323 = nameScope,
+			_scope324 = nameScope,
+			_scope325 = nameScope,
+			_scope326 = nameScope,
+			_scope327 = nameScope,
+			_scope328 = nameScope,
+			_scope329 = nameScope,
+			_scope330 = nameScope,
+			_scope331 = nameScope,
+			_scope332 = nameScope,
+			_scope333 = nameScope,
+			_scope334 = nameScope,
+			_scope335 = nameScope,
+			_scope336 = nameScope,
+			_scope337 = nameScope,
+			_scope338 = nameScope,
+			_scope339 = nameScope,
+			_scope340 = nameScope,
+			_scope341 = nameScope,
+			_scope342 = nameScope,
+			_scope343 = nameScope,
+			_scope344 = nameScope,
+			_scope345 = nameScope,
+			_scope346 = nameScope,
+			_scope347 = nameScope,
+			_scope348 = nameScope,
+			_scope349 = nameScope,
+			_scope350 = nameScope,
+			_scope351 = nameScope,
+			_scope352 = nameScope,
+			_scope353 = nameScope,
+			_scope354 = nameScope,
+			_scope355 = nameScope,
+			_scope356 = nameScope,
+			_scope357 = nameScope,
+			_scope358 = nameScope,
+			_scope359 = nameScope,
+			_scope360 = nameScope,
+			_scope361 = nameScope,
+			_scope362 = nameScope,
+			_scope363 = nameScope,
+			_scope364 = nameScope,
+			_scope365 = nameScope,
+			parentValues = new object[] { tablesTemplate, tablesView, tablesBorder, rootGrid, this },
+			root = this,
+		}.LoadDataTemplate;
+		tablesView.ItemTemplate = tablesTemplate;
+		tablesBorder.Content = tablesView;
+		rootGrid.Children.Add(tablesBorder);
+
+		// Checkout overlay
+		var checkoutOverlay = new Grid
+		{
+			BackgroundColor = new Color(0f, 0f, 0f, 0.6f),
+			Padding = new Thickness(24),
+		};
+		Grid.SetRowSpan(checkoutOverlay, 2);
+		checkoutOverlay.SetBinding(VisualElement.IsVisibleProperty, nameof(TablesViewModel.IsCheckoutOpen));
+
+		var checkoutCard = new Border
+		{
+			Padding = new Thickness(20),
+			MaximumWidthRequest = 560,
+			VerticalOptions = LayoutOptions.Center,
+			HorizontalOptions = LayoutOptions.Center,
+			StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18) },
+		};
+		checkoutCard.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("CardBackground"));
+		checkoutCard.SetValue(Border.StrokeProperty, GetStaticResource("BorderColor"));
+
+		var checkoutGrid = new Grid
+		{
+			RowDefinitions =
+			{
+				new RowDefinition(GridLength.Auto),
+				new RowDefinition(GridLength.Star),
+				new RowDefinition(GridLength.Auto),
+			},
+			RowSpacing = 12,
+		};
+
+		var checkoutHeader = new VerticalStackLayout
+		{
+			Spacing = 4,
+		};
+		Grid.SetRow(checkoutHeader, 0);
+
+		var checkoutTitleLabel = new Label
+		{
+			Text = "Cobrar mesa",
+			FontFamily = "PoppinsBold",
+			FontSize = 20,
+		};
+		checkoutTitleLabel.SetValue(Label.TextColorProperty, GetStaticResource("PrimaryText"));
+		checkoutHeader.Children.Add(checkoutTitleLabel);
+
+		var checkoutTableLabel = new Label
+		{
+			FontSize = 13,
+		};
+		checkoutTableLabel.SetBinding(Label.TextProperty, nameof(TablesViewModel.CheckoutTableLabel));
+		checkoutTableLabel.SetValue(Label.TextColorProperty, GetStaticResource("SecondaryText"));
+		checkoutHeader.Children.Add(checkoutTableLabel);
+
+		var checkoutOrderLabel = new Label
+		{
+			FontSize = 12,
+		};
+		checkoutOrderLabel.SetBinding(Label.TextProperty, nameof(TablesViewModel.CheckoutOrderLabel));
+		checkoutOrderLabel.SetValue(Label.TextColorProperty, GetStaticResource("SecondaryText"));
+		checkoutHeader.Children.Add(checkoutOrderLabel);
+		checkoutGrid.Children.Add(checkoutHeader);
+
+		var checkoutScroll = new ScrollView();
+		Grid.SetRow(checkoutScroll, 1);
+
+		var checkoutBody = new VerticalStackLayout
+		{
+			Spacing = 12,
+		};
+
+		var checkoutLinesView = new CollectionView
+		{
+			HeightRequest = 180,
+			SelectionMode = SelectionMode.None,
+		};
+		checkoutLinesView.SetBinding(ItemsView.ItemsSourceProperty, nameof(TablesViewModel.CheckoutLines));
+
+		var checkoutLinesTemplate = new DataTemplate();
+		checkoutLinesTemplate.LoadTemplate = new TablesPage.mr
+		{
+			_scope0 = nameScope,
+			_scope1 = nameScope,
+			_scope2 = nameScope,
+			_scope3 = nameScope,
+			_scope4 = nameScope,
+			_scope5 = nameScope,
+			_scope6 = nameScope,
+			_scope7 = nameScope,
+			_scope8 = nameScope,
+			_scope9 = nameScope,
+			_scope10 = nameScope,
+			_scope11 = nameScope,
+			_scope12 = nameScope,
+			_scope13 = nameScope,
+			_scope14 = nameScope,
+			_scope15 = nameScope,
+			_scope16 = nameScope,
+			_scope17 = nameScope,
+			_scope18 = nameScope,
+			_scope19 = nameScope,
+			_scope20 = nameScope,
+			_scope21 = nameScope,
+			_scope22 = nameScope,
+			_scope23 = nameScope,
+			_scope24 = nameScope,
+			_scope25 = nameScope,
+			_scope26 = nameScope,
+			_scope27 = nameScope,
+			_scope28 = nameScope,
+			_scope29 = nameScope,
+			_scope30 = nameScope,
+			_scope31 = nameScope,
+			_scope32 = nameScope,
+			_scope33 = nameScope,
+			_scope34 = nameScope,
+			_scope35 = nameScope,
+			_scope36 = nameScope,
+			_scope37 = nameScope,
+			_scope38 = nameScope,
+			_scope39 = nameScope,
+			_scope40 = nameScope,
+			_scope41 = nameScope,
+			_scope42 = nameScope,
+			_scope43 = nameScope,
+			_scope44 = nameScope,
+			_scope45 = nameScope,
+			_scope46 = nameScope,
+			_scope47 = nameScope,
+			_scope48 = nameScope,
+			_scope49 = nameScope,
+			_scope50 = nameScope,
+			_scope51 = nameScope,
+			_scope52 = nameScope,
+			_scope53 = nameScope,
+			_scope54 = nameScope,
+			_scope55 = nameScope,
+			_scope56 = nameScope,
+			_scope57 = nameScope,
+			_scope58 = nameScope,
+			_scope59 = nameScope,
+			_scope60 = nameScope,
+			_scope61 = nameScope,
+			_scope62 = nameScope,
+			_scope63 = nameScope,
+			_scope64 = nameScope,
+			_scope65 = nameScope,
+			_scope66 = nameScope,
+			_scope67 = nameScope,
+			_scope68 = nameScope,
+			_scope69 = nameScope,
+			_scope70 = nameScope,
+			_scope71 = nameScope,
+			_scope72 = nameScope,
+			_scope73 = nameScope,
+			_scope74 = nameScope,
+			_scope75 = nameScope,
+			_scope76 = nameScope,
+			_scope77 = nameScope,
+			_scope78 = nameScope,
+			_scope79 = nameScope,
+			_scope80 = nameScope,
+			_scope81 = nameScope,
+			_scope82 = nameScope,
+			_scope83 = nameScope,
+			_scope84 = nameScope,
+			_scope85 = nameScope,
+			_scope86 = nameScope,
+			_scope87 = nameScope,
+			_scope88 = nameScope,
+			_scope89 = nameScope,
+			_scope90 = nameScope,
+			_scope91 = nameScope,
+			_scope92 = nameScope,
+			_scope93 = nameScope,
+			_scope94 = nameScope,
+			_scope95 = nameScope,
+			_scope96 = nameScope,
+			_scope97 = nameScope,
+			_scope98 = nameScope,
+			_scope99 = nameScope,
+			_scope100 = nameScope,
+			_scope101 = nameScope,
+			_scope102 = nameScope,
+			_scope103 = nameScope,
+			_scope104 = nameScope,
+			_scope105 = nameScope,
+			_scope106 = nameScope,
+			_scope107 = nameScope,
+			_scope108 = nameScope,
+			_scope109 = nameScope,
+			_scope110 = nameScope,
+			_scope111 = nameScope,
+			_scope112 = nameScope,
+			_scope113 = nameScope,
+			_scope114 = nameScope,
+			_scope115 = nameScope,
+			_scope116 = nameScope,
+			_scope117 = nameScope,
+			_scope118 = nameScope,
+			_scope119 = nameScope,
+			_scope120 = nameScope,
+			_scope121 = nameScope,
+			_scope122 = nameScope,
+			_scope123 = nameScope,
+			_scope124 = nameScope,
+			_scope125 = nameScope,
+			_scope126 = nameScope,
+			_scope127 = nameScope,
+			_scope128 = nameScope,
+			_scope129 = nameScope,
+			_scope130 = nameScope,
+			_scope131 = nameScope,
+			_scope132 = nameScope,
+			_scope133 = nameScope,
+			_scope134 = nameScope,
+			_scope135 = nameScope,
+			_scope136 = nameScope,
+			_scope137 = nameScope,
+			_scope138 = nameScope,
+			_scope139 = nameScope,
+			_scope140 = nameScope,
+			_scope141 = nameScope,
+			_scope142 = nameScope,
+			_scope143 = nameScope,
+			_scope144 = nameScope,
+			_scope145 = nameScope,
+			_scope146 = nameScope,
+			_scope147 = nameScope,
+			_scope148 = nameScope,
+			_scope149 = nameScope,
+			_scope150 = nameScope,
+			_scope151 = nameScope,
+			_scope152 = nameScope,
+			_scope153 = nameScope,
+			_scope154 = nameScope,
+			_scope155 = nameScope,
+			_scope156 = nameScope,
+			_scope157 = nameScope,
+			_scope158 = nameScope,
+			_scope159 = nameScope,
+			_scope160 = nameScope,
+			_scope161 = nameScope,
+			_scope162 = nameScope,
+			_scope163 = nameScope,
+			_scope164 = nameScope,
+			_scope165 = nameScope,
+			_scope166 = nameScope,
+			_scope167 = nameScope,
+			_scope168 = nameScope,
+			_scope169 = nameScope,
+			_scope170 = nameScope,
+			_scope171 = nameScope,
+			_scope172 = nameScope,
+			_scope173 = nameScope,
+			_scope174 = nameScope,
+			_scope175 = nameScope,
+			_scope176 = nameScope,
+			_scope177 = nameScope,
+			_scope178 = nameScope,
+			_scope179 = nameScope,
+			_scope180 = nameScope,
+			_scope181 = nameScope,
+			_scope182 = nameScope,
+			_scope183 = nameScope,
+			_scope184 = nameScope,
+			_scope185 = nameScope,
+			_scope186 = nameScope,
+			_scope187 = nameScope,
+			_scope188 = nameScope,
+			_scope189 = nameScope,
+			_scope190 = nameScope,
+			_scope191 = nameScope,
+			_scope192 = nameScope,
+			_scope193 = nameScope,
+			_scope194 = nameScope,
+			_scope195 = nameScope,
+			_scope196 = nameScope,
+			_scope197 = nameScope,
+			_scope198 = nameScope,
+			_scope199 = nameScope,
+			_scope200 = nameScope,
+			_scope201 = nameScope,
+			_scope202 = nameScope,
+			_scope203 = nameScope,
+			_scope204 = nameScope,
+			_scope205 = nameScope,
+			_scope206 = nameScope,
+			_scope207 = nameScope,
+			_scope208 = nameScope,
+			_scope209 = nameScope,
+			_scope210 = nameScope,
+			_scope211 = nameScope,
+			_scope212 = nameScope,
+			_scope213 = nameScope,
+			_scope214 = nameScope,
+			_scope215 = nameScope,
+			_scope216 = nameScope,
+			_scope217 = nameScope,
+			_scope218 = nameScope,
+			_scope219 = nameScope,
+			_scope220 = nameScope,
+			_scope221 = nameScope,
+			_scope222 = nameScope,
+			_scope223 = nameScope,
+			_scope224 = nameScope,
+			_scope225 = nameScope,
+			_scope226 = nameScope,
+			_scope227 = nameScope,
+			_scope228 = nameScope,
+			_scope229 = nameScope,
+			_scope230 = nameScope,
+			_scope231 = nameScope,
+			_scope232 = nameScope,
+			_scope233 = nameScope,
+			_scope234 = nameScope,
+			_scope235 = nameScope,
+			_scope236 = nameScope,
+			_scope237 = nameScope,
+			_scope238 = nameScope,
+			_scope239 = nameScope,
+			_scope240 = nameScope,
+			_scope241 = nameScope,
+			_scope242 = nameScope,
+			_scope243 = nameScope,
+			_scope244 = nameScope,
+			_scope245 = nameScope,
+			_scope246 = nameScope,
+			_scope247 = nameScope,
+			_scope248 = nameScope,
+			_scope249 = nameScope,
+			_scope250 = nameScope,
+			_scope251 = nameScope,
+			_scope252 = nameScope,
+			_scope253 = nameScope,
+			_scope254 = nameScope,
+			_scope255 = nameScope,
+			_scope256 = nameScope,
+			_scope257 = nameScope,
+			_scope258 = nameScope,
+			_scope259 = nameScope,
+			_scope260 = nameScope,
+			_scope261 = nameScope,
+			_scope262 = nameScope,
+			_scope263 = nameScope,
+			_scope264 = nameScope,
+			_scope265 = nameScope,
+			_scope266 = nameScope,
+			_scope267 = nameScope,
+			_scope268 = nameScope,
+			_scope269 = nameScope,
+			_scope270 = nameScope,
+			_scope271 = nameScope,
+			_scope272 = nameScope,
+			_scope273 = nameScope,
+			_scope274 = nameScope,
+			_scope275 = nameScope,
+			_scope276 = nameScope,
+			_scope277 = nameScope,
+			_scope278 = nameScope,
+			_scope279 = nameScope,
+			_scope280 = nameScope,
+			_scope281 = nameScope,
+			_scope282 = nameScope,
+			_scope283 = nameScope,
+			_scope284 = nameScope,
+			_scope285 = nameScope,
+			_scope286 = nameScope,
+			_scope287 = nameScope,
+			_scope288 = nameScope,
+			_scope289 = nameScope,
+			_scope290 = nameScope,
+			_scope291 = nameScope,
+			_scope292 = nameScope,
+			_scope293 = nameScope,
+			_scope294 = nameScope,
+			_scope295 = nameScope,
+			_scope296 = nameScope,
+			_scope297 = nameScope,
+			_scope298 = nameScope,
+			_scope299 = nameScope,
+			_scope300 = nameScope,
+			_scope301 = nameScope,
+			_scope302 = nameScope,
+			_scope303 = nameScope,
+			_scope304 = nameScope,
+			_scope305 = nameScope,
+			_scope306 = nameScope,
+			_scope307 = nameScope,
+			_scope308 = nameScope,
+			_scope309 = nameScope,
+			_scope310 = nameScope,
+			_scope311 = nameScope,
+			_scope312 = nameScope,
+			_scope313 = nameScope,
+			_scope314 = nameScope,
+			_scope315 = nameScope,
+			_scope316 = nameScope,
+			_scope317 = nameScope,
+			_scope318 = nameScope,
+			_scope319 = nameScope,
+			_scope320 = nameScope,
+			_scope321 = nameScope,
+			_scope322 = nameScope,
+			_scope323 = nameScope,
+			_scope324 = nameScope,
+			_scope325 = nameScope,
+			_scope326 = nameScope,
+			_scope327 = nameScope,
+			_scope328 = nameScope,
+			_scope329 = nameScope,
+			_scope330 = nameScope,
+			_scope331 = nameScope,
+			_scope332 = nameScope,
+			_scope333 = nameScope,
+			_scope334 = nameScope,
+			_scope335 = nameScope,
+			_scope336 = nameScope,
+			_scope337 = nameScope,
+			_scope338 = nameScope,
+			_scope339 = nameScope,
+			_scope340 = nameScope,
+			_scope341 = nameScope,
+			_scope342 = nameScope,
+			_scope343 = nameScope,
+			_scope344 = nameScope,
+			_scope345 = nameScope,
+			_scope346 = nameScope,
+			_scope347 = nameScope,
+			_scope348 = nameScope,
+			_scope349 = nameScope,
+			_scope350 = nameScope,
+			_scope351 = nameScope,
+			_scope352 = nameScope,
+			_scope353 = nameScope,
+			_scope354 = nameScope,
+			_scope355 = nameScope,
+			_scope356 = nameScope,
+			_scope357 = nameScope,
+			_scope358 = nameScope,
+			_scope359 = nameScope,
+			_scope360 = nameScope,
+			_scope361 = nameScope,
+			_scope362 = nameScope,
+			_scope363 = nameScope,
+			_scope364 = nameScope,
+			_scope365 = nameScope,
+			parentValues = new object[] { checkoutLinesTemplate, checkoutLinesView, checkoutBody, checkoutScroll, checkoutGrid, checkoutCard, checkoutOverlay, rootGrid, this },
+			root = this,
+		}.LoadDataTemplate;
+		checkoutLinesView.ItemTemplate = checkoutLinesTemplate;
+		checkoutBody.Children.Add(checkoutLinesView);
+
+		var checkoutTotalLabel = new Label
+		{
+			FontFamily = "PoppinsBold",
+			FontSize = 22,
+		};
+		checkoutTotalLabel.SetBinding(Label.TextProperty, new Binding(
+			nameof(TablesViewModel.CheckoutTotal),
+			converter: (IValueConverter)GetStaticResource("PesoCurrency"),
+			stringFormat: "Total: {0}"));
+		checkoutTotalLabel.SetValue(Label.TextColorProperty, GetStaticResource("Primary"));
+		checkoutBody.Children.Add(checkoutTotalLabel);
+
+		var paymentGrid = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Star),
+			},
+			ColumnSpacing = 10,
+		};
+
+		var cashButton = new Button
+		{
+			Text = "EFECTIVO",
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 52,
+		};
+		Grid.SetColumn(cashButton, 0);
+		cashButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.SelectCashPaymentCommand));
+		cashButton.Triggers.Add(CreatePaymentTrigger("EFECTIVO", GetStaticResource("Primary"), Colors.White));
+		cashButton.Triggers.Add(CreatePaymentTrigger("TARJETA", GetStaticResource("PageBackground"), GetStaticResource("PrimaryText")));
+		paymentGrid.Children.Add(cashButton);
+
+		var cardButton = new Button
+		{
+			Text = "TARJETA",
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 52,
+		};
+		Grid.SetColumn(cardButton, 1);
+		cardButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.SelectCardPaymentCommand));
+		cardButton.Triggers.Add(CreatePaymentTrigger("TARJETA", GetStaticResource("Primary"), Colors.White));
+		cardButton.Triggers.Add(CreatePaymentTrigger("EFECTIVO", GetStaticResource("PageBackground"), GetStaticResource("PrimaryText")));
+		paymentGrid.Children.Add(cardButton);
+		checkoutBody.Children.Add(paymentGrid);
+
+		var cashPanel = new VerticalStackLayout
+		{
+			Spacing = 8,
+		};
+		cashPanel.SetBinding(VisualElement.IsVisibleProperty, nameof(TablesViewModel.IsCashPayment));
+
+		var cashReceivedLabel = new Label
+		{
+			Text = "Efectivo recibido",
+			FontSize = 13,
+		};
+		cashReceivedLabel.SetValue(Label.TextColorProperty, GetStaticResource("SecondaryText"));
+		cashPanel.Children.Add(cashReceivedLabel);
+
+		var cashReceivedEntry = new Entry
+		{
+			Keyboard = Keyboard.Numeric,
+		};
+		cashReceivedEntry.SetBinding(Entry.TextProperty, nameof(TablesViewModel.CashReceivedText));
+		cashReceivedEntry.SetValue(Entry.TextColorProperty, GetStaticResource("PrimaryText"));
+		cashReceivedEntry.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("PageBackground"));
+		cashPanel.Children.Add(cashReceivedEntry);
+
+		var cashChangeLabel = new Label
+		{
+			FontFamily = "PoppinsBold",
+			FontSize = 14,
+		};
+		cashChangeLabel.SetBinding(Label.TextProperty, new Binding(
+			nameof(TablesViewModel.CashChangeAmount),
+			converter: (IValueConverter)GetStaticResource("PesoCurrency"),
+			stringFormat: "Vuelto: {0}"));
+		cashChangeLabel.SetValue(Label.TextColorProperty, GetStaticResource("PrimaryText"));
+		cashPanel.Children.Add(cashChangeLabel);
+		checkoutBody.Children.Add(cashPanel);
+
+		var checkoutErrorLabel = new Label();
+		checkoutErrorLabel.SetBinding(Label.TextProperty, nameof(TablesViewModel.CheckoutError));
+		checkoutErrorLabel.SetBinding(VisualElement.IsVisibleProperty, nameof(TablesViewModel.HasCheckoutError));
+		checkoutErrorLabel.SetValue(Label.TextColorProperty, GetStaticResource("Danger"));
+		checkoutBody.Children.Add(checkoutErrorLabel);
+
+		checkoutScroll.Content = checkoutBody;
+		checkoutGrid.Children.Add(checkoutScroll);
+
+		var checkoutActionsGrid = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Star),
+			},
+			ColumnSpacing = 10,
+		};
+		Grid.SetRow(checkoutActionsGrid, 2);
+
+		var cancelButton = new Button
+		{
+			Text = "Cancelar",
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 48,
+		};
+		cancelButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.CloseCheckoutCommand));
+		cancelButton.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("PageBackground"));
+		cancelButton.SetValue(Button.TextColorProperty, GetStaticResource("SecondaryText"));
+		checkoutActionsGrid.Children.Add(cancelButton);
+
+		var confirmButton = new Button
+		{
+			Text = "Confirmar pago",
+			TextColor = Colors.White,
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 48,
+		};
+		Grid.SetColumn(confirmButton, 1);
+		confirmButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.ConfirmPaymentCommand));
+		confirmButton.SetBinding(VisualElement.IsEnabledProperty, new Binding(
+			nameof(TablesViewModel.IsCheckoutBusy),
+			converter: (IValueConverter)GetStaticResource("InvertBool")));
+		confirmButton.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("Primary"));
+		checkoutActionsGrid.Children.Add(confirmButton);
+		checkoutGrid.Children.Add(checkoutActionsGrid);
+
+		var checkoutBusyIndicator = new ActivityIndicator
+		{
+			VerticalOptions = LayoutOptions.Center,
+			HorizontalOptions = LayoutOptions.Center,
+		};
+		Grid.SetRowSpan(checkoutBusyIndicator, 3);
+		checkoutBusyIndicator.SetBinding(ActivityIndicator.IsRunningProperty, nameof(TablesViewModel.IsCheckoutBusy));
+		checkoutBusyIndicator.SetBinding(VisualElement.IsVisibleProperty, nameof(TablesViewModel.IsCheckoutBusy));
+		checkoutBusyIndicator.SetValue(ActivityIndicator.ColorProperty, GetStaticResource("Primary"));
+		checkoutGrid.Children.Add(checkoutBusyIndicator);
+
+		checkoutCard.Content = checkoutGrid;
+		checkoutOverlay.Children.Add(checkoutCard);
+		rootGrid.Children.Add(checkoutOverlay);
+
+		// Ticket preview overlay
+		var ticketOverlay = new Grid
+		{
+			BackgroundColor = new Color(0f, 0f, 0f, 0.6f),
+			Padding = new Thickness(24),
+		};
+		Grid.SetRowSpan(ticketOverlay, 2);
+		ticketOverlay.SetBinding(VisualElement.IsVisibleProperty, nameof(TablesViewModel.IsTicketPreviewOpen));
+
+		var ticketCard = new Border
+		{
+			Padding = new Thickness(20),
+			MaximumWidthRequest = 420,
+			VerticalOptions = LayoutOptions.Center,
+			HorizontalOptions = LayoutOptions.Center,
+			StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18) },
+		};
+		ticketCard.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("CardBackground"));
+		ticketCard.SetValue(Border.StrokeProperty, GetStaticResource("BorderColor"));
+
+		var ticketGrid = new Grid
+		{
+			RowDefinitions =
+			{
+				new RowDefinition(GridLength.Auto),
+				new RowDefinition(GridLength.Star),
+				new RowDefinition(GridLength.Auto),
+				new RowDefinition(GridLength.Auto),
+			},
+			RowSpacing = 12,
+		};
+
+		var ticketTitleLabel = new Label
+		{
+			Text = "Ticket 80 mm",
+			FontFamily = "PoppinsBold",
+			FontSize = 20,
+		};
+		Grid.SetRow(ticketTitleLabel, 0);
+		ticketTitleLabel.SetValue(Label.TextColorProperty, GetStaticResource("PrimaryText"));
+		ticketGrid.Children.Add(ticketTitleLabel);
+
+		var ticketPaperBorder = new Border
+		{
+			BackgroundColor = Colors.White,
+			Stroke = new SolidColorBrush(Color.FromRgb(209, 213, 219)),
+			Padding = new Thickness(12),
+			StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(8) },
+		};
+		Grid.SetRow(ticketPaperBorder, 1);
+
+		var ticketScroll = new ScrollView
+		{
+			MaximumHeightRequest = 360,
+		};
+
+		var ticketTextLabel = new Label
+		{
+			FontFamily = "Consolas",
+			FontSize = 11,
+			TextColor = Colors.Black,
+			LineBreakMode = LineBreakMode.WordWrap,
+		};
+		ticketTextLabel.SetBinding(Label.TextProperty, nameof(TablesViewModel.TicketPreviewText));
+		ticketScroll.Content = ticketTextLabel;
+		ticketPaperBorder.Content = ticketScroll;
+		ticketGrid.Children.Add(ticketPaperBorder);
+
+		var printStatusLabel = new Label
+		{
+			FontSize = 12,
+			LineBreakMode = LineBreakMode.WordWrap,
+		};
+		Grid.SetRow(printStatusLabel, 2);
+		printStatusLabel.SetBinding(Label.TextProperty, nameof(TablesViewModel.PrintStatusMessage));
+		printStatusLabel.SetValue(Label.TextColorProperty, GetStaticResource("SecondaryText"));
+		ticketGrid.Children.Add(printStatusLabel);
+
+		var ticketActionsGrid = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Star),
+			},
+			ColumnSpacing = 10,
+		};
+		Grid.SetRow(ticketActionsGrid, 3);
+
+		var retryPrintButton = new Button
+		{
+			Text = "Reintentar impresión",
+			TextColor = Colors.White,
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 44,
+		};
+		retryPrintButton.SetBinding(VisualElement.IsVisibleProperty, nameof(TablesViewModel.PrintFailed));
+		retryPrintButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.RetryPrintCommand));
+		retryPrintButton.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("Secondary"));
+		ticketActionsGrid.Children.Add(retryPrintButton);
+
+		var closeTicketButton = new Button
+		{
+			Text = "Cerrar",
+			TextColor = Colors.White,
+			FontFamily = "PoppinsBold",
+			CornerRadius = 12,
+			HeightRequest = 44,
+		};
+		Grid.SetColumn(closeTicketButton, 1);
+		closeTicketButton.SetBinding(Button.CommandProperty, nameof(TablesViewModel.CloseTicketPreviewCommand));
+		closeTicketButton.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("Primary"));
+		ticketActionsGrid.Children.Add(closeTicketButton);
+		ticketGrid.Children.Add(ticketActionsGrid);
+
+		ticketCard.Content = ticketGrid;
+		ticketOverlay.Children.Add(ticketCard);
+		rootGrid.Children.Add(ticketOverlay);
+
+		Content = rootGrid;
+	}
+
+	/// <summary>
+	/// Both payment buttons get one trigger per method, so the selected method's button takes the
+	/// primary colours and the other takes the page background.
+	/// </summary>
+	private static DataTrigger CreatePaymentTrigger(string paymentMethod, object backgroundColor, object textColor)
+	{
+		var trigger = new DataTrigger(typeof(Button))
+		{
+			Binding = new Binding(nameof(TablesViewModel.SelectedPaymentMethod)),
+			Value = paymentMethod,
+		};
+		trigger.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = backgroundColor });
+		trigger.Setters.Add(new Setter { Property = Button.TextColorProperty, Value = textColor });
+		return trigger;
+	}
+
+	/// <summary>
+	/// Looks in the page's own resources first, then the application's, so a page-level key
+	/// overrides an app-wide one; a key found in neither throws KeyNotFoundException while the page
+	/// is being built.
+	/// </summary>
+	private object GetStaticResource(string key)
+	{
+		if (Resources.TryGetValue(key, out var value))
+			return value;
+		if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+			return value;
+		throw new KeyNotFoundException($"StaticResource not found for key {key}");
+	}
+}
