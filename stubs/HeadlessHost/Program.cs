@@ -1,0 +1,2 @@
+// Placeholder start until MauiProgram joins the build.
+Console.WriteLine("HeadlessHost");
