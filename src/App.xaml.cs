@@ -97,7 +97,7 @@ public partial class App : Application
             return;
         }
 
-        subscriptionState.ApplyFromLogin(null, canUsePos: true);
+        subscriptionState.ApplyFromLogin(null, authenticated: true);
     }
 
     private bool HasPosWindow() =>

@@ -52,7 +52,7 @@ namespace RestaurantPosMAUI
                 // AuthApiBaseUrl is not an absolute URI, so a bad configured URL surfaces when the
                 // first API client is built.
                 var host = new Uri(cfg.AuthApiBaseUrl).Host;
-                return AuthApiHttpHandlerFactory.Create(host, cfg.AuthApiHostIp, allowInvalidPosHttpsCert: false);
+                return AuthApiHttpHandlerFactory.Create(host, cfg.AuthApiHostIp, allowInvalidCertificates: false);
             });
             // One HttpClient is shared by every consumer. Any request running longer than 30
             // seconds is cancelled with a TaskCanceledException.

@@ -270,7 +270,7 @@ public partial class LoginViewModel : ObservableObject
     {
         if (RememberCredentials)
         {
-            await _loginCredentialsStore.SaveAsync(Username, Password, rememberMe: true);
+            await _loginCredentialsStore.SaveAsync(Username, Password, remember: true);
             return;
         }
 

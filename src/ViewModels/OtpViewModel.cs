@@ -95,18 +95,18 @@ public partial class OtpViewModel : ObservableObject
 
                 // For a reset, a successful call is not enough: the server must also report
                 // PASSWORD_RESET_READY.
-                if (!verifyResetResult.ok || verifyResetResult.data?.LoginState != "PASSWORD_RESET_READY")
+                if (!verifyResetResult.Success || verifyResetResult.Data?.LoginState != "PASSWORD_RESET_READY")
                 {
-                    ErrorMessage = string.IsNullOrWhiteSpace(verifyResetResult.error)
+                    ErrorMessage = string.IsNullOrWhiteSpace(verifyResetResult.Message)
                         ? "Código incorrecto."
-                        : verifyResetResult.error;
+                        : verifyResetResult.Message;
                     HasError = true;
                     return;
                 }
 
                 // Keep the current challenge token when the response carries no new one, so later
                 // steps still have a token.
-                _flowContext.ChallengeToken = verifyResetResult.data.OtpChallenge?.ChallengeToken ?? _flowContext.ChallengeToken;
+                _flowContext.ChallengeToken = verifyResetResult.Data.OtpChallenge?.ChallengeToken ?? _flowContext.ChallengeToken;
                 _flowContext.PendingOtpCode = Code.Trim();
                 _flowContext.PasswordResetOtpVerified = true;
 
