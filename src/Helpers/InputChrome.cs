@@ -11,11 +11,14 @@ public static class InputChrome
 {
     public static void ConfigureHandlers()
     {
+#if WINDOWS
         ConfigureEntryHandler();
         ConfigureEditorHandler();
         ConfigureSearchBarHandler();
+#endif
     }
 
+#if WINDOWS
     private static void ConfigureEntryHandler()
     {
         // AppendToMapping runs after the default mapping, so these colors win each time the
@@ -63,4 +66,5 @@ public static class InputChrome
 
     private static Microsoft.UI.Xaml.Media.SolidColorBrush CreateBrush(byte r, byte g, byte b) =>
         new(Windows.UI.Color.FromArgb(255, r, g, b));
+#endif
 }

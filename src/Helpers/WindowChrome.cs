@@ -5,9 +5,11 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Controls;
 using RestaurantPosMAUI.Pages;
 using System.Runtime.InteropServices;
+#if WINDOWS
 using Windows.Graphics;
 using Microsoft.UI.Windowing;
 using WinRT.Interop;
+#endif
 
 namespace RestaurantPosMAUI.Helpers;
 
@@ -26,9 +28,11 @@ public static class WindowChrome
     public const double PosWidth    = 1280;
     public const double PosHeight   = 760;
 
+#if WINDOWS
     private static readonly Windows.UI.Color LoginBg = Windows.UI.Color.FromArgb(255, 255, 255, 255); // #FFFFFF
     private static readonly Windows.UI.Color PosBg   = Windows.UI.Color.FromArgb(255, 245, 246, 247); // #F5F6F7 PageBg
     private static readonly Windows.UI.Color PosFg   = Windows.UI.Color.FromArgb(255, 31, 41, 55);      // #1F2937 TextPrim
+#endif
 
     /// <summary>
     /// Registra los handlers globales que adaptan el chrome de la ventana nativa
@@ -98,6 +102,7 @@ public static class WindowChrome
         // window.
         window.TitleBar = null;
 
+#if WINDOWS
         // The native window exists only once the handler is attached.
         RunWhenHandlerReady(window, () =>
         {
@@ -132,6 +137,7 @@ public static class WindowChrome
                 CenterMauiWindow(window, LoginWidth, LoginHeight);
             }
         });
+#endif
     }
 
     public static void ApplyPosStyle(Window window)
@@ -161,6 +167,7 @@ public static class WindowChrome
             }
         };
 
+#if WINDOWS
         RunWhenHandlerReady(window, () =>
         {
             var native = GetNativeWindow(window);
@@ -183,6 +190,7 @@ public static class WindowChrome
 
             CenterOnScreen(appWindow);
         });
+#endif
     }
 
     public static void CenterMauiWindow(Window window, double width, double height)
@@ -207,6 +215,7 @@ public static class WindowChrome
         }
     }
 
+#if WINDOWS
     private static Microsoft.UI.Xaml.Controls.Grid CreateZeroHeightTitleBar(Windows.UI.Color bg)
     {
         // Grilla vacía de altura 0 usada como title bar nativo.
@@ -259,6 +268,7 @@ public static class WindowChrome
         tb.IconShowOptions = showIcon ? IconShowOptions.ShowIconAndSystemMenu : IconShowOptions.HideIconAndSystemMenu;
     }
 
+#endif
     private static void RunWhenHandlerReady(Window window, Action apply)
     {
         // Even with a handler present, the change is dispatched so it runs after the current
@@ -281,6 +291,7 @@ public static class WindowChrome
         }
     }
 
+#if WINDOWS
     private static void TryResize(AppWindow appWindow, int width, int height)
     {
         try
@@ -318,4 +329,5 @@ public static class WindowChrome
         var winId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(handle);
         return AppWindow.GetFromWindowId(winId);
     }
+#endif
 }
