@@ -25,6 +25,12 @@ public static class PlatformHost
     /// <summary>Answers for the dialogs (bool for alerts, string for prompts and action sheets), taken in order.</summary>
     public static ConcurrentQueue<object?> Answers { get; } = new();
 
+    /// <summary>The dialogs shown, as the host printed them.</summary>
+    public static List<string> Dialogs { get; } = new();
+
+    /// <summary>Where an answer comes from when the queue is empty; the start program reads standard input.</summary>
+    public static Func<string?>? ReadAnswer { get; set; }
+
     /// <summary>Where the host prints what the platform shows; the start program sets Console.Out.</summary>
     public static TextWriter? Log { get; set; }
 
@@ -42,6 +48,7 @@ public static class PlatformHost
         AppDataDirectory = Directory.CreateDirectory(appDataDirectory ?? DefaultAppDataDirectory).FullName;
         lock (Toasts) Toasts.Clear();
         lock (Launched) Launched.Clear();
+        lock (Dialogs) Dialogs.Clear();
         Answers.Clear();
 
         DispatcherProvider.SetCurrent(Dispatcher);
