@@ -563,8 +563,10 @@ namespace RestaurantPosMAUI.Data
                 var menuItems = SeedData.GetMenuItems();
                 var mappings = SeedData.GetMenuItemCategoryMappings();
 
-                await _connection.InsertAllAsync(categories);
-                await _connection.InsertAllAsync(menuItems);
+                // "OR REPLACE" writes the seed's own ids; a plain insert would renumber them after
+                // the AUTOINCREMENT sequence and leave the mappings pointing elsewhere.
+                await _connection.InsertAllAsync(categories, "OR REPLACE");
+                await _connection.InsertAllAsync(menuItems, "OR REPLACE");
                 await _connection.InsertAllAsync(mappings);
                 // The version is stored only after all three inserts succeed, so a failed seed is
                 // retried on the next start.
@@ -603,8 +605,8 @@ namespace RestaurantPosMAUI.Data
                 MenuItemId = m.MenuItemId
             }).ToList();
 
-            await _connection.InsertAllAsync(categoriesToInsert);
-            await _connection.InsertAllAsync(itemsToInsert);
+            await _connection.InsertAllAsync(categoriesToInsert, "OR REPLACE");
+            await _connection.InsertAllAsync(itemsToInsert, "OR REPLACE");
             await _connection.InsertAllAsync(mappingsToInsert);
             Preferences.Default.Set(CatalogVersionKey, CatalogVersion);
 
