@@ -48,7 +48,7 @@ public partial class ProfilePage : ContentPage
         {
             // Comparing by reference keeps exactly one printer primary, even if two printers
             // compare equal.
-            printer.IsPrimary = ReferenceEquals(printer, selectedPrinter);
+            printer.IsDefault = ReferenceEquals(printer, selectedPrinter);
         }
 
         viewModel.SavePrintersCommand.Execute(null);

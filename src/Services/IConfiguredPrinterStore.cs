@@ -6,8 +6,8 @@ public interface IConfiguredPrinterStore
 {
     IReadOnlyList<ConfiguredPrinter> Load();
     void Save(IReadOnlyList<ConfiguredPrinter> printers);
-    ConfiguredPrinter GetDefaultTicketPrinter();
-    ConfiguredPrinter GetByCode(string code);
+    ConfiguredPrinter? GetDefaultTicketPrinter();
+    ConfiguredPrinter? GetByCode(string? code);
     /// <summary>
     /// Reads the older single-settings store to seed this printer list.
     /// </summary>
