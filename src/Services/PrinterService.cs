@@ -1,5 +1,4 @@
 using PrintSpooler;
-using RestaurantPosMAUI.Models;
 using RestaurantPosMAUI.Models.Settings;
 using RestaurantPosMAUI.Models.Tickets;
 
@@ -51,7 +50,7 @@ public sealed class PrinterService : IPrinterService
 
         lines.Add(Rule);
         lines.Add(Columns($"Ticket #{ticket.OrderId}", $"{ticket.Date:dd/MM/yyyy HH:mm}"));
-        lines.Add(ticket.SaleType == SaleTypes.Mesa ? $"Mesa {ticket.TableId}" : "Mostrador");
+        lines.Add(ticket.TableId is not null ? $"Mesa {ticket.TableId:00}" : "Mostrador");
         lines.Add($"Atendió: {ticket.Cashier}");
         lines.Add(Rule);
 

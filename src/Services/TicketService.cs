@@ -37,7 +37,7 @@ public sealed class TicketService : ITicketService
         }
 
         var items = await _dataBaseService.GetOrderItemsAsync(orderId);
-        var session = _sessionService.CurrentSession ?? await _sessionService.GetSessionAsync();
+        var session = await _sessionService.GetSessionAsync();
         var branch = session?.User.Branch;
         // As on the profile screen: a stored business value wins, a blank one falls back to the branch.
         var business = _businessProfileStore.Load();
@@ -50,9 +50,8 @@ public sealed class TicketService : ITicketService
             BranchName = branch?.Name ?? string.Empty,
             Address = string.IsNullOrWhiteSpace(business.Address) ? branch?.Address ?? string.Empty : business.Address,
             Phone = string.IsNullOrWhiteSpace(business.Phone) ? branch?.Phone ?? string.Empty : business.Phone,
-            SaleType = order.SaleType,
             TableId = order.TableId,
-            Cashier = order.ClosedByUser,
+            Cashier = order.ClosedByUser ?? string.Empty,
             Lines = items.Select(i => new SaleTicketLine
             {
                 Name = i.Name,

@@ -12,7 +12,6 @@ public sealed class SaleTicket
     public string BranchName { get; set; } = string.Empty;
     public string Address { get; set; } = string.Empty;
     public string Phone { get; set; } = string.Empty;
-    public string SaleType { get; set; } = string.Empty;
     public int? TableId { get; set; }
     public string Cashier { get; set; } = string.Empty;
     public IReadOnlyList<SaleTicketLine> Lines { get; set; } = [];
