@@ -1,4 +1,5 @@
 using RestaurantPosMAUI.Data;
+using RestaurantPosMAUI.Models;
 using RestaurantPosMAUI.Models.Tickets;
 
 namespace RestaurantPosMAUI.Services;
@@ -63,7 +64,7 @@ public sealed class TicketService : ITicketService
             TaxPercentage = order.TaxPercentage,
             TaxAmount = order.TaxAmount,
             Total = order.TotalAmountPaid,
-            PaymentMode = order.PaymentMode,
+            PaymentMode = PaymentMethods.GetLabel(order.PaymentMode),
             CashReceived = order.CashAmountReceived,
             CashChange = order.CashChange
         };

@@ -1,4 +1,7 @@
 using PrintSpooler;
+using RestaurantPosMAUI.Data;
+using RestaurantPosMAUI.Models;
+using RestaurantPosMAUI.Models.Auth;
 using RestaurantPosMAUI.Models.Settings;
 using RestaurantPosMAUI.Services;
 
@@ -52,5 +55,60 @@ public class PrintingTests
 
         Assert.Equal("Seleccioná una impresora.", await printers.PrintTestAsync(PrinterKind.A4, " ", 1, "X"));
         Assert.Contains("no está instalada", await printers.PrintTestAsync(PrinterKind.Ticket80mm, "Cocina", 1, "X"));
+    }
+
+    [Fact]
+    public async Task Ticket_from_a_stored_closed_order_prints_on_the_default_or_the_named_printer()
+    {
+        using var env = new TestEnv();
+        var spooler = new Spooler(env.AppData);
+        spooler.Install("Caja");
+        spooler.Install("Barra");
+        var printerStore = new ConfiguredPrinterStore();
+        printerStore.Save([new() { Code = "PRINTER-001", SystemPrinterName = "Caja", IsActive = true, IsDefault = true },
+            new() { Code = "PRINTER-002", SystemPrinterName = "Barra", IsActive = true }]);
+        new BusinessProfileStore().Save(new BusinessProfileSettings { Address = "Av. Costanera 100" });
+        var db = new DataBaseService(new ProductImageCache());
+        var session = new AuthSession
+        {
+            Company = new AuthCompany { Name = "Café del Puerto" },
+            User = new AuthUser { Branch = new AuthBranch { Name = "Centro", Address = "Calle 1", Phone = "555-0101" } }
+        };
+        var tickets = new TicketService(db, new FixedSession(session), new BusinessProfileStore(), printerStore, new PrinterService());
+        var (orderId, _) = await db.PlaceOrderAsync(new OrderModel
+        {
+            PaymentMode = "EFECTIVO", SaleType = SaleTypes.Mostrador, TotalAmountPaid = 12705m,
+            Items = [new() { ItemId = 1, Name = "Milanesa", Price = 4500m, Quantity = 2 }, new() { ItemId = 2, Name = "Flan", Price = 1500m, Quantity = 1, Notes = "sin crema" }]
+        }, "ana", 10500m, 2205m, 21, 13000m, 295m);
+
+        var ticket = await tickets.BuildFromOrderAsync(orderId!.Value);
+        Assert.NotNull(ticket);
+        Assert.Equal([("Milanesa", 2, 9000m), ("Flan", 1, 1500m)], ticket.Lines.Select(l => (l.Name, l.Quantity, l.LineTotal)));
+        Assert.Equal((10500m, 2205m, 12705m, 295m), (ticket.Subtotal, ticket.TaxAmount, ticket.Total, ticket.CashChange));
+        Assert.Equal(("Café del Puerto", "Av. Costanera 100", "555-0101", "Efectivo", "ana"), (ticket.CompanyName, ticket.Address, ticket.Phone, ticket.PaymentMode, ticket.Cashier));
+        Assert.Null(await tickets.BuildFromOrderAsync(orderId.Value + 1));
+
+        Assert.Equal((true, "PRINTER-001"), Pick(await tickets.PrintTicketAsync(ticket)));
+        var printed = File.ReadAllText(Assert.Single(spooler.GetJobs("Caja")));
+        Assert.Contains(string.Join(Environment.NewLine, tickets.FormatPreviewLines(ticket)), printed);
+        Assert.Contains("sin crema", printed);
+        Assert.Equal((true, "PRINTER-002"), Pick(await tickets.PrintTicketAsync(ticket, "printer-002")));
+        Assert.Single(spooler.GetJobs("Barra"));
+
+        printerStore.Save([new() { Code = "PRINTER-001", SystemPrinterName = "Caja", IsActive = false }]);
+        Assert.Equal((false, "No hay impresora de tickets configurada.", null), await tickets.PrintTicketAsync(ticket));
+    }
+
+    private static (bool, string?) Pick((bool Ok, string Message, string? PrinterUsed) result) => (result.Ok, result.PrinterUsed);
+
+    private sealed class FixedSession(AuthSession session) : ISessionService
+    {
+        public event Action? SessionChanged { add { } remove { } }
+        public AuthSession? CurrentSession => session;
+        public Task<AuthSession?> GetSessionAsync() => Task.FromResult<AuthSession?>(session);
+        public Task SaveSessionAsync(AuthSession value) => Task.CompletedTask;
+        public Task ClearSessionAsync() => Task.CompletedTask;
+        public bool IsAuthenticated() => true;
+        public bool IsAdmin() => false;
     }
 }
