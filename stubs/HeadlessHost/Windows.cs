@@ -114,11 +114,11 @@ internal sealed class DialogServices(IServiceProvider inner) : IServiceProvider,
     public object? GetKeyedService(Type serviceType, object? serviceKey) => serviceKey switch
     {
         Alert => new Func<Page, AlertArguments, Task<bool>>((_, a) =>
-            Task.FromResult(Answer($"[alert] {a.Title}: {a.Message} [{a.Accept}/{a.Cancel}]") is true or "y" or "yes" or "s" or "si" or "sí")),
+            Task.Run(() => Answer($"[alert] {a.Title}: {a.Message} [{a.Accept}/{a.Cancel}]") is true)),
         Prompt => new Func<Page, PromptArguments, Task<string>>((_, a) =>
-            Task.FromResult((Answer($"[prompt] {a.Title}: {a.Message}") as string)!)),
+            Task.Run(() => (Answer($"[prompt] {a.Title}: {a.Message}") as string)!)),
         ActionSheet => new Func<Page, ActionSheetArguments, Task<string>>((_, a) =>
-            Task.FromResult((Answer($"[actions] {a.Title}: {string.Join(" | ", a.Buttons)} [{a.Cancel}]") as string)!)),
+            Task.Run(() => (Answer($"[actions] {a.Title}: {string.Join(" | ", a.Buttons)} [{a.Cancel}]") as string)!)),
         _ => (inner as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey),
     };
 
@@ -131,6 +131,8 @@ internal sealed class DialogServices(IServiceProvider inner) : IServiceProvider,
         lock (PlatformHost.Dialogs) PlatformHost.Dialogs.Add(dialog);
         if (PlatformHost.Answers.TryDequeue(out var answer))
             return answer;
-        return PlatformHost.ReadAnswer?.Invoke()?.Trim().ToLowerInvariant() is { } typed ? typed : null;
+        // A typed answer: "s"/"y" accepts an alert, other text is the prompt's or action sheet's answer.
+        var typed = PlatformHost.ReadAnswer?.Invoke()?.Trim();
+        return typed?.ToLowerInvariant() is "s" or "y" or "si" or "sí" or "yes" ? true : typed;
     }
 }
