@@ -5,11 +5,6 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class CashCloseHistoryPage : ContentPage
 {
-    public CashCloseHistoryPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Takes the view model directly; the parameterless constructor leaves BindingContext unset
     /// until SetViewModel is called.
@@ -133,18 +128,5 @@ public partial class CashCloseHistoryPage : ContentPage
             border.SetValue(Border.StrokeProperty, FindResource("BorderColor"));
             return border;
         });
-    }
-
-    /// <summary>
-    /// Looks in the page's own resources first, then the application's, so a page-level key
-    /// overrides an app-wide one; returns null when neither has the key.
-    /// </summary>
-    private object FindResource(string key)
-    {
-        if (Resources.TryGetValue(key, out var value))
-            return value;
-        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-            return value;
-        return null;
     }
 }

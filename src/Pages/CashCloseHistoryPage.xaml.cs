@@ -1,7 +1,7 @@
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Controls.Shapes;
 using RestaurantPosMAUI.Data;
 using RestaurantPosMAUI.Services;
-using RestaurantPosMAUI.Shared.Presentation;
 using RestaurantPosMAUI.ViewModels;
 
 namespace RestaurantPosMAUI.Pages;
@@ -10,26 +10,12 @@ public partial class CashCloseHistoryPage : ContentPage
 {
     private CashCloseHistoryPage HistoryPageRoot = null!;
 
-    public CashCloseHistoryPage()
-    {
-        InitializeComponent();
-
-        var api = new ApiService();
-        var settings = new ConfigurationService();
-        var repository = new SqliteRepository();
-
-        // The view model gets the error handler and the cache callback as delegates, so it can
-        // report errors and apply the local copy without referring to the page.
-        BindingContext = new CashCloseHistoryViewModel(
-            new CashMovementService(api, settings),
-            HandleApiError,
-            repository,
-            ApplyLocalCache);
-    }
-
     private void InitializeComponent()
     {
         HistoryPageRoot = this;
+        var nameScope = NameScope.GetNameScope(this) ?? new NameScope();
+        NameScope.SetNameScope(this, nameScope);
+        nameScope.RegisterName("HistoryPageRoot", this);
         if (StyleId == null)
         {
             StyleId = "HistoryPageRoot";
@@ -108,7 +94,7 @@ public partial class CashCloseHistoryPage : ContentPage
         var closesList = new CollectionView
         {
             EmptyView = "No hay cierres registrados.",
-            ItemTemplate = new DataTemplate(CreateCloseRowTemplate)
+            ItemTemplate = CreateCloseItemTemplate()
         };
         closesList.SetBinding(ItemsView.ItemsSourceProperty, new Binding("Closes"));
 
@@ -272,6 +258,8 @@ public partial class CashCloseHistoryPage : ContentPage
         return button;
     }
 
+    private static object CreateMovementRowTemplate() => new CashierPage.CashMovementCardTemplate().LoadDataTemplate();
+
     private static Border CreateCard(Thickness padding, View content)
     {
         var card = new Border
@@ -294,9 +282,9 @@ public partial class CashCloseHistoryPage : ContentPage
         return label;
     }
 
-    private void OnBackClicked(object? sender, EventArgs e)
+    private async void OnBackClicked(object? sender, EventArgs e)
     {
-        BackNavigation.NavigateBackToSelf(this, () => new MainPage());
+        await Shell.Current.GoToAsync("..");
     }
 
     protected override void OnAppearing()
@@ -307,30 +295,7 @@ public partial class CashCloseHistoryPage : ContentPage
         // the type check skips the load if the binding context was replaced.
         if (BindingContext is CashCloseHistoryViewModel viewModel)
         {
-            viewModel.LoadClosesCommand.Execute(null);
+            viewModel.RefreshCommand.Execute(null);
         }
-    }
-
-    /// <summary>
-    /// Passed to the view model as a callback, so cached closes reach it through the page's current
-    /// binding context.
-    /// </summary>
-    private void ApplyLocalCache(IReadOnlyList<CashRegisterClose>? closes, string? cacheDateUtc)
-    {
-        if (BindingContext is CashCloseHistoryViewModel viewModel)
-        {
-            viewModel.ApplyCachedData(closes, cacheDateUtc);
-        }
-    }
-
-    private async Task HandleApiError(ApiException ex)
-    {
-        // Unauthorized responses return without showing an alert; every other API error shows one.
-        if (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-        {
-            return;
-        }
-
-        await App.FeedbackService.ShowAlertAsync(ex, "Cajero", "No se pudo cargar el historial de cierres.");
     }
 }

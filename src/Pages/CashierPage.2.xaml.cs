@@ -7,30 +7,7 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class CashierPage : ContentPage
 {
-    private DrawerNavigationService _drawer;
     private CashierPage CashierPageRoot;
-
-    public CashierPage(CashierViewModel viewModel, DrawerNavigationService drawer)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-
-        _drawer = new DrawerNavigationService(this.Parent as DrawerLayout ?? new DrawerLayout());
-    }
-
-    async void OnToggleMenuClicked(object sender, EventArgs e)
-    {
-        if (_drawer != null)
-            await _drawer.ToggleAsync();
-    }
-
-    protected override async void OnAppearing()
-    {
-        base.OnAppearing();
-        // Runs every time the page appears, so totals and movements reload after returning from
-        // other pages.
-        await ((CashierViewModel)BindingContext).LoadAsync();
-    }
 
     /// <summary>
     /// Looks in the page's resources first, then the application's, and returns null when neither
@@ -42,6 +19,8 @@ public partial class CashierPage : ContentPage
             return value;
         return Application.Current != null && Application.Current.Resources.TryGetValue(key, out value) ? value : null;
     }
+
+    private object CreateMovementItem() => new CashMovementCardTemplate().LoadDataTemplate();
 
     /// <summary>
     /// Registers the page under "CashierPageRoot" so bindings can reference it by name.

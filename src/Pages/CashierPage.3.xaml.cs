@@ -6,7 +6,7 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class CashierPage : ContentPage
 {
-    private sealed partial class CashMovementCardTemplate
+    internal sealed partial class CashMovementCardTemplate
     {
         internal object LoadDataTemplate()
         {
