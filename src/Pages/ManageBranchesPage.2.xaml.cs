@@ -10,10 +10,7 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class ManageBranchesPage : ContentPage
 {
-    public ManageBranchesPage()
-    {
-        InitializeComponent();
-    }
+    private ContentPage BranchesPageRoot;
 
     /// <summary>
     /// Builds the whole page in code. Every binding path is resolved against the page's
@@ -139,7 +136,7 @@ public partial class ManageBranchesPage : ContentPage
         var branchesView = new CollectionView
         {
             EmptyView = emptyView,
-            ItemTemplate = new DataTemplate(LoadBranchTemplate)
+            ItemTemplate = LoadDataTemplate()
         };
         branchesView.SetBinding(ItemsView.ItemsSourceProperty, new Binding("Branches"));
         listHost.Children.Add(branchesView);

@@ -6,20 +6,6 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class ManageBranchesPage : ContentPage
 {
-    public ManageBranchesPage(ManageBranchesViewModel viewModel)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-    }
-
-    /// <summary>
-    /// Looks in the page's own resources first, then the application's. The app-level indexer is
-    /// used without TryGetValue, so a key missing from both throws instead of returning null, and a
-    /// null Application.Current yields null, which the (Color) casts below would reject.
-    /// </summary>
-    private object FindResource(string key) =>
-        Resources.TryGetValue(key, out var value) ? value : Application.Current?.Resources[key];
-
     /// <summary>
     /// Builds each card in code. The factory runs once per realised item, so every card gets its
     /// own controls and bindings.

@@ -4,21 +4,12 @@ namespace RestaurantPosMAUI.Pages
 {
     public partial class ManageMenuItemPage : ContentPage
     {
-        public ManageMenuItemPage()
-        {
-            InitializeComponent();
-            // Every SetBinding path below is resolved against this view model, which all child
-            // views inherit. nameof keeps a renamed property a compile error rather than a binding
-            // that silently stops updating.
-            BindingContext = new ManageMenuItemViewModel();
-            // This replaces whatever InitializeComponent assigned to Content, so the page's layout
-            // comes only from BuildContent.
-            Content = BuildContent();
-        }
-
         private View BuildContent()
         {
             // Toolbar
+            var menuButton = new Button { Text = "☰" };
+            menuButton.Clicked += OnToggleMenuClicked;
+
             var newItemButton = new Button { Text = "New item" };
             newItemButton.SetBinding(Button.CommandProperty, nameof(ManageMenuItemViewModel.NewItemCommand));
 
@@ -26,6 +17,7 @@ namespace RestaurantPosMAUI.Pages
             reloadButton.SetBinding(Button.CommandProperty, nameof(ManageMenuItemViewModel.ReloadCommand));
 
             var toolbar = new HorizontalStackLayout { Spacing = 8 };
+            toolbar.Children.Add(menuButton);
             toolbar.Children.Add(newItemButton);
             toolbar.Children.Add(reloadButton);
 
@@ -49,6 +41,7 @@ namespace RestaurantPosMAUI.Pages
 
             // Item list
             var itemsView = new CollectionView();
+            itemsView.ItemTemplate = (DataTemplate)Resources["MenuItemTemplate"];
             itemsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(ManageMenuItemViewModel.MenuItems));
 
             var loadingIndicator = new ActivityIndicator
@@ -102,9 +95,8 @@ namespace RestaurantPosMAUI.Pages
             listArea.Add(toolbar, 0, 0);
             listArea.Add(filters, 0, 1);
             listArea.Add(itemsView, 0, 2);
-            listArea.Add(placeholderLabel, 0, 2);
-            // The list, placeholder and indicator share row 2. Children added later draw on top,
-            // so this order puts the spinner over the placeholder, which sits over the list.
+            // The list and indicator share row 2. Children added later draw on top, so this order
+            // puts the spinner over the list.
             listArea.Add(loadingIndicator, 0, 2);
             listArea.Add(paging, 0, 3);
 
@@ -162,6 +154,7 @@ namespace RestaurantPosMAUI.Pages
             };
             root.Add(listArea, 0, 0);
             root.Add(editorPanel, 1, 0);
+            root.Add(placeholderLabel, 1, 0);
 
             return root;
         }

@@ -4,11 +4,6 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class ManageMenuItemPage : ContentPage
 {
-	public ManageMenuItemPage()
-	{
-		InitializeComponent();
-	}
-	
 	protected override bool OnBackButtonPressed()
 	{
 		var viewModel = BindingContext as ManageMenuItemViewModel;

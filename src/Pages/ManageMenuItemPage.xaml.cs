@@ -15,7 +15,13 @@ public partial class ManageMenuItemPage : ContentPage
         InitializeComponent();
         _viewModel = viewModel;
         _sessionService = sessionService;
+        // Every SetBinding path below is resolved against this view model, which all child
+        // views inherit. nameof keeps a renamed property a compile error rather than a binding
+        // that silently stops updating.
         BindingContext = _viewModel;
+        // This replaces whatever InitializeComponent assigned to Content, so the page's layout
+        // comes only from BuildContent.
+        Content = BuildContent();
     }
 
     protected override async void OnAppearing()
@@ -39,7 +45,7 @@ public partial class ManageMenuItemPage : ContentPage
     {
         if (Shell.Current is AppShell appShell)
         {
-            appShell.ToggleFlyout();
+            //appShell.ToggleFlyout();
         }
     }
 }

@@ -1,5 +1,4 @@
 using RestaurantPosMAUI.Models.Auth;
-using RestaurantPosMAUI.Services.Auth;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -15,13 +14,5 @@ public partial class ManageUsersPage : ContentPage
     /// The row buttons reach EditUserCommand and ToggleActiveCommand through this page's
     /// BindingContext.
     /// </summary>
-    public UsersPageViewModel ViewModel { get; }
-
-    public ManageUsersPage()
-    {
-        // BindingContext is set before InitializeComponent so bindings that read BindingContext
-        // through the UsersPageRoot reference already see the view model.
-        BindingContext = ViewModel = new UsersPageViewModel();
-        InitializeComponent();
-    }
+    public ManageUsersViewModel ViewModel => _viewModel;
 }

@@ -262,6 +262,12 @@ public partial class ManageMenuItemViewModel : ObservableObject
         SelectedItem = null;
     }
 
+    /// <summary>
+    /// The page is a flyout root, so back leads to the home page.
+    /// </summary>
+    [RelayCommand]
+    private Task GoBackAsync() => Shell.Current.GoToAsync("//MainPage");
+
     [RelayCommand]
     private async Task SaveAsync()
     {
