@@ -12,6 +12,8 @@ public partial class ProfilePage : ContentPage
 {
     private sealed partial class PrinterBindings
     {
+        internal ProfilePage root = null!;
+
         /// <summary>
         /// Builds one printer card; the ConfiguredPrinter item is its BindingContext, so plain
         /// paths like Name resolve against the item.
@@ -97,12 +99,25 @@ public partial class ProfilePage : ContentPage
                 CornerRadius = 8,
                 TextColor = Colors.White
             };
-            Grid.SetColumn(removeButton, 2);
+            Grid.SetColumn(removeButton, 3);
+
+            var activeButton = new Button
+            {
+                FontSize = 10d,
+                HeightRequest = 32d,
+                CornerRadius = 8,
+                TextColor = Colors.White
+            };
+            Grid.SetColumn(activeButton, 2);
+            activeButton.SetBinding(Button.TextProperty, new Binding(nameof(ConfiguredPrinter.IsActive), converter: new ActiveLabelConverter()));
+            activeButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.TogglePrinterActiveCommand", source: pageRoot));
+            activeButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            activeButton.SetValue(VisualElement.BackgroundColorProperty, LookupResource("SecondaryText"));
             removeButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.RemovePrinterCommand", source: pageRoot));
             removeButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
             removeButton.SetValue(VisualElement.BackgroundColorProperty, LookupResource("Danger"));
 
-            // The two star columns split the width evenly between Default and Test; the remove
+            // The star columns split the width evenly between Default, Test and the active switch; the remove
             // button keeps its 36 width in the auto column.
             var buttonsGrid = new Grid
             {
@@ -111,11 +126,13 @@ public partial class ProfilePage : ContentPage
                 {
                     new ColumnDefinition(GridLength.Star),
                     new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Star),
                     new ColumnDefinition(GridLength.Auto)
                 }
             };
             buttonsGrid.Children.Add(defaultButton);
             buttonsGrid.Children.Add(testButton);
+            buttonsGrid.Children.Add(activeButton);
             buttonsGrid.Children.Add(removeButton);
 
             var stack = new VerticalStackLayout
@@ -152,5 +169,15 @@ public partial class ProfilePage : ContentPage
                 return value;
             return null;
         }
+    }
+
+    /// <summary>The active switch's label: an active printer offers to turn it off, and the other way round.</summary>
+    private sealed class ActiveLabelConverter : IValueConverter
+    {
+        public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+            value is true ? "Desactivar" : "Activar";
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+            throw new NotSupportedException();
     }
 }

@@ -1,4 +1,5 @@
 using RestaurantPosMAUI.Models;
+using Settings = RestaurantPosMAUI.Models.Settings;
 
 namespace RestaurantPosMAUI.Pages;
 

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
+using RestaurantPosMAUI.Helpers;
 using RestaurantPosMAUI.ViewModels;
 
 namespace RestaurantPosMAUI.Pages;
@@ -11,6 +12,9 @@ public partial class ProfilePage : ContentPage
         InitializeComponent();
         PrimaryPrinterEntry.SelectedIndexChanged += OnPrimaryPrinterSelectedIndexChanged;
         DevicesButton.Clicked += OnDevicesClicked;
+        TicketPrintersView.ItemTemplate = new DataTemplate(new PrinterBindings { root = this }.LoadDataTemplate);
+        TicketPrintersEditView.ItemTemplate = CreatePrinterTemplate();
+        VersionLabel.Text = $"Versión {AppVersionInfo.Current} ({AppVersionInfo.Build})";
 
         BindingContext = Application.Current?.Handler?.MauiContext?.Services.GetRequiredService<ProfileViewModel>();
 
@@ -20,6 +24,19 @@ public partial class ProfilePage : ContentPage
                 "[ProfilePage] BindingContext could not be resolved via DI; " +
                 "falling back to empty profile");
         }
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        if (BindingContext is ProfileViewModel viewModel)
+            await viewModel.InitializeAsync();
+    }
+
+    private void OnToggleMenuClicked(object? sender, EventArgs e)
+    {
+        if (Shell.Current is AppShell shell)
+            shell.ToggleFlyout();
     }
 
     private async void OnDevicesClicked(object? sender, EventArgs e)
