@@ -10,6 +10,9 @@ namespace RestaurantPosMAUI.Pages {
     {
         private sealed partial class mi
         {
+            /// <summary>The page whose resources come before the application's.</summary>
+            internal OrdersPage? root;
+
             /// <summary>
             /// Builds one row of the past-orders list. Its BindingContext is expected to be an
             /// Order, which the bare property paths below resolve against.

@@ -12,6 +12,9 @@ namespace RestaurantPosMAUI.Pages
     {
         private sealed partial class OrderItemTemplateBuilder
         {
+            /// <summary>The page whose resources come before the application's.</summary>
+            internal OrdersPage? root;
+
             /// <summary>
             /// Builds one order-line card; any missing resource key stops the build with an
             /// exception.

@@ -9,6 +9,9 @@ public partial class OrdersPage : ContentPage
     public OrdersPage(OrderViewModel ordersVireModel)
     {
         InitializeComponent();
+        // The rows are built in code, bound to the Order and OrderItem names.
+        OrdersCollectionView.ItemTemplate = new DataTemplate(new mi { root = this }.LoadDataTemplate);
+        OrderItemsCollectionView.ItemTemplate = new DataTemplate(new OrderItemTemplateBuilder { root = this }.LoadDataTemplate);
         _ordersViewModel = ordersVireModel;
         this.BindingContext = _ordersViewModel;
     }
@@ -23,9 +26,11 @@ public partial class OrdersPage : ContentPage
     private void OnToggleMenuClicked(object sender, EventArgs e)
     {
         // Does nothing unless the current shell is an AppShell.
+#if APPSHELL_IN_BUILD
         if (Shell.Current is AppShell app)
         {
             app.ToggleFlyout();
         }
+#endif
     }
 }

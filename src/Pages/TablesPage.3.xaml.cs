@@ -6,15 +6,6 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class TablesPage : ContentPage
 {
-    public TablesPage(TablesViewModel viewModel)
-    {
-        // Setting the view model before InitializeComponent means the bindings built there resolve
-        // against it from the start.
-        this.BindingContext = viewModel;
-        InitializeComponent();
-        this.Title = LanguageHelper.Get("TablesTitle");
-    }
-
     private sealed partial class TablesPageTemplate
     {
         /// <summary>

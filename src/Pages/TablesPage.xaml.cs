@@ -11,6 +11,37 @@ namespace RestaurantPosMAUI.Pages;
 
 public partial class TablesPage : ContentPage
 {
+#nullable disable
+	// The page itself and the elements that the constructor binds, set by InitializeComponent.
+	private TablesPage TablesPageRoot;
+	private Label StatusLabel;
+	private Button RefreshButton;
+	private CollectionView TablesCollectionView;
+	private Grid CheckoutOverlay;
+	private Label CheckoutTableLabel;
+	private Label CheckoutOrderLabel;
+	private CollectionView CheckoutItemsCollectionView;
+	private Label CheckoutTotalLabel;
+	private Button CashPaymentButton;
+	private Button CardPaymentButton;
+	private VerticalStackLayout CashPaymentPanel;
+	private Entry CashReceivedEntry;
+	private Label CashChangeLabel;
+	private Label CheckoutErrorLabel;
+	private Button CloseCheckoutButton;
+	private Button ConfirmPaymentButton;
+	private ActivityIndicator CheckoutBusyIndicator;
+	private Grid TicketPreviewOverlay;
+	private Label TicketPreviewLabel;
+	private Label PrintStatusLabel;
+	private Button RetryPrintButton;
+	private Button CloseTicketPreviewButton;
+	private HorizontalStackLayout SelectCashPaymentButton;
+	private HorizontalStackLayout SelectCardPaymentButton;
+	private Label SelectedPaymentLabel1;
+	private Label SelectedPaymentLabel2;
+#nullable restore
+
 	[MemberNotNull(nameof(TablesPageRoot))]
 	private void InitializeComponent()
 	{
@@ -135,7 +166,7 @@ public partial class TablesPage : ContentPage
 		tablesView.SetBinding(ItemsView.ItemsSourceProperty, nameof(TablesViewModel.Tables));
 
 		var tablesTemplate = new DataTemplate();
-		tablesTemplate.LoadTemplate = new TablesPage.mq
+		tablesTemplate.LoadTemplate = new TablesPageTemplate
 		{
 			_scope0 = nameScope,
 			_scope1 = nameScope,
@@ -589,7 +620,7 @@ public partial class TablesPage : ContentPage
 		checkoutLinesView.SetBinding(ItemsView.ItemsSourceProperty, nameof(TablesViewModel.CheckoutLines));
 
 		var checkoutLinesTemplate = new DataTemplate();
-		checkoutLinesTemplate.LoadTemplate = new TablesPage.mr
+		checkoutLinesTemplate.LoadTemplate = new LineItemTemplate
 		{
 			_scope0 = nameScope,
 			_scope1 = nameScope,
@@ -1012,6 +1043,25 @@ public partial class TablesPage : ContentPage
 		paymentGrid.Children.Add(cardButton);
 		checkoutBody.Children.Add(paymentGrid);
 
+		// The selected method shows under each payment button.
+		var selectedPaymentGrid = new Grid
+		{
+			ColumnDefinitions =
+			{
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Star),
+			},
+			ColumnSpacing = 10,
+		};
+		SelectedPaymentLabel1 = new Label { FontSize = 12 };
+		SelectCashPaymentButton = new HorizontalStackLayout { Children = { SelectedPaymentLabel1 } };
+		selectedPaymentGrid.Children.Add(SelectCashPaymentButton);
+		SelectedPaymentLabel2 = new Label { FontSize = 12 };
+		SelectCardPaymentButton = new HorizontalStackLayout { Children = { SelectedPaymentLabel2 } };
+		Grid.SetColumn(SelectCardPaymentButton, 1);
+		selectedPaymentGrid.Children.Add(SelectCardPaymentButton);
+		checkoutBody.Children.Add(selectedPaymentGrid);
+
 		var cashPanel = new VerticalStackLayout
 		{
 			Spacing = 8,
@@ -1232,6 +1282,28 @@ public partial class TablesPage : ContentPage
 		ticketOverlay.Children.Add(ticketCard);
 		rootGrid.Children.Add(ticketOverlay);
 
+		StatusLabel = statusLabel;
+		RefreshButton = refreshButton;
+		TablesCollectionView = tablesView;
+		CheckoutOverlay = checkoutOverlay;
+		CheckoutTableLabel = checkoutTableLabel;
+		CheckoutOrderLabel = checkoutOrderLabel;
+		CheckoutItemsCollectionView = checkoutLinesView;
+		CheckoutTotalLabel = checkoutTotalLabel;
+		CashPaymentButton = cashButton;
+		CardPaymentButton = cardButton;
+		CashPaymentPanel = cashPanel;
+		CashReceivedEntry = cashReceivedEntry;
+		CashChangeLabel = cashChangeLabel;
+		CheckoutErrorLabel = checkoutErrorLabel;
+		CloseCheckoutButton = cancelButton;
+		ConfirmPaymentButton = confirmButton;
+		CheckoutBusyIndicator = checkoutBusyIndicator;
+		TicketPreviewOverlay = ticketOverlay;
+		TicketPreviewLabel = ticketTextLabel;
+		PrintStatusLabel = printStatusLabel;
+		RetryPrintButton = retryPrintButton;
+		CloseTicketPreviewButton = closeTicketButton;
 		Content = rootGrid;
 	}
 
@@ -1263,5 +1335,57 @@ public partial class TablesPage : ContentPage
 		if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
 			return value;
 		throw new KeyNotFoundException($"StaticResource not found for key {key}");
+	}
+
+	/// <summary>
+	/// What InitializeComponent hands to both item templates: its name scope, the chain of parent
+	/// values and the page.
+	/// </summary>
+#nullable disable
+	private abstract class ItemTemplateValues
+	{
+		internal NameScope
+			_scope0, _scope1, _scope2, _scope3, _scope4, _scope5, _scope6, _scope7, _scope8, _scope9, _scope10, _scope11,
+			_scope12, _scope13, _scope14, _scope15, _scope16, _scope17, _scope18, _scope19, _scope20, _scope21, _scope22, _scope23,
+			_scope24, _scope25, _scope26, _scope27, _scope28, _scope29, _scope30, _scope31, _scope32, _scope33, _scope34, _scope35,
+			_scope36, _scope37, _scope38, _scope39, _scope40, _scope41, _scope42, _scope43, _scope44, _scope45, _scope46, _scope47,
+			_scope48, _scope49, _scope50, _scope51, _scope52, _scope53, _scope54, _scope55, _scope56, _scope57, _scope58, _scope59,
+			_scope60, _scope61, _scope62, _scope63, _scope64, _scope65, _scope66, _scope67, _scope68, _scope69, _scope70, _scope71,
+			_scope72, _scope73, _scope74, _scope75, _scope76, _scope77, _scope78, _scope79, _scope80, _scope81, _scope82, _scope83,
+			_scope84, _scope85, _scope86, _scope87, _scope88, _scope89, _scope90, _scope91, _scope92, _scope93, _scope94, _scope95,
+			_scope96, _scope97, _scope98, _scope99, _scope100, _scope101, _scope102, _scope103, _scope104, _scope105, _scope106, _scope107,
+			_scope108, _scope109, _scope110, _scope111, _scope112, _scope113, _scope114, _scope115, _scope116, _scope117, _scope118, _scope119,
+			_scope120, _scope121, _scope122, _scope123, _scope124, _scope125, _scope126, _scope127, _scope128, _scope129, _scope130, _scope131,
+			_scope132, _scope133, _scope134, _scope135, _scope136, _scope137, _scope138, _scope139, _scope140, _scope141, _scope142, _scope143,
+			_scope144, _scope145, _scope146, _scope147, _scope148, _scope149, _scope150, _scope151, _scope152, _scope153, _scope154, _scope155,
+			_scope156, _scope157, _scope158, _scope159, _scope160, _scope161, _scope162, _scope163, _scope164, _scope165, _scope166, _scope167,
+			_scope168, _scope169, _scope170, _scope171, _scope172, _scope173, _scope174, _scope175, _scope176, _scope177, _scope178, _scope179,
+			_scope180, _scope181, _scope182, _scope183, _scope184, _scope185, _scope186, _scope187, _scope188, _scope189, _scope190, _scope191,
+			_scope192, _scope193, _scope194, _scope195, _scope196, _scope197, _scope198, _scope199, _scope200, _scope201, _scope202, _scope203,
+			_scope204, _scope205, _scope206, _scope207, _scope208, _scope209, _scope210, _scope211, _scope212, _scope213, _scope214, _scope215,
+			_scope216, _scope217, _scope218, _scope219, _scope220, _scope221, _scope222, _scope223, _scope224, _scope225, _scope226, _scope227,
+			_scope228, _scope229, _scope230, _scope231, _scope232, _scope233, _scope234, _scope235, _scope236, _scope237, _scope238, _scope239,
+			_scope240, _scope241, _scope242, _scope243, _scope244, _scope245, _scope246, _scope247, _scope248, _scope249, _scope250, _scope251,
+			_scope252, _scope253, _scope254, _scope255, _scope256, _scope257, _scope258, _scope259, _scope260, _scope261, _scope262, _scope263,
+			_scope264, _scope265, _scope266, _scope267, _scope268, _scope269, _scope270, _scope271, _scope272, _scope273, _scope274, _scope275,
+			_scope276, _scope277, _scope278, _scope279, _scope280, _scope281, _scope282, _scope283, _scope284, _scope285, _scope286, _scope287,
+			_scope288, _scope289, _scope290, _scope291, _scope292, _scope293, _scope294, _scope295, _scope296, _scope297, _scope298, _scope299,
+			_scope300, _scope301, _scope302, _scope303, _scope304, _scope305, _scope306, _scope307, _scope308, _scope309, _scope310, _scope311,
+			_scope312, _scope313, _scope314, _scope315, _scope316, _scope317, _scope318, _scope319, _scope320, _scope321, _scope322, _scope323,
+			_scope324, _scope325, _scope326, _scope327, _scope328, _scope329, _scope330, _scope331, _scope332, _scope333, _scope334, _scope335,
+			_scope336, _scope337, _scope338, _scope339, _scope340, _scope341, _scope342, _scope343, _scope344, _scope345, _scope346, _scope347,
+			_scope348, _scope349, _scope350, _scope351, _scope352, _scope353, _scope354, _scope355, _scope356, _scope357, _scope358, _scope359,
+			_scope360, _scope361, _scope362, _scope363, _scope364, _scope365;
+		internal object[] parentValues;
+		internal TablesPage root;
+	}
+#nullable restore
+
+	private sealed partial class TablesPageTemplate : ItemTemplateValues
+	{
+	}
+
+	private sealed partial class LineItemTemplate : ItemTemplateValues
+	{
 	}
 }

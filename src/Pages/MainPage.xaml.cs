@@ -1,0 +1,33 @@
+using Microsoft.Extensions.DependencyInjection;
+using RestaurantPosMAUI.ViewModels;
+
+namespace RestaurantPosMAUI.Pages;
+
+public partial class MainPage : ContentPage
+{
+    private readonly HomeViewModel _viewModel;
+
+    public MainPage()
+    {
+        InitializeComponent();
+        // The home view model is a singleton, so the cart and the sale context outlive the page.
+        _viewModel = Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<HomeViewModel>();
+        BindingContext = _viewModel;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Only the page on screen answers the view model's focus requests.
+        _viewModel.FocusBarcodeRequested += OnFocusBarcodeRequested;
+        await _viewModel.InitializeAsync();
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _viewModel.FocusBarcodeRequested -= OnFocusBarcodeRequested;
+    }
+
+    private void OnFocusBarcodeRequested() => BarcodeEntry.Focus();
+}
