@@ -37,7 +37,7 @@ public partial class CashierPage : ContentPage
         // If the current shell is not an AppShell, the menu button does nothing.
         if (Shell.Current is AppShell shell)
         {
-            // shell.ToggleFlyout(); -- restored once AppShell.xaml.cs joins the build
+            shell.ToggleFlyout();
         }
     }
 }

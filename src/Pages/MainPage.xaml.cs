@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using RestaurantPosMAUI.ViewModels;
 
 namespace RestaurantPosMAUI.Pages;
@@ -7,11 +6,11 @@ public partial class MainPage : ContentPage
 {
     private readonly HomeViewModel _viewModel;
 
-    public MainPage()
+    // The home view model is a singleton, so the cart and the sale context outlive the page.
+    public MainPage(HomeViewModel viewModel)
     {
         InitializeComponent();
-        // The home view model is a singleton, so the cart and the sale context outlive the page.
-        _viewModel = Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<HomeViewModel>();
+        _viewModel = viewModel;
         BindingContext = _viewModel;
     }
 
@@ -30,4 +29,10 @@ public partial class MainPage : ContentPage
     }
 
     private void OnFocusBarcodeRequested() => BarcodeEntry.Focus();
+
+    private void OnToggleMenuClicked(object? sender, EventArgs e)
+    {
+        if (Shell.Current is AppShell shell)
+            shell.ToggleFlyout();
+    }
 }

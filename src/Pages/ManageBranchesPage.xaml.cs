@@ -31,7 +31,7 @@ public partial class ManageBranchesPage : Microsoft.Maui.Controls.ContentPage
 		// Only AppShell offers ToggleFlyout; under any other shell the tap does nothing.
 		if (Microsoft.Maui.Controls.Shell.Current is AppShell appShell)
 		{
-			//appShell.ToggleFlyout();
+			appShell.ToggleFlyout();
 		}
 	}
 }

@@ -36,6 +36,6 @@ public partial class ManageCategoryPage : ContentPage
     private void OnToggleMenuClicked(object sender, EventArgs e)
     {
         // Clicking does nothing unless the current shell is an AppShell.
-        if (Shell.Current is AppShell appShell) { }//appShell.ToggleFlyout();
+        if (Shell.Current is AppShell appShell) appShell.ToggleFlyout();
     }
 }

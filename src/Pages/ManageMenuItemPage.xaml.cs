@@ -45,7 +45,7 @@ public partial class ManageMenuItemPage : ContentPage
     {
         if (Shell.Current is AppShell appShell)
         {
-            //appShell.ToggleFlyout();
+            appShell.ToggleFlyout();
         }
     }
 }

@@ -37,7 +37,7 @@ public partial class ManageUsersPage : ContentPage
         // If the current shell is not an AppShell, the button does nothing.
         if (Shell.Current is AppShell appShell)
         {
-            //appShell.ToggleFlyout();
+            appShell.ToggleFlyout();
         }
     }
 }

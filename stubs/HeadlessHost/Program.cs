@@ -1,8 +1,19 @@
-// The start: stands in for the platform that would launch the app. Until MauiProgram joins the
-// build it installs the platform stand-ins and reports that the app is not joined yet.
+// The start: stands in for the platform that launches the app. It builds the real app with
+// MauiProgram.CreateMauiApp(), opens its first window and prints each window, page, toast and
+// dialog. Each line typed on standard input answers the next dialog; it runs until input closes.
+using System.Collections.Concurrent;
 using HeadlessHost;
+using RestaurantPosMAUI;
 
+var typed = new BlockingCollection<string>();
 PlatformHost.Log = Console.Out;
 PlatformHost.Install();
+PlatformHost.ReadAnswer = () => typed.TryTake(out var line, Timeout.Infinite) ? line : null;
 Console.WriteLine($"[host] app data: {PlatformHost.AppDataDirectory}");
-Console.WriteLine("[host] MauiProgram is not in the build yet; nothing more to start.");
+
+HostApp.Start(MauiProgram.CreateMauiApp());
+
+while (Console.ReadLine() is { } line)
+    typed.Add(line);
+typed.CompleteAdding();
+Console.WriteLine("[host] input closed, exiting");

@@ -79,13 +79,31 @@ internal sealed class HostApplicationHandler : ApplicationHandler
         SubscribeAlerts.Invoke(typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window), null);
         window.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(Window.Page))
-                PlatformHost.Log?.WriteLine($"[window] {window.Title}: {window.Page?.GetType().Name}");
+            if (e.PropertyName != nameof(Window.Page))
+                return;
+            PlatformHost.Log?.WriteLine($"[window] {window.Title}: {window.Page?.GetType().Name}");
+            ShowShellContent(window.Page as Shell);
         };
+        ShowShellContent(window.Page as Shell);
         IWindow platformWindow = window;
         platformWindow.Created();
         platformWindow.Activated();
         PlatformHost.Log?.WriteLine($"[window] opened {window.Title}: {window.Page?.GetType().Name}");
+    }
+
+    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, after each navigation.</summary>
+    private static void ShowShellContent(Shell? shell)
+    {
+        if (shell is null)
+            return;
+        shell.Navigated += (_, _) => Realize();
+        Realize();
+
+        void Realize()
+        {
+            if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
+                content.GetOrCreateContent();
+        }
     }
 
     private static void Close(IWindow? window)

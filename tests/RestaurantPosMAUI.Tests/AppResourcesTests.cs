@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using RestaurantPosMAUI.Converters;
 
 namespace RestaurantPosMAUI.Tests;
@@ -14,11 +13,10 @@ public class AppResourcesTests
     };
 
     [Fact]
-    public void App_resources_load_with_every_colour_and_both_converters()
+    public async Task App_resources_load_with_every_colour_and_both_converters()
     {
-        using var env = new TestEnv();
-        var app = new App();
-        typeof(App).GetMethod("InitializeComponent", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(app, null);
+        await using var started = await TestApp.StartAsync();
+        var app = started.App;
 
         foreach (var key in ColourKeys)
             Assert.True(app.Resources.TryGetValue(key, out var value) && value is Color, key);
