@@ -91,12 +91,12 @@ internal sealed class HostApplicationHandler : ApplicationHandler
         PlatformHost.Log?.WriteLine($"[window] opened {window.Title}: {window.Page?.GetType().Name}");
     }
 
-    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, after each navigation.</summary>
+    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, whenever the shell changes.</summary>
     private static void ShowShellContent(Shell? shell)
     {
         if (shell is null)
             return;
-        shell.Navigated += (_, _) => Realize();
+        shell.PropertyChanged += (_, _) => Realize();
         Realize();
 
         void Realize()

@@ -18,10 +18,12 @@ namespace RestaurantPosMAUI.Tests;
 public sealed class TestApp : IAsyncDisposable
 {
     private readonly TestEnv _env;
+    private readonly bool _ownsEnvAndCloud;
 
-    private TestApp(TestEnv env, CloudApiServer cloud, HostApp host, int localPosPort)
+    private TestApp(TestEnv env, CloudApiServer cloud, HostApp host, int localPosPort, bool ownsEnvAndCloud)
     {
         _env = env;
+        _ownsEnvAndCloud = ownsEnvAndCloud;
         Cloud = cloud;
         Host = host;
         LocalPosPort = localPosPort;
@@ -38,23 +40,24 @@ public sealed class TestApp : IAsyncDisposable
     public List<string> Dialogs => PlatformHost.Dialogs;
 
     /// <summary>
-    /// Starts the app. A TestEnv of the caller's (env) keeps its app data folder and what was
-    /// saved there, as a restart would.
+    /// Starts the app. With the caller's env and cloud (both or neither), a second start keeps the
+    /// app data folder and the cloud's data, as a restart would; cloudUrl points the app elsewhere.
     /// </summary>
-    public static async Task<TestApp> StartAsync(bool cloudSync = true, CloudApiServer? cloud = null, TestEnv? env = null)
+    public static async Task<TestApp> StartAsync(bool cloudSync = true, CloudApiServer? cloud = null, TestEnv? env = null, string? cloudUrl = null)
     {
+        var owns = env is null;
         env ??= new TestEnv();
         cloud ??= await CloudApiServer.StartAsync();
         var localPosPort = FreePort();
         File.WriteAllText(Path.Combine(env.AppData, "appconfig.local.json"), JsonSerializer.Serialize(new
         {
-            AuthApiBaseUrl = cloud.BaseUrl,
+            AuthApiBaseUrl = cloudUrl ?? cloud.BaseUrl,
             AuthApiHostIp = "127.0.0.1",
             LocalPosApiBaseUrl = $"http://127.0.0.1:{localPosPort}",
             CloudSyncEnabled = cloudSync,
         }));
         var host = HostApp.Start(MauiProgram.CreateMauiApp());
-        var app = new TestApp(env, cloud, host, localPosPort);
+        var app = new TestApp(env, cloud, host, localPosPort, owns);
         await app.WaitUntilAsync(() => host.App.Windows.Count > 0);
         return app;
     }
@@ -173,7 +176,9 @@ public sealed class TestApp : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        try { await Get<RestaurantPosMAUI.Services.LocalPos.ILocalPosHostService>().StopAsync(default); } catch { }
+        await Get<RestaurantPosMAUI.Services.LocalPos.ILocalPosHostService>().StopAsync(default);
+        if (!_ownsEnvAndCloud)
+            return;
         await Cloud.DisposeAsync();
         _env.Dispose();
     }

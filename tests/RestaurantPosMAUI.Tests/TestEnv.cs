@@ -15,8 +15,11 @@ public sealed class TestEnv : IDisposable
 
     public string AppData { get; }
 
+    /// <summary>
+    /// The folder stays: a page's work that outlives the test (an async OnAppearing) may still
+    /// write to it, and the system's temp folder is cleaned by the system.
+    /// </summary>
     public void Dispose()
     {
-        try { Directory.Delete(AppData, recursive: true); } catch (IOException) { }
     }
 }
