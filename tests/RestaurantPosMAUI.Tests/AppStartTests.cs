@@ -47,7 +47,7 @@ public class AppStartTests
         Assert.Equal(visible, items.Where(i => i.IsVisible).Select(i => i.Title));
         foreach (var item in items.Where(i => i.IsVisible))
         {
-            shell.CurrentItem = item;
+            await ((IShellController)shell).OnFlyoutItemSelectedAsync(item);
             await app.WaitUntilAsync(() => shell.CurrentPage?.GetType() == FlyoutPages.Single(p => p.Title == item.Title).Page);
         }
     }
