@@ -304,9 +304,8 @@ public partial class CashierViewModel : ObservableObject
             await Task.Yield();
 
             decimal? countedCash = null;
-            // Commas are turned into dots before parsing with the current culture, so "12,5" is
-            // read as "12.5".
-            if (!string.IsNullOrWhiteSpace(countedText) && decimal.TryParse(countedText.Replace(',', '.'), out var parsed))
+            // Parsed with the current (es-AR) culture, so "12,5" is read as 12.5.
+            if (!string.IsNullOrWhiteSpace(countedText) && decimal.TryParse(countedText, out var parsed))
                 countedCash = parsed;
 
             var session = _sessionService.CurrentSession;
@@ -405,7 +404,7 @@ public partial class CashierViewModel : ObservableObject
 
         // Only strictly positive amounts pass. Empty, "0", negative or unparseable input returns
         // false, and the caller then does nothing.
-        return decimal.TryParse(text.Replace(',', '.'), out amount) && amount > 0;
+        return decimal.TryParse(text, out amount) && amount > 0;
     }
 
     [RelayCommand]
