@@ -111,7 +111,10 @@ public partial class App : Application
         foreach (var w in Windows.ToArray())
         {
             if (w.Page is AppShell)
+            {
+                w.Destroying -= OnWindowDestroying;
                 CloseWindow(w);
+            }
         }
         OpenWindow(AttachSessionHandlers(CreateSubscriptionWindow()));
     }
@@ -126,6 +129,7 @@ public partial class App : Application
 
         var posWindow = AttachSessionHandlers(CreatePosWindow());
         OpenWindow(posWindow);
+        loginWindow.Destroying -= OnWindowDestroying;
         TryCloseWindow(loginWindow);
 
         _ = StartLocalPosHostAsync();

@@ -25,6 +25,9 @@ public static class PlatformHost
     /// <summary>Answers for the dialogs (bool for alerts, string for prompts and action sheets), taken in order.</summary>
     public static ConcurrentQueue<object?> Answers { get; } = new();
 
+    /// <summary>Whether the app asked the platform to quit.</summary>
+    public static bool QuitRequested { get; private set; }
+
     /// <summary>The dialogs shown, as the host printed them.</summary>
     public static List<string> Dialogs { get; } = new();
 
@@ -49,6 +52,7 @@ public static class PlatformHost
         lock (Toasts) Toasts.Clear();
         lock (Launched) Launched.Clear();
         lock (Dialogs) Dialogs.Clear();
+        QuitRequested = false;
         Answers.Clear();
 
         DispatcherProvider.SetCurrent(Dispatcher);
@@ -73,6 +77,7 @@ public static class PlatformHost
     {
         if (kind is "open")
             lock (Launched) Launched.Add(what);
+        QuitRequested |= kind is "quit";
         Log?.WriteLine($"[{kind}] {what}");
     }
 

@@ -57,6 +57,7 @@ internal sealed class HostApplicationHandler : ApplicationHandler
     {
         [nameof(IApplication.OpenWindow)] = (h, _, args) => ((HostApplicationHandler)h).Open(args as OpenWindowRequest),
         [nameof(IApplication.CloseWindow)] = (_, _, args) => Close(args as IWindow),
+        ["Terminate"] = (_, _, _) => PlatformHost.Record("quit", "the app asked to quit"),
     };
 
     private static readonly MethodInfo SubscribeAlerts = typeof(Window)

@@ -240,6 +240,7 @@ public class SignInTests
         await vm.RefreshCommand.ExecuteAsync(null);
         await EnteredPosAsync(app);
         Assert.DoesNotContain(window, app.App.Windows);
+        Assert.Null(app.Cloud.Data.Sessions[^1].EndReason);
     }
 
     [Fact]
@@ -284,11 +285,8 @@ public class SignInTests
         await vm.OpenWhatsAppCommand.ExecuteAsync(null);
         Assert.Equal(new[] { "tel:+540000000000", "mailto:soporte@soporte-pos.example", "https://wa.me/540000000000" }, app.Launched);
 
-        // The platform's part of Quit is the application handler's Terminate command.
-        var quit = false;
-        Microsoft.Maui.Handlers.ApplicationHandler.CommandMapper.AppendToMapping("Terminate", (_, _, _) => quit = true);
         vm.ExitCommand.Execute(null);
-        Assert.True(quit);
+        Assert.True(HeadlessHost.PlatformHost.QuitRequested);
     }
 
     /// <summary>The POS window opened and its home page finished loading from the database.</summary>
