@@ -20,17 +20,15 @@ public partial class OrdersPage : ContentPage
     {
         base.OnAppearing();
         // Runs on every appearance, so orders reload on each visit to the page.
-        await _ordersViewModel.InitializeAsync();
+        await _ordersViewModel.RefreshCommand.ExecuteAsync(null);
     }
 
     private void OnToggleMenuClicked(object sender, EventArgs e)
     {
         // Does nothing unless the current shell is an AppShell.
-#if APPSHELL_IN_BUILD
         if (Shell.Current is AppShell app)
         {
             app.ToggleFlyout();
         }
-#endif
     }
 }

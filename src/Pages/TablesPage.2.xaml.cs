@@ -68,11 +68,9 @@ public partial class TablesPage : ContentPage
     private void OnToggleMenuClicked(object? sender, EventArgs e)
     {
         // Does nothing unless the current shell is an AppShell.
-#if APPSHELL_IN_BUILD
         if (Shell.Current is AppShell app)
         {
             app.ToggleFlyout();
         }
-#endif
     }
 }

@@ -319,13 +319,13 @@ namespace RestaurantPosMAUI.ViewModels
                 if (generation != _loadOrderGeneration || SelectedTable?.Id != tableId)
                     return;
 
-                _activeOpenOrderId = order.Id;
-                _activeTableId = tableId;
-
                 // A stored percentage of 0 or less leaves the current TaxPercentage in place.
                 if (order.TaxPercentage > 0)
                     TaxPercentage = order.TaxPercentage;
 
+                // No order is active while the cart is refilled, so the Clear and the Adds below
+                // save nothing over the stored lines.
+                _activeOpenOrderId = null;
                 // Every Add raises CollectionChanged, which subscribes the new line and
                 // recalculates the subtotal.
                 CartItems.Clear();
@@ -343,6 +343,9 @@ namespace RestaurantPosMAUI.ViewModels
                         OrderLineId = line.Id
                     });
                 }
+
+                _activeOpenOrderId = order.Id;
+                _activeTableId = tableId;
 
                 // The subtotal is recalculated once more after all lines are loaded.
                 RecalculateAmount();
@@ -417,6 +420,8 @@ namespace RestaurantPosMAUI.ViewModels
             // Mantener la orden de mesa abierta; solo cambiar el contexto de venta
             await PersistCurrentTableOrderAsync();
             SelectedSaleType = "MOSTRADOR";
+            // The table's lines stay in its order; the counter starts with an empty cart.
+            CartItems.Clear();
         }
 
         [RelayCommand]

@@ -315,6 +315,9 @@ public partial class TablesViewModel : ObservableObject
             }
 
             IsCheckoutOpen = false;
+            // The home page stops editing the paid table and goes back to the counter.
+            if (_homeViewModel.SelectedTable?.Id == _checkoutTable?.Id)
+                await _homeViewModel.CompleteCheckoutAsync();
             // From here the sale is already stored. Ticket or print problems below do not undo it.
             // Refreshing first frees the table in the overview.
             await InitializeAsync();
