@@ -97,6 +97,13 @@ internal sealed class HostApplicationHandler : ApplicationHandler
         if (shell is null)
             return;
         shell.Navigated += (_, _) => Realize();
+        // A shell waits for the new item's page before it reports the navigation, so the page of
+        // another flyout item is built as soon as that item becomes current.
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Shell.CurrentItem))
+                Realize();
+        };
         Realize();
 
         void Realize()

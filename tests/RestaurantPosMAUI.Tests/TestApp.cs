@@ -173,6 +173,8 @@ public sealed class TestApp : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // The home page's first start sets up the database; it ends before the folder goes away.
+        try { await Get<RestaurantPosMAUI.Data.DataBaseService>().GetMenuCategoriesAsync(); } catch { }
         try { await Get<RestaurantPosMAUI.Services.LocalPos.ILocalPosHostService>().StopAsync(default); } catch { }
         await Cloud.DisposeAsync();
         _env.Dispose();
