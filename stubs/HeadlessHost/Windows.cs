@@ -91,19 +91,12 @@ internal sealed class HostApplicationHandler : ApplicationHandler
         PlatformHost.Log?.WriteLine($"[window] opened {window.Title}: {window.Page?.GetType().Name}");
     }
 
-    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, after each navigation.</summary>
+    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, whenever the shell changes.</summary>
     private static void ShowShellContent(Shell? shell)
     {
         if (shell is null)
             return;
-        shell.Navigated += (_, _) => Realize();
-        // A shell waits for the new item's page before it reports the navigation, so the page of
-        // another flyout item is built as soon as that item becomes current.
-        shell.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(Shell.CurrentItem))
-                Realize();
-        };
+        shell.PropertyChanged += (_, _) => Realize();
         Realize();
 
         void Realize()

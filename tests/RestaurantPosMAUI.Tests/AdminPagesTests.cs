@@ -34,7 +34,6 @@ public class AdminPagesTests
     {
         var app = await TestApp.StartAsync();
         await app.SignInAsync(role);
-        await app.Get<DataBaseService>().GetMenuCategoriesAsync(); // the home page's first start is over
         return app;
     }
 
