@@ -96,7 +96,12 @@ internal sealed class HostApplicationHandler : ApplicationHandler
     {
         if (shell is null)
             return;
-        shell.Navigated += (_, _) => Realize();
+        // Shell raises Navigated only once the new content has appeared, so realize it when the state changes.
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Shell.CurrentState))
+                Realize();
+        };
         Realize();
 
         void Realize()

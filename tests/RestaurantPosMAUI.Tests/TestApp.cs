@@ -124,6 +124,8 @@ public sealed class TestApp : IAsyncDisposable
         var loginPage = Visible(App.Windows[0])!;
         await Get<IAuthFlowCoordinator>().HandleLoginResponseAsync(loginPage, data ?? throw new InvalidOperationException(message));
         await WaitUntilAsync(() => Shell != null);
+        // The home page's first load seeds the database: it ends before the test and its folder do.
+        await WaitUntilAsync(() => !Get<RestaurantPosMAUI.ViewModels.HomeViewModel>().IsLoading, 30000);
         return Shell!;
     }
 
