@@ -91,17 +91,12 @@ internal sealed class HostApplicationHandler : ApplicationHandler
         PlatformHost.Log?.WriteLine($"[window] opened {window.Title}: {window.Page?.GetType().Name}");
     }
 
-    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, after each navigation.</summary>
+    /// <summary>A shell's renderer builds the page of the content it shows; here the host does, whenever the shell changes.</summary>
     private static void ShowShellContent(Shell? shell)
     {
         if (shell is null)
             return;
-        // Shell raises Navigated only once the new content has appeared, so realize it when the state changes.
-        shell.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(Shell.CurrentState))
-                Realize();
-        };
+        shell.PropertyChanged += (_, _) => Realize();
         Realize();
 
         void Realize()
