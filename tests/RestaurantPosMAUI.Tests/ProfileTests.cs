@@ -220,7 +220,8 @@ public class ProfileTests
         await app.WaitUntilAsync(() => devicesVm.Devices.Count == 1);
         Assert.True(devicesVm.Devices[0].IsCurrent);
 
-        await app.Shell!.Navigation.PopAsync();
+        await TapAsync(app, Find(devices, "←"));
+        await app.WaitUntilAsync(() => app.Visible(app.PosWindow) == page);
         var session = app.Cloud.Data.Sessions.Last();
         await TapAsync(app, Find(page, "Cerrar sesión"));
         await app.WaitUntilAsync(() => app.PosWindow == null && app.App.Windows.Count == 1);
