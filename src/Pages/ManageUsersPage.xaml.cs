@@ -2,6 +2,11 @@ using System;
 using Microsoft.Maui.Controls;
 using RestaurantPosMAUI.Services;
 using RestaurantPosMAUI.ViewModels;
+using RestaurantPosMAUI.Models.Auth;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
 namespace RestaurantPosMAUI.Pages;
 
 public partial class ManageUsersPage : ContentPage
@@ -40,4 +45,13 @@ public partial class ManageUsersPage : ContentPage
             appShell.ToggleFlyout();
         }
     }
+}
+
+public partial class ManageUsersPage : ContentPage
+{
+    /// <summary>
+    /// The row buttons reach EditUserCommand and ToggleActiveCommand through this page's
+    /// BindingContext.
+    /// </summary>
+    public ManageUsersViewModel ViewModel => _viewModel;
 }

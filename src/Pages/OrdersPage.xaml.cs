@@ -1,4 +1,18 @@
 using RestaurantPosMAUI.ViewModels;
+using global::System;
+using global::System.Collections.Generic;
+using global::Microsoft.Maui;
+using global::Microsoft.Maui.Controls;
+using global::Microsoft.Maui.Graphics;
+using global::RestaurantPosMAUI.Data;
+using global::RestaurantPosMAUI.ViewModels;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using RestaurantPosMAUI.Data;
+using RestaurantPosMAUI;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Shapes;
 
 namespace RestaurantPosMAUI.Pages;
 
@@ -29,6 +43,238 @@ public partial class OrdersPage : ContentPage
         if (Shell.Current is AppShell app)
         {
             app.ToggleFlyout();
+        }
+    }
+}
+
+public partial class OrdersPage : global::Microsoft.Maui.Controls.ContentPage
+{
+    private sealed partial class mi
+    {
+        /// <summary>The page whose resources come before the application's.</summary>
+        internal OrdersPage? root;
+
+        /// <summary>
+        /// Builds one row of the past-orders list. Its BindingContext is expected to be an
+        /// Order, which the bare property paths below resolve against.
+        /// </summary>
+        internal object LoadDataTemplate()
+        {
+            var nameScope = new global::Microsoft.Maui.Controls.Internals.NameScope();
+            var root = new global::Microsoft.Maui.Controls.Border() {};
+            // Each row gets its own name scope, so names registered inside one row never clash
+            // with names in another row.
+            global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(root, nameScope);
+            var result = root;
+            // FindResource throws KeyNotFoundException when a key is missing, so every
+            // resource key used in this row must exist in the page or application resources.
+            root.SetValue(global::Microsoft.Maui.Controls.Border.StrokeProperty, FindResource("BorderColor"));
+            root.SetValue(global::Microsoft.Maui.Controls.Border.StrokeThicknessProperty, 1d);
+            root.SetValue(global::Microsoft.Maui.Controls.Border.PaddingProperty, new Thickness(16, 12));
+            root.SetValue(global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Colors.Transparent);
+            // Star widths add up to 6.1. After the five 4-unit gaps (20 in total) are taken
+            // out, the date column gets 1.4/6.1, about 23% of what is left, and the item-count
+            // column gets 0.8/6.1, about 13%.
+            var __Grid = new global::Microsoft.Maui.Controls.Grid() {ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(new GridLength(0.9, GridUnitType.Star)), new ColumnDefinition(new GridLength(1.4, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)), new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)) }, ColumnSpacing = 4};
+            var __Label = new global::Microsoft.Maui.Controls.Label() {};
+            __Label.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 0);
+            // The "#{0}" format turns an Id of 42 into "#42".
+            __Label.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.Id), stringFormat: "#{0}"));
+            __Label.SetValue(global::Microsoft.Maui.Controls.Label.FontFamilyProperty, "PoppinsBold");
+            __Label.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            __Label.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
+            __Label.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            __Grid.Children.Add(__Label);
+            var __Label1 = new global::Microsoft.Maui.Controls.Label() {};
+            __Label1.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 1);
+            // This custom date pattern takes its month abbreviation from the current culture.
+            __Label1.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.OrderDate), stringFormat: "{0:dd MMM yyyy HH:mm}"));
+            __Label1.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            __Label1.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("SecondaryText"));
+            __Label1.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            __Grid.Children.Add(__Label1);
+            var __Label2 = new global::Microsoft.Maui.Controls.Label() {};
+            __Label2.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 2);
+            // The resource is cast to IValueConverter, so a "PesoCurrency" entry of any other
+            // type fails with InvalidCastException when the row is built.
+            __Label2.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.TotalAmountPaid), converter: (IValueConverter)FindResource("PesoCurrency")));
+            __Label2.SetValue(global::Microsoft.Maui.Controls.Label.FontFamilyProperty, "PoppinsBold");
+            __Label2.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            __Label2.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("Primary"));
+            __Label2.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            __Grid.Children.Add(__Label2);
+            var __Label3 = new global::Microsoft.Maui.Controls.Label() {};
+            __Label3.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 3);
+            __Label3.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.PaymentMode)));
+            __Label3.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            __Label3.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
+            __Label3.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            __Grid.Children.Add(__Label3);
+            var __Label4 = new global::Microsoft.Maui.Controls.Label() {};
+            __Label4.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 4);
+            __Label4.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.TotalItemsCount)));
+            __Label4.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            __Label4.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
+            __Label4.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            __Grid.Children.Add(__Label4);
+            var __Button = new global::Microsoft.Maui.Controls.Button() {};
+            __Button.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 5);
+            __Button.SetValue(global::Microsoft.Maui.Controls.Button.TextProperty, "Ver");
+            __Button.SetValue(global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, FindResource("Secondary"));
+            __Button.SetValue(global::Microsoft.Maui.Controls.Button.TextColorProperty, Colors.White);
+            __Button.SetValue(global::Microsoft.Maui.Controls.Button.FontFamilyProperty, "PoppinsBold");
+            __Button.SetValue(global::Microsoft.Maui.Controls.Button.FontSizeProperty, 12d);
+            __Button.SetValue(global::Microsoft.Maui.Controls.Button.CornerRadiusProperty, 10);
+            __Button.SetValue(global::Microsoft.Maui.Controls.VisualElement.HeightRequestProperty, 36d);
+            __Button.SetValue(global::Microsoft.Maui.Controls.Button.PaddingProperty, new Thickness(10, 0));
+            // The row's own BindingContext is an Order, so the command is looked up on the
+            // nearest ancestor whose BindingContext is an OrderViewModel. If no such ancestor
+            // exists, the binding stays unset and the button does nothing.
+            __Button.SetBinding(global::Microsoft.Maui.Controls.Button.CommandProperty, new Binding("SelectOrderCommand", source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(OrderViewModel))));
+            // "." passes the whole Order of this row to SelectOrderCommand.
+            __Button.SetBinding(global::Microsoft.Maui.Controls.Button.CommandParameterProperty, new Binding("."));
+            __Grid.Children.Add(__Button);
+            root.SetValue(global::Microsoft.Maui.Controls.Border.ContentProperty, __Grid);
+            return result;
+        }
+
+        /// <summary>
+        /// Lookup order is the resources of root first, then the application resources. A
+        /// page-level entry therefore overrides an application entry with the same key.
+        /// </summary>
+        private object FindResource(string key)
+        {
+            if (root is VisualElement page && page.Resources.TryGetValue(key, out var pageValue))
+            {
+                return pageValue;
+            }
+            // Application.Current can be null, for example outside a running app, so the
+            // application lookup is skipped in that case rather than dereferenced.
+            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var appValue))
+            {
+                return appValue;
+            }
+            throw new KeyNotFoundException($"StaticResource not found for key {key}");
+        }
+    }
+}
+
+public partial class OrdersPage : ContentPage
+{
+    private sealed partial class OrderItemTemplateBuilder
+    {
+        /// <summary>The page whose resources come before the application's.</summary>
+        internal OrdersPage? root;
+
+        /// <summary>
+        /// Builds one order-line card; any missing resource key stops the build with an
+        /// exception.
+        /// </summary>
+        internal object LoadDataTemplate()
+        {
+            var storeShape = new RoundRectangle { CornerRadius = new CornerRadius(14.0) };
+            var rootBorder = new Border
+            {
+                Margin = new Thickness(0.0, 0.0, 0.0, 8.0),
+                Padding = new Thickness(10.0)
+            };
+            // Resources are read once here, so colours are fixed when the card is built and do
+            // not follow later resource changes.
+            rootBorder.SetValue(VisualElement.BackgroundColorProperty, GetResource("PageBackground"));
+            rootBorder.SetValue(Border.StrokeProperty, GetResource("BorderColor"));
+            rootBorder.StrokeThickness = 1.0;
+            rootBorder.StrokeShape = storeShape;
+
+            // The fixed 48 column matches the image box, Auto keeps the amount at full width,
+            // and the name takes whatever space is left.
+            var root = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(new GridLength(48.0)),
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Auto)
+                },
+                ColumnSpacing = 10.0
+            };
+
+            var cardShape = new RoundRectangle { CornerRadius = new CornerRadius(10.0) };
+            var imgBorder = new Border
+            {
+                HeightRequest = 48.0,
+                WidthRequest = 48.0
+            };
+            Grid.SetColumn(imgBorder, 0);
+            imgBorder.SetValue(VisualElement.BackgroundColorProperty, GetResource("CardBackground"));
+            imgBorder.StrokeThickness = 0.0;
+            imgBorder.StrokeShape = cardShape;
+
+            // AspectFill scales the picture past its bounds to fill them, so the grid clips
+            // the overflow to the 48 by 48 box.
+            var imgContainer = new Grid { IsClippedToBounds = true };
+            var imageIcon = new Image
+            {
+                Aspect = Aspect.AspectFill,
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.Fill
+            };
+            imageIcon.SetBinding(Image.SourceProperty, new Binding("Icon"));
+            imgContainer.Children.Add(imageIcon);
+            imgBorder.Content = imgContainer;
+            root.Children.Add(imgBorder);
+
+            var stackInfo = new VerticalStackLayout
+            {
+                Spacing = 2.0,
+                VerticalOptions = LayoutOptions.Center
+            };
+            Grid.SetColumn(stackInfo, 1);
+
+            var labelName = new Label
+            {
+                FontFamily = "PoppinsBold",
+                FontSize = 13.0
+            };
+            labelName.SetBinding(Label.TextProperty, new Binding("Name"));
+            labelName.SetValue(Label.TextColorProperty, GetResource("PrimaryText"));
+            // The name is cut at the end so a long name cannot push the amount out of the row.
+            labelName.LineBreakMode = LineBreakMode.TailTruncation;
+            stackInfo.Children.Add(labelName);
+
+            var labelQty = new Label { FontSize = 12.0 };
+            // A quantity of 3 shows as "x3".
+            labelQty.SetBinding(Label.TextProperty, new Binding("Quantity", stringFormat: "x{0}"));
+            labelQty.SetValue(Label.TextColorProperty, GetResource("SecondaryText"));
+            stackInfo.Children.Add(labelQty);
+            root.Children.Add(stackInfo);
+
+            var labelAmount = new Label();
+            Grid.SetColumn(labelAmount, 2);
+            // The PesoCurrency resource must be an IValueConverter, or this cast throws.
+            var currencyConverter = (IValueConverter)GetResource("PesoCurrency");
+            labelAmount.SetBinding(Label.TextProperty, new Binding("Amount", BindingMode.OneWay, currencyConverter));
+            labelAmount.FontFamily = "PoppinsBold";
+            labelAmount.FontSize = 13.0;
+            labelAmount.SetValue(Label.TextColorProperty, GetResource("Primary"));
+            labelAmount.VerticalOptions = LayoutOptions.Center;
+            root.Children.Add(labelAmount);
+
+            rootBorder.Content = root;
+
+            return rootBorder;
+        }
+
+        /// <summary>
+        /// Looks up the key on root's own resources first, then on the application's, and
+        /// throws KeyNotFoundException when neither has it.
+        /// </summary>
+        private object GetResource(string key)
+        {
+            if (root is VisualElement element && element.Resources.TryGetValue(key, out var value))
+                return value;
+            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+                return value;
+            throw new KeyNotFoundException($"StaticResource not found for key {key}");
         }
     }
 }

@@ -6,6 +6,9 @@ using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using RestaurantPosMAUI.ViewModels;
+using System.Windows.Input;
+using CommunityToolkit.Maui.Converters;
+using RestaurantPosMAUI.Helpers;
 
 namespace RestaurantPosMAUI.Pages;
 
@@ -1387,5 +1390,344 @@ public partial class TablesPage : ContentPage
 
 	private sealed partial class LineItemTemplate : ItemTemplateValues
 	{
+	}
+}
+
+public partial class TablesPage : ContentPage
+{
+    /// <summary>
+    /// Every binding below uses a static lambda, so it cannot capture page state and only reads
+    /// from the BindingContext given to it.
+    /// </summary>
+    public TablesPage(TablesViewModel viewModel)
+    {
+        // Setting the view model before InitializeComponent means the bindings built there resolve
+        // against it from the start.
+        this.BindingContext = viewModel;
+        InitializeComponent();
+        this.Title = LanguageHelper.Get("TablesTitle");
+        // The binding source is set first; all the bindings below resolve their paths against this
+        // view model.
+        StatusLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.StatusMessage);
+        RefreshButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.RefreshCommand);
+        TablesCollectionView.SetBinding(ItemsView.ItemsSourceProperty, static (TablesViewModel vm) => vm.Tables);
+        CheckoutOverlay.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.IsCheckoutOpen);
+        CheckoutTableLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.CheckoutTableLabel);
+        CheckoutOrderLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.CheckoutOrderLabel);
+        CheckoutItemsCollectionView.SetBinding(ItemsView.ItemsSourceProperty, static (TablesViewModel vm) => vm.CheckoutLines);
+        CheckoutTotalLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.CheckoutTotal, converter: (IValueConverter)GetStaticResource("PesoCurrency"), stringFormat: "Total: {0}");
+        CashPaymentButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.SelectCashPaymentCommand);
+        // TwoWay on both payment groups lets a radio choice write SelectedPaymentMethod back,
+        // which keeps both labels and the cash panel in step.
+        SelectCashPaymentButton.SetBinding(RadioButtonGroup.SelectedValueProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod, BindingMode.TwoWay);
+        SelectedPaymentLabel1.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod);
+        CardPaymentButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.SelectCardPaymentCommand);
+        SelectCardPaymentButton.SetBinding(RadioButtonGroup.SelectedValueProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod, BindingMode.TwoWay);
+        SelectedPaymentLabel2.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod);
+        CashPaymentPanel.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.IsCashPayment);
+        // TwoWay so the typed amount reaches CashReceivedText; the entry shows the raw text.
+        CashReceivedEntry.SetBinding(Entry.TextProperty, static (TablesViewModel vm) => vm.CashReceivedText, BindingMode.TwoWay);
+        CashChangeLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.CashChangeAmount, converter: (IValueConverter)GetStaticResource("PesoCurrency"), stringFormat: "Vuelto: {0}");
+        CheckoutErrorLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.CheckoutError);
+        CheckoutErrorLabel.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.HasCheckoutError);
+        CloseCheckoutButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.CloseCheckoutCommand);
+        ConfirmPaymentButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.ConfirmPaymentCommand);
+        // InvertedBoolConverter turns busy into disabled, so confirm cannot be pressed again while
+        // a payment is in progress.
+        ConfirmPaymentButton.SetBinding(VisualElement.IsEnabledProperty, static (TablesViewModel vm) => vm.IsCheckoutBusy, converter: new InvertedBoolConverter());
+        CheckoutBusyIndicator.SetBinding(ActivityIndicator.IsRunningProperty, static (TablesViewModel vm) => vm.IsCheckoutBusy);
+        CheckoutBusyIndicator.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.IsCheckoutBusy);
+        TicketPreviewOverlay.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.IsTicketPreviewOpen);
+        TicketPreviewLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.TicketPreviewText);
+        PrintStatusLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.PrintStatusMessage);
+        // Retry appears only while PrintFailed is true.
+        RetryPrintButton.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.PrintFailed);
+        RetryPrintButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.RetryPrintCommand);
+        CloseTicketPreviewButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.CloseTicketPreviewCommand);
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Runs on every appearance, so the tables show their current state on each visit.
+        await ((TablesViewModel)BindingContext).InitializeAsync();
+    }
+
+    private void OnToggleMenuClicked(object? sender, EventArgs e)
+    {
+        // Does nothing unless the current shell is an AppShell.
+        if (Shell.Current is AppShell app)
+        {
+            app.ToggleFlyout();
+        }
+    }
+}
+
+public partial class TablesPage : ContentPage
+{
+    private sealed partial class TablesPageTemplate
+    {
+        /// <summary>
+        /// Builds one table card. The plain bindings here (Number, Name, IsOccupied, StatusLabel,
+        /// SummaryLabel) resolve against the table item the card is shown for.
+        /// </summary>
+        internal object LoadDataTemplate()
+        {
+            var card = new Border
+            {
+                Padding = new Thickness(14),
+                StrokeThickness = 1,
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(16) }
+            };
+            // These resource colours are only base values. The IsOccupied triggers below override
+            // them and restore them when a trigger stops matching.
+            card.SetValue(VisualElement.BackgroundColorProperty, GetResource("CardBackground"));
+            card.SetValue(Border.StrokeProperty, GetResource("BorderColor"));
+            card.Triggers.Add(new DataTrigger(typeof(Border))
+            {
+                Binding = new Binding("IsOccupied"),
+                Value = "True",
+                Setters =
+                {
+                    new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#FFF5F5") },
+                    new Setter { Property = Border.StrokeProperty, Value = new SolidColorBrush(Color.FromArgb("#FCA5A5")) }
+                }
+            });
+            card.Triggers.Add(new DataTrigger(typeof(Border))
+            {
+                Binding = new Binding("IsOccupied"),
+                Value = "False",
+                Setters =
+                {
+                    new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#F0FAF9") },
+                    new Setter { Property = Border.StrokeProperty, Value = GetResource("Primary") }
+                }
+            });
+
+            var content = new VerticalStackLayout { Spacing = 8 };
+
+            var numberLabel = new Label
+            {
+                FontFamily = "PoppinsBold",
+                FontSize = 28,
+                HorizontalOptions = LayoutOptions.Center
+            };
+            // The "00" format pads to at least two digits, so 5 shows as "05", 12 as "12" and 123
+            // as "123".
+            numberLabel.SetBinding(Label.TextProperty, new Binding("Number", stringFormat: "{0:00}"));
+            numberLabel.SetValue(Label.TextColorProperty, GetResource("PrimaryText"));
+            content.Children.Add(numberLabel);
+
+            var nameLabel = new Label
+            {
+                FontFamily = "PoppinsBold",
+                FontSize = 14,
+                HorizontalOptions = LayoutOptions.Center
+            };
+            nameLabel.SetBinding(Label.TextProperty, new Binding("Name"));
+            nameLabel.SetValue(Label.TextColorProperty, GetResource("PrimaryText"));
+            content.Children.Add(nameLabel);
+
+            var statusBadge = new Border
+            {
+                Padding = new Thickness(8, 4),
+                HorizontalOptions = LayoutOptions.Center,
+                StrokeThickness = 0,
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(20) }
+            };
+            statusBadge.Triggers.Add(new DataTrigger(typeof(Border))
+            {
+                Binding = new Binding("IsOccupied"),
+                Value = "True",
+                Setters =
+                {
+                    new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#FEE2E2") }
+                }
+            });
+            statusBadge.Triggers.Add(new DataTrigger(typeof(Border))
+            {
+                Binding = new Binding("IsOccupied"),
+                Value = "False",
+                Setters =
+                {
+                    new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#D1FAE5") }
+                }
+            });
+
+            var statusLabel = new Label
+            {
+                FontFamily = "PoppinsBold",
+                FontSize = 12,
+                HorizontalOptions = LayoutOptions.Center
+            };
+            statusLabel.SetBinding(Label.TextProperty, new Binding("StatusLabel"));
+            statusLabel.Triggers.Add(new DataTrigger(typeof(Label))
+            {
+                Binding = new Binding("IsOccupied"),
+                Value = "True",
+                Setters =
+                {
+                    new Setter { Property = Label.TextColorProperty, Value = Color.FromArgb("#B91C1C") }
+                }
+            });
+            statusLabel.Triggers.Add(new DataTrigger(typeof(Label))
+            {
+                Binding = new Binding("IsOccupied"),
+                Value = "False",
+                Setters =
+                {
+                    new Setter { Property = Label.TextColorProperty, Value = Color.FromArgb("#047857") }
+                }
+            });
+            statusBadge.Content = statusLabel;
+            content.Children.Add(statusBadge);
+
+            var summaryLabel = new Label
+            {
+                FontSize = 11,
+                HorizontalTextAlignment = TextAlignment.Center,
+                LineBreakMode = LineBreakMode.WordWrap
+            };
+            summaryLabel.SetBinding(Label.TextProperty, new Binding("SummaryLabel"));
+            summaryLabel.SetValue(Label.TextColorProperty, GetResource("SecondaryText"));
+            content.Children.Add(summaryLabel);
+
+            var occupiedActions = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitionCollection(
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Star)),
+                ColumnSpacing = 8
+            };
+            // This row shows only while IsOccupied is true. The open button below uses the
+            // inverted binding, so each card shows exactly one set of actions.
+            occupiedActions.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsOccupied"));
+
+            var viewOrderButton = new Button
+            {
+                Text = "Ver pedido",
+                FontSize = 11,
+                FontFamily = "PoppinsBold",
+                TextColor = Colors.White,
+                CornerRadius = 10,
+                HeightRequest = 36,
+                Padding = new Thickness(6, 0)
+            };
+            Grid.SetColumn(viewOrderButton, 0);
+            viewOrderButton.SetValue(VisualElement.BackgroundColorProperty, GetResource("Secondary"));
+            // The command lives on the page's view model, not on the table item, so it is reached
+            // through root's BindingContext.
+            viewOrderButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.ViewOrderCommand", source: root));
+            // "." passes the table item itself, so the command knows which table was tapped.
+            viewOrderButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            occupiedActions.Children.Add(viewOrderButton);
+
+            var checkoutButton = new Button
+            {
+                Text = "Cobrar",
+                FontSize = 11,
+                FontFamily = "PoppinsBold",
+                TextColor = Colors.White,
+                CornerRadius = 10,
+                HeightRequest = 36,
+                Padding = new Thickness(6, 0)
+            };
+            Grid.SetColumn(checkoutButton, 1);
+            checkoutButton.SetValue(VisualElement.BackgroundColorProperty, GetResource("Primary"));
+            // Like the view-order button, this takes its command from root's context and the table
+            // item as the parameter.
+            checkoutButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.StartCheckoutCommand", source: root));
+            checkoutButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            occupiedActions.Children.Add(checkoutButton);
+
+            content.Children.Add(occupiedActions);
+
+            var openTableButton = new Button
+            {
+                Text = "Abrir mesa",
+                FontSize = 11,
+                FontFamily = "PoppinsBold",
+                TextColor = Colors.White,
+                CornerRadius = 10,
+                HeightRequest = 36
+            };
+            // The InvertBool resource must exist. A null converter would bind the raw IsOccupied
+            // value and show this button on occupied tables too.
+            openTableButton.SetBinding(VisualElement.IsVisibleProperty,
+                new Binding("IsOccupied", converter: (IValueConverter)GetResource("InvertBool")));
+            openTableButton.SetValue(VisualElement.BackgroundColorProperty, GetResource("Primary"));
+            // Like the other buttons, this takes its command from root's context and the table
+            // item as the parameter.
+            openTableButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.OpenTableCommand", source: root));
+            openTableButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            content.Children.Add(openTableButton);
+
+            card.Content = content;
+            return card;
+        }
+
+        /// <summary>
+        /// Looks in root's resources first, so a page-level key hides an application-level key of
+        /// the same name. Returns null when neither has the key, and callers pass that null
+        /// straight into SetValue or the cast.
+        /// </summary>
+        private object GetResource(string key)
+        {
+            if (root.Resources.TryGetValue(key, out var value))
+                return value;
+            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+                return value;
+            return null;
+        }
+    }
+}
+
+public partial class TablesPage : ContentPage
+{
+	private sealed partial class LineItemTemplate
+	{
+		internal object LoadDataTemplate()
+		{
+			// Star lets the name fill the leftover width; Auto sizes the total column to its text.
+			var grid = new Grid
+			{
+				ColumnDefinitions =
+				{
+					new ColumnDefinition(GridLength.Star),
+					new ColumnDefinition(GridLength.Auto)
+				},
+				Padding = new Thickness(0, 4)
+			};
+
+			var nameLabel = new Label { FontSize = 13 };
+			Grid.SetColumn(nameLabel, 0);
+			nameLabel.SetBinding(Label.TextProperty, new Binding(nameof(CheckoutLineItem.Name)));
+			nameLabel.SetValue(Label.TextColorProperty, FindResource("PrimaryText"));
+			grid.Children.Add(nameLabel);
+
+			var totalLabel = new Label { FontFamily = "PoppinsBold", FontSize = 13 };
+			Grid.SetColumn(totalLabel, 1);
+			// A missing or non-converter PesoCurrency resource leaves this binding without a
+			// converter.
+			totalLabel.SetBinding(Label.TextProperty, new Binding(nameof(CheckoutLineItem.LineTotal), converter: FindResource("PesoCurrency") as IValueConverter));
+			totalLabel.SetValue(Label.TextColorProperty, FindResource("Primary"));
+			grid.Children.Add(totalLabel);
+
+			return grid;
+		}
+
+		/// <summary>
+		/// Searches application resources only; returns null when there is no current application
+		/// or the key is absent.
+		/// </summary>
+		private static object FindResource(string key)
+		{
+			if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var value))
+			{
+				return value;
+			}
+
+			return null;
+		}
 	}
 }
