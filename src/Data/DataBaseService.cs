@@ -1547,6 +1547,11 @@ namespace RestaurantPosMAUI.Data
             }
             else
             {
+                // The editor sends only the fields it shows; the stored row keeps the others
+                // (barcode, image, brand, subcategory).
+                var stored = await _connection.FindAsync<MenuItem>(item.Id);
+                if (stored != null)
+                    (stored.Name, stored.Description, stored.Icon, stored.Price, item) = (item.Name, item.Description, item.Icon, item.Price, stored);
                 rows = await _connection.UpdateAsync(item);
                 if (rows == 0)
                     return "No se pudo actualizar el producto.";

@@ -93,6 +93,14 @@ public class AdminPagesTests
         Assert.Equal("Licuado de banana", (await db.GetAllMenuItemsAsync()).Single(m => m.Id == created.Id).Name);
         Assert.Equal(vm.Categories.Single(c => c.Name == "Postres").Id, await db.GetCategoryIdForMenuItemAsync(created.Id));
 
+        // Editing a seeded product keeps what the editor doesn't show, so its barcode still sells it.
+        var scanned = (await db.GetAllMenuItemsAsync()).First(m => m.Barcode != null);
+        await TapAsync(app, Row(page, scanned), "Editar");
+        vm.EditPriceText = "999";
+        await TapAsync(app, page, "Save");
+        var stored = (await db.GetAllMenuItemsAsync()).Single(m => m.Id == scanned.Id);
+        Assert.Equal((999m, scanned.Barcode, scanned.Subcategory), (stored.Price, stored.Barcode, stored.Subcategory));
+
         app.Answer(false);
         await TapAsync(app, Row(page, created), "Borrar");
         Assert.Equal(13, (await db.GetAllMenuItemsAsync()).Length);
