@@ -75,7 +75,7 @@ public partial class AppShell : Shell
     private async void OnProfileClicked(object? sender, EventArgs e)
     {
         FlyoutIsPresented = false;
-        await GoToAsync("ProfilePage");
+        await GoToAsync("//ProfilePage");
     }
 
     private async void OnLogoutClicked(object? sender, EventArgs e)

@@ -50,6 +50,14 @@ public class AppStartTests
             await ((IShellController)shell).OnFlyoutItemSelectedAsync(item);
             await app.WaitUntilAsync(() => shell.CurrentPage?.GetType() == FlyoutPages.Single(p => p.Title == item.Title).Page);
         }
+
+        // The footer's "Mi perfil" opens the profile, also when it is already shown.
+        var footerProfile = ((Layout)shell.FlyoutFooter).OfType<Button>().Single(b => b.Text == "Mi perfil");
+        for (var tap = 0; tap < 2; tap++)
+        {
+            ((IButtonController)footerProfile).SendClicked();
+            await app.WaitUntilAsync(() => shell.CurrentPage is ProfilePage && shell.CurrentState.Location.OriginalString == "//ProfilePage");
+        }
     }
 
     [Fact]

@@ -22,11 +22,11 @@ public class ProfileTests
         return (app, page, await LoadedAsync(app, page));
     }
 
-    /// <summary>A new profile page, as the footer's "Mi perfil" pushes it over the home page.</summary>
+    /// <summary>A new profile page, after going to the home page and back.</summary>
     private static async Task<ProfileViewModel> ReopenAsync(TestApp app)
     {
         await app.GoToAsync<MainPage>("//MainPage");
-        var page = await app.GoToAsync<ProfilePage>("ProfilePage");
+        var page = await app.GoToAsync<ProfilePage>("//ProfilePage");
         return await LoadedAsync(app, page);
     }
 
