@@ -74,7 +74,9 @@ public class PrintingTests
             Company = new AuthCompany { Name = "Café del Puerto" },
             User = new AuthUser { Branch = new AuthBranch { Name = "Centro", Address = "Calle 1", Phone = "555-0101" } }
         };
-        var tickets = new TicketService(db, new FixedSession(session), new BusinessProfileStore(), printerStore, new PrinterService());
+        var sessions = new SessionService();
+        await sessions.SaveSessionAsync(session);
+        var tickets = new TicketService(db, sessions, new BusinessProfileStore(), printerStore, new PrinterService());
         var (orderId, _) = await db.PlaceOrderAsync(new OrderModel
         {
             PaymentMode = "EFECTIVO", SaleType = SaleTypes.Mostrador, TotalAmountPaid = 12705m,
@@ -100,15 +102,4 @@ public class PrintingTests
     }
 
     private static (bool, string?) Pick((bool Ok, string Message, string? PrinterUsed) result) => (result.Ok, result.PrinterUsed);
-
-    private sealed class FixedSession(AuthSession session) : ISessionService
-    {
-        public event Action? SessionChanged { add { } remove { } }
-        public AuthSession? CurrentSession => session;
-        public Task<AuthSession?> GetSessionAsync() => Task.FromResult<AuthSession?>(session);
-        public Task SaveSessionAsync(AuthSession value) => Task.CompletedTask;
-        public Task ClearSessionAsync() => Task.CompletedTask;
-        public bool IsAuthenticated() => true;
-        public bool IsAdmin() => false;
-    }
 }
