@@ -29,6 +29,7 @@ namespace RestaurantPosMAUI.ViewModels
         private long? _activeOpenOrderId;
         private int? _activeTableId;
         private CancellationTokenSource? _persistCts;
+        private readonly SemaphoreSlim _persistLock = new(1, 1);
         private bool _suppressTableSelectionLoad;
         /// <summary>
         /// -1 and MinValue mean nothing has been added yet, so the first add is never treated as a
@@ -363,13 +364,25 @@ namespace RestaurantPosMAUI.ViewModels
             if (_activeOpenOrderId == null || SelectedSaleType != "MESA")
                 return;
 
-            await _dataBaseService.SyncOpenOrderItemsAsync(
-                _activeOpenOrderId.Value,
-                CartItems.ToArray(),
-                Subtotal,
-                TaxPercentage,
-                TaxAmount,
-                Total);
+            // Saves run one at a time, each with the cart as it is when its turn comes, so an
+            // older save never lands over a newer one.
+            await _persistLock.WaitAsync();
+            try
+            {
+                if (_activeOpenOrderId is not { } orderId || SelectedSaleType != "MESA")
+                    return;
+                await _dataBaseService.SyncOpenOrderItemsAsync(
+                    orderId,
+                    CartItems.ToArray(),
+                    Subtotal,
+                    TaxPercentage,
+                    TaxAmount,
+                    Total);
+            }
+            finally
+            {
+                _persistLock.Release();
+            }
         }
 
         public async Task FlushPendingTableOrderAsync()
