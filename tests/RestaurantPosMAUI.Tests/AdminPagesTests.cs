@@ -10,11 +10,11 @@ public class AdminPagesTests
     private static T Find<T>(Element root, Func<T, bool>? match = null) where T : Element =>
         root.GetVisualTreeDescendants().OfType<T>().First(e => match?.Invoke(e) ?? true);
 
-    /// <summary>Taps the button with this text and waits for its command to finish.</summary>
+    /// <summary>Taps the button with this text once it is enabled, and waits for its command to finish.</summary>
     private static async Task TapAsync(TestApp app, Element root, string text)
     {
         var button = Find<Button>(root, b => b.Text == text);
-        Assert.True(button.IsEnabled, text);
+        await app.WaitUntilAsync(() => button.IsEnabled);
         button.SendClicked();
         if (button.Command is IAsyncRelayCommand command)
             await app.WaitUntilAsync(() => !command.IsRunning);
