@@ -14,10 +14,11 @@ public class CashTests
     private static string[] Texts(Element root) =>
         root.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToArray();
 
-    /// <summary>Taps the button with this text and waits for its command to finish.</summary>
+    /// <summary>Taps the button with this text once it is enabled, and waits for its command to finish.</summary>
     private static async Task TapAsync(TestApp app, Element root, string text)
     {
         var button = Find<Button>(root, b => b.Text == text);
+        await app.WaitUntilAsync(() => button.IsEnabled);
         button.SendClicked();
         if (button.Command is IAsyncRelayCommand command)
             await app.WaitUntilAsync(() => !command.IsRunning);

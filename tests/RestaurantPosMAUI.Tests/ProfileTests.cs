@@ -54,6 +54,7 @@ public class ProfileTests
     private static async Task TapAsync(TestApp app, Button button, string? toast = null)
     {
         var shown = app.Toasts.Count;
+        await app.WaitUntilAsync(() => button.IsEnabled);
         ((IButtonController)button).SendClicked();
         if (toast != null)
         {

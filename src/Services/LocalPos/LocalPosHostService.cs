@@ -112,14 +112,15 @@ public sealed class LocalPosHostService : ILocalPosHostService
         {
             try
             {
+                // A stop that comes while the server is still starting waits for the start, so
+                // the server is never torn down half-started.
+                await Task.WhenAny(runTask ?? Task.CompletedTask, Task.Delay(Timeout.Infinite, app.Lifetime.ApplicationStarted));
                 await app.StopAsync(cancellationToken);
             }
             catch (Exception)
             {
                 // Shutdown can throw when the listener closes mid-flight; we already cleared state.
             }
-
-            await app.DisposeAsync();
         }
 
         if (runTask is not null)
@@ -133,6 +134,10 @@ public sealed class LocalPosHostService : ILocalPosHostService
                 // Ignore shutdown timeout.
             }
         }
+
+        // RunAsync disposes the server when it ends; this one runs after it, never beside it.
+        if (app is not null)
+            await app.DisposeAsync();
     }
 
     private void MapEndpoints(WebApplication app)
