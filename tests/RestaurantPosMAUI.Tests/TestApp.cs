@@ -176,6 +176,9 @@ public sealed class TestApp : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // A POS window starts the waiters' API; the test ends only once that start has finished.
+        if (PosWindow != null)
+            await LocalPosGetAsync("/api/health");
         await Get<RestaurantPosMAUI.Services.LocalPos.ILocalPosHostService>().StopAsync(default);
         if (!_ownsEnvAndCloud)
             return;
