@@ -243,13 +243,18 @@ public class AdminPagesTests
     {
         await using var app = await SignedInAsync("MOZO");
         var shell = app.Shell!;
-        foreach (var type in new[] { typeof(ManageMenuItemPage), typeof(ManageCategoryPage), typeof(ManageBranchesPage), typeof(ManageUsersPage) })
+        // The menu hides these items from a non-admin; each page is reached as if its item were still shown.
+        foreach (var (title, route) in new[] { ("Productos", "ManageMenuItems"), ("Categorías", "ManageCategories"), ("Sucursales", "ManageBranches"), ("Usuarios", "ManageUsers") })
         {
-            var page = (Page)app.Services.GetService(type)!;
+            var item = shell.Items.Single(i => i.Title == title);
+            Assert.False(item.IsVisible);
+            item.IsVisible = true;
             var appeared = false;
-            page.Appearing += (_, _) => appeared = true;
-            await shell.Navigation.PushAsync(page);
-            await app.WaitUntilAsync(() => appeared && shell.CurrentPage is MainPage && shell.Navigation.NavigationStack.Count == 1);
+            void OnAppearing(object? sender, Page page) => appeared |= page.GetType().Name.StartsWith("Manage");
+            app.App.PageAppearing += OnAppearing;
+            await shell.GoToAsync("//" + route);
+            await app.WaitUntilAsync(() => appeared && shell.CurrentPage is MainPage);
+            app.App.PageAppearing -= OnAppearing;
             Assert.Equal("//MainPage", shell.CurrentState.Location.ToString());
         }
     }

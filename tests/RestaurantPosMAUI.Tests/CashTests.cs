@@ -211,10 +211,12 @@ public class CashTests
     {
         await using var app = await SignInAsync("MOZO");
 
-        // The menu hides "Caja" from a non-admin, so the page is reached directly.
-        Assert.False(app.Shell!.Items.Single(i => i.Title == "Caja").IsVisible);
+        // The menu hides "Caja" from a non-admin; the page is reached as if the item were still shown.
+        var cash = app.Shell!.Items.Single(i => i.Title == "Caja");
+        Assert.False(cash.IsVisible);
+        cash.IsVisible = true;
         app.Answer(true);
-        await app.Shell!.Navigation.PushAsync(app.Get<CashierPage>());
+        await app.Shell.GoToAsync("//CashierPage");
 
         await app.WaitUntilAsync(() => app.Shell.CurrentPage is MainPage);
         Assert.Contains("[alert] Acceso restringido: Solo un administrador puede gestionar la caja. [/OK]", app.Dialogs);
