@@ -21,7 +21,12 @@ public class CashTests
         await app.WaitUntilAsync(() => button.IsEnabled);
         button.SendClicked();
         if (button.Command is IAsyncRelayCommand command)
+        {
             await app.WaitUntilAsync(() => !command.IsRunning);
+            // The command's end is announced after it stops running; the button settles once
+            // that has reached it, before the test goes on.
+            await Task.WhenAny(app.WaitUntilAsync(() => button.IsEnabled, 1000));
+        }
     }
 
     /// <summary>A list's row for an item, as the list would realise it.</summary>
