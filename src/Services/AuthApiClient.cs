@@ -222,28 +222,7 @@ public sealed class AuthApiClient : IAuthApiClient
             var payload = await response.Content.ReadFromJsonAsync<ApiResponse<T>>(JsonOptions, cancellationToken)
                 .ConfigureAwait(false);
 
-            // Success comes from the response envelope, not the HTTP status code. Data can still
-            // be null.
-            if (payload?.Success == true)
-            {
-                return (true, payload.Data, payload.Message ?? "OK");
-            }
-
-            // Preference order: the server message, then the first listed error, then generic
-            // text.
-            var errorMessage = payload?.Message
-                ?? payload?.Errors.FirstOrDefault()
-                ?? "No se pudo completar la operación.";
-
-            // A 429 status replaces whatever message the server sent with a wait-and-retry hint.
-            if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
-            {
-                errorMessage = "Demasiados intentos. Esperá un momento e intentá nuevamente.";
-            }
-
-            // Data is returned even on failure so callers can read any payload sent alongside the
-            // error.
-            return (false, payload?.Data, errorMessage);
+            return ReadEnvelope(payload, response.StatusCode);
         }
         catch (HttpRequestException exception)
         {
@@ -264,6 +243,37 @@ public sealed class AuthApiClient : IAuthApiClient
         {
             return (false, null, "No se puede validar el inicio de sesión.\n\nEl servidor de autenticación no está disponible.");
         }
+    }
+
+    /// <summary>
+    /// Reads the response envelope into the tuple every client returns; PosApiClient reads its
+    /// responses the same way.
+    /// </summary>
+    internal static (bool Success, T? Data, string Message) ReadEnvelope<T>(ApiResponse<T>? payload, System.Net.HttpStatusCode statusCode)
+        where T : class
+    {
+        // Success comes from the response envelope, not the HTTP status code. Data can still
+        // be null.
+        if (payload?.Success == true)
+        {
+            return (true, payload.Data, payload.Message ?? "OK");
+        }
+
+        // Preference order: the server message, then the first listed error, then generic
+        // text.
+        var errorMessage = payload?.Message
+            ?? payload?.Errors.FirstOrDefault()
+            ?? "No se pudo completar la operación.";
+
+        // A 429 status replaces whatever message the server sent with a wait-and-retry hint.
+        if (statusCode == System.Net.HttpStatusCode.TooManyRequests)
+        {
+            errorMessage = "Demasiados intentos. Esperá un momento e intentá nuevamente.";
+        }
+
+        // Data is returned even on failure so callers can read any payload sent alongside the
+        // error.
+        return (false, payload?.Data, errorMessage);
     }
 
     private async Task<(bool Success, string Message)> PostMessageAsync(

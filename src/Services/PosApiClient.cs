@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using RestaurantPosMAUI.Models.Auth;
@@ -85,9 +84,8 @@ public sealed class PosApiClient : IPosApiClient
         => SendAsync<CompanyUser>(HttpMethod.Put, $"/api/users/{userId}", request, cancellationToken);
 
     /// <summary>
-    /// Success comes from the envelope, not the HTTP status. On failure Data may be null (callers
-    /// check it); the message is the server's, then its first error, then a generic text, and a
-    /// 429 status replaces it with a wait-and-retry hint.
+    /// The envelope is read as AuthApiClient reads it. On failure Data may be null (callers check
+    /// it).
     /// </summary>
     private async Task<(bool Ok, T Data, string Error)> SendAsync<T>(
         HttpMethod method,
@@ -117,21 +115,8 @@ public sealed class PosApiClient : IPosApiClient
             var payload = await response.Content.ReadFromJsonAsync<ApiResponse<T>>(JsonOptions, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (payload?.Success == true)
-            {
-                return (true, payload.Data!, payload.Message ?? "OK");
-            }
-
-            var errorMessage = payload?.Message
-                ?? payload?.Errors.FirstOrDefault()
-                ?? "No se pudo completar la operación.";
-
-            if (response.StatusCode == HttpStatusCode.TooManyRequests)
-            {
-                errorMessage = "Demasiados intentos. Esperá un momento e intentá nuevamente.";
-            }
-
-            return (false, payload?.Data!, errorMessage);
+            var (ok, data, message) = AuthApiClient.ReadEnvelope(payload, response.StatusCode);
+            return (ok, data!, message);
         }
         catch (Exception)
         {
