@@ -1,39 +1,14 @@
-using CommunityToolkit.Mvvm.Input;
 using RestaurantPosMAUI.Data;
 using RestaurantPosMAUI.Pages;
 using RestaurantPosMAUI.ViewModels;
+using static RestaurantPosMAUI.Tests.TestApp;
 
 namespace RestaurantPosMAUI.Tests;
 
 public class AdminPagesTests
 {
-    private static T Find<T>(Element root, Func<T, bool>? match = null) where T : Element =>
-        root.GetVisualTreeDescendants().OfType<T>().First(e => match?.Invoke(e) ?? true);
-
-    /// <summary>Taps the button with this text once it is enabled, and waits for its command to finish.</summary>
-    private static async Task TapAsync(TestApp app, Element root, string text)
-    {
-        var button = Find<Button>(root, b => b.Text == text);
-        await app.WaitUntilAsync(() => button.IsEnabled);
-        button.SendClicked();
-        if (button.Command is IAsyncRelayCommand command)
-        {
-            await app.WaitUntilAsync(() => !command.IsRunning);
-            // The command's end is announced after it stops running; the button settles once
-            // that has reached it, before the test goes on.
-            await Task.WhenAny(app.WaitUntilAsync(() => button.IsEnabled, 1000));
-        }
-    }
-
     /// <summary>The list's row for an item, as the list would realise it.</summary>
-    private static View Row(Element page, object item)
-    {
-        var list = Find<CollectionView>(page);
-        var row = (View)list.ItemTemplate.CreateContent();
-        row.BindingContext = item;
-        row.Parent = list;
-        return row;
-    }
+    private static View Row(Element page, object item) => TestApp.Row(Find<CollectionView>(page), item);
 
     private static async Task<TestApp> SignedInAsync(string role = "ADMIN")
     {
@@ -49,7 +24,7 @@ public class AdminPagesTests
         var page = await app.GoToAsync<TPage>(route);
         var vm = (TViewModel)page.BindingContext;
         await app.WaitUntilAsync(() => loaded(vm));
-        await TapAsync(app, page, "☰");
+        await app.TapAsync(page, "☰");
         Assert.True(app.Shell!.FlyoutIsPresented);
         return (app, page, vm);
     }
@@ -61,7 +36,7 @@ public class AdminPagesTests
         await using var _ = app;
         var db = app.Get<DataBaseService>();
         Assert.Equal(("Página 1 de 2 (12)", 9), (vm.PageInfo, vm.MenuItems.Count));
-        await TapAsync(app, page, ">");
+        await app.TapAsync(page, ">");
         Assert.Equal(("Página 2 de 2 (12)", 3), (vm.PageInfo, vm.MenuItems.Count));
         Assert.False(Find<Button>(page, b => b.Text == ">").IsEnabled);
 
@@ -72,45 +47,45 @@ public class AdminPagesTests
         vm.FilterSearchText = "FLAN";
         await app.WaitUntilAsync(() => vm.TotalCount == 1 && !vm.IsLoading);
         Assert.Equal(("Flan con dulce de leche", 1), (vm.MenuItems[0].Name, vm.CurrentPage));
-        await TapAsync(app, page, "Clear");
+        await app.TapAsync(page, "Clear");
         Assert.Equal(12, vm.TotalCount);
 
-        await TapAsync(app, page, "New item");
+        await app.TapAsync(page, "New item");
         vm.EditName = " Licuado ";
         vm.EditPriceText = "doce";
         vm.SelectedCategory = vm.Categories.Single(c => c.Name == "Bebidas");
-        await TapAsync(app, page, "Save");
+        await app.TapAsync(page, "Save");
         Assert.StartsWith("[alert] Precio inválido", app.Dialogs[^1]);
         Assert.Equal(12, (await db.GetAllMenuItemsAsync()).Length);
         vm.EditPriceText = "2500,50";
-        await TapAsync(app, page, "Save");
+        await app.TapAsync(page, "Save");
         Assert.Equal(("Producto guardado", 13, false), (app.Toasts[^1], vm.TotalCount, vm.IsEditing));
         var created = (await db.GetAllMenuItemsAsync()).Single(m => m.Name == "Licuado");
         Assert.Equal(2500.50m, created.Price);
 
-        await TapAsync(app, Row(page, created), "Editar");
+        await app.TapAsync(Row(page, created), "Editar");
         Assert.Equal(("Editar producto", "Licuado", "Bebidas"), (vm.EditorTitle, vm.EditName, vm.SelectedCategory!.Name));
         var categoryPicker = page.GetVisualTreeDescendants().OfType<Picker>().Last();
         Assert.Equal("Bebidas", categoryPicker.Items[categoryPicker.SelectedIndex]);
         vm.EditName = "Licuado de banana";
         vm.SelectedCategory = vm.Categories.Single(c => c.Name == "Postres");
-        await TapAsync(app, page, "Save");
+        await app.TapAsync(page, "Save");
         Assert.Equal("Licuado de banana", (await db.GetAllMenuItemsAsync()).Single(m => m.Id == created.Id).Name);
         Assert.Equal(vm.Categories.Single(c => c.Name == "Postres").Id, await db.GetCategoryIdForMenuItemAsync(created.Id));
 
         // Editing a seeded product keeps what the editor doesn't show, so its barcode still sells it.
         var scanned = (await db.GetAllMenuItemsAsync()).First(m => m.Barcode != null);
-        await TapAsync(app, Row(page, scanned), "Editar");
+        await app.TapAsync(Row(page, scanned), "Editar");
         vm.EditPriceText = "999";
-        await TapAsync(app, page, "Save");
+        await app.TapAsync(page, "Save");
         var stored = (await db.GetAllMenuItemsAsync()).Single(m => m.Id == scanned.Id);
         Assert.Equal((999m, scanned.Barcode, scanned.Subcategory), (stored.Price, stored.Barcode, stored.Subcategory));
 
         app.Answer(false);
-        await TapAsync(app, Row(page, created), "Borrar");
+        await app.TapAsync(Row(page, created), "Borrar");
         Assert.Equal(13, (await db.GetAllMenuItemsAsync()).Length);
         app.Answer(true);
-        await TapAsync(app, Row(page, created), "Borrar");
+        await app.TapAsync(Row(page, created), "Borrar");
         Assert.Equal(("Producto eliminado", 12), (app.Toasts[^1], (await db.GetAllMenuItemsAsync()).Length));
         Assert.Contains("¿Eliminar \"Licuado\"?", app.Dialogs[^1]);
 
@@ -126,26 +101,26 @@ public class AdminPagesTests
         var db = app.Get<DataBaseService>();
         Assert.Equal(new[] { "Bebidas", "Plato principal", "Postres", "Comida rápida" }, vm.Categories.Select(c => c.Name));
 
-        await TapAsync(app, page, "Nueva");
+        await app.TapAsync(page, "Nueva");
         vm.EditName = "  Tragos ";
         vm.EditIcon = " ";
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("Categoría guardada", app.Toasts[^1]);
         var created = vm.Categories.Single(c => c.Name == "Tragos");
         Assert.Equal("meal.png", created.Icon);
 
-        await TapAsync(app, Row(page, created), "Editar");
+        await app.TapAsync(Row(page, created), "Editar");
         Assert.Equal(("Editar categoría", "Tragos"), (vm.EditorTitle, vm.EditName));
         vm.EditName = "Tragos de autor";
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("Tragos de autor", (await db.GetMenuCategoriesAsync()).Single(c => c.Id == created.Id).Name);
 
         app.Answer(true);
-        await TapAsync(app, Row(page, vm.Categories[0]), "Eliminar");
+        await app.TapAsync(Row(page, vm.Categories[0]), "Eliminar");
         Assert.Equal("[alert] Error: No se puede eliminar: hay productos asignados a esta categoría. [/Ok]", app.Dialogs[^1]);
         Assert.Equal(5, (await db.GetMenuCategoriesAsync()).Length);
         app.Answer(true);
-        await TapAsync(app, Row(page, vm.Categories.Single(c => c.Id == created.Id)), "Eliminar");
+        await app.TapAsync(Row(page, vm.Categories.Single(c => c.Id == created.Id)), "Eliminar");
         Assert.Equal(("Categoría eliminada", 4), (app.Toasts[^1], vm.Categories.Count));
         Assert.DoesNotContain(await db.GetMenuCategoriesAsync(), c => c.Id == created.Id);
     }
@@ -157,37 +132,37 @@ public class AdminPagesTests
         await using var _ = app;
         Assert.Equal(("Casa central", true, true), (vm.Branches[0].Name, vm.Branches[0].IsMain, vm.Branches[0].Active));
 
-        await TapAsync(app, page, "Nueva");
+        await app.TapAsync(page, "Nueva");
         foreach (var (name, address, alert) in new[] { ("N", "Av. Norte 100", "El nombre debe tener al menos 2 caracteres."), ("Norte", " a ", "La dirección es obligatoria.") })
         {
             (vm.EditName, vm.EditAddress) = (name, address);
-            await TapAsync(app, page, "Guardar");
+            await app.TapAsync(page, "Guardar");
             Assert.Equal($"[alert] Validación: {alert} [/Ok]", app.Dialogs[^1]);
         }
         Assert.Single(vm.Branches);
         (vm.EditName, vm.EditAddress, vm.EditPhone) = ("Sucursal Norte", "Av. Norte 100", "555-1234");
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("Sucursal creada.", app.Toasts[^1]);
         var north = vm.Branches.Single(b => b.Name == "Sucursal Norte");
         Assert.Equal(("Av. Norte 100 · 555-1234", false), (north.Summary, vm.IsEditing));
 
-        await TapAsync(app, Row(page, north), "Editar");
+        await app.TapAsync(Row(page, north), "Editar");
         Assert.Equal(("Editar sucursal", true), (vm.EditorTitle, vm.CanToggleActive));
         vm.EditAddress = "Av. Norte 200";
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("Sucursal actualizada.", app.Toasts[^1]);
         var stored = app.Cloud.Data.Branches.Single(b => b.Name == "Sucursal Norte");
         Assert.Equal("Av. Norte 200", stored.Address);
 
-        await TapAsync(app, Row(page, vm.Branches.Single(b => b.IsMain)), "Desactivar");
+        await app.TapAsync(Row(page, vm.Branches.Single(b => b.IsMain)), "Desactivar");
         Assert.StartsWith("[alert] No permitido: No podés desactivar la sucursal principal.", app.Dialogs[^1]);
         app.Answer(true);
-        await TapAsync(app, Row(page, vm.Branches.Single(b => b.Id == stored.Id)), "Desactivar");
+        await app.TapAsync(Row(page, vm.Branches.Single(b => b.Id == stored.Id)), "Desactivar");
         Assert.Equal(("Sucursal desactivada.", false), (app.Toasts[^1], stored.Active));
         var row = Row(page, vm.Branches.Single(b => b.Id == stored.Id));
         Assert.False(Find<Button>(row, b => b.Text == "Desactivar").IsVisible);
         app.Answer(true);
-        await TapAsync(app, row, "Activar");
+        await app.TapAsync(row, "Activar");
         Assert.Equal(("Sucursal activada.", true), (app.Toasts[^1], stored.Active));
         Assert.True(app.Cloud.Data.Branches.Single(b => b.IsMain).Active);
     }
@@ -199,7 +174,7 @@ public class AdminPagesTests
         await using var _ = app;
         Assert.Equal($"@{vm.Users[0].Username} · Casa central", vm.Users[0].Summary);
 
-        await TapAsync(app, page, "Nuevo");
+        await app.TapAsync(page, "Nuevo");
         var pickers = page.GetVisualTreeDescendants().OfType<Picker>().ToList();
         Assert.Equal(new[] { "MOZO", "CAJERO", "Casa central" }, pickers[0].Items.Concat(pickers[1].Items));
         Assert.Equal(("MOZO", "Casa central"), (vm.EditRole, vm.EditBranch!.Name));
@@ -211,35 +186,35 @@ public class AdminPagesTests
         })
         {
             (vm.EditName, vm.EditUsername, vm.EditPassword) = (name, username, password);
-            await TapAsync(app, page, "Guardar");
+            await app.TapAsync(page, "Guardar");
             Assert.Equal($"[alert] Validación: {alert} [/Ok]", app.Dialogs[^1]);
         }
         var branch = vm.EditBranch;
         vm.EditBranch = null;
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("[alert] Validación: Seleccioná una sucursal. [/Ok]", app.Dialogs[^1]);
         (vm.EditBranch, vm.EditUsername, vm.EditPassword) = (branch, " Lucia ", "clave-segura");
         pickers[0].SelectedItem = "CAJERO";
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("Empleado creado.", app.Toasts[^1]);
         var stored = app.Cloud.Data.Users.Single(u => u.Username == "lucia");
         Assert.Equal(("Lucía Pérez", "CAJERO", "clave-segura", branch!.Id), (stored.Name, stored.Role, stored.Password, stored.BranchId));
         Assert.Equal(("Cajero", "@lucia · Casa central"), (vm.Users.Single(u => u.Id == stored.Id).RoleLabel, vm.Users.Single(u => u.Id == stored.Id).Summary));
 
-        await TapAsync(app, Row(page, vm.Users.Single(u => u.Id == stored.Id)), "Editar");
+        await app.TapAsync(Row(page, vm.Users.Single(u => u.Id == stored.Id)), "Editar");
         Assert.Equal(("Editar empleado", false, true), (vm.EditorTitle, vm.ShowUsernameField, vm.CanToggleActive));
         (vm.EditName, vm.EditPassword) = ("Lucía P.", "corta");
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal("[alert] Validación: La contraseña debe tener al menos 8 caracteres. [/Ok]", app.Dialogs[^1]);
         vm.EditPassword = "otra-clave-1";
-        await TapAsync(app, page, "Guardar");
+        await app.TapAsync(page, "Guardar");
         Assert.Equal(("Empleado actualizado.", "Lucía P.", "otra-clave-1"), (app.Toasts[^1], stored.Name, stored.Password));
 
         app.Answer(true);
-        await TapAsync(app, Row(page, vm.Users.Single(u => u.Id == stored.Id)), "Desactivar");
+        await app.TapAsync(Row(page, vm.Users.Single(u => u.Id == stored.Id)), "Desactivar");
         Assert.Equal(("Empleado desactivado.", false), (app.Toasts[^1], stored.Active));
         app.Answer(true);
-        await TapAsync(app, Row(page, vm.Users.Single(u => u.Id == stored.Id)), "Activar");
+        await app.TapAsync(Row(page, vm.Users.Single(u => u.Id == stored.Id)), "Activar");
         Assert.Equal(("Empleado activado.", true), (app.Toasts[^1], stored.Active));
     }
 

@@ -1,42 +1,15 @@
-using CommunityToolkit.Mvvm.Input;
 using RestaurantPosMAUI.Data;
 using RestaurantPosMAUI.Models;
 using RestaurantPosMAUI.Pages;
 using RestaurantPosMAUI.ViewModels;
+using static RestaurantPosMAUI.Tests.TestApp;
 
 namespace RestaurantPosMAUI.Tests;
 
 public class CashTests
 {
-    private static T Find<T>(Element root, Func<T, bool>? match = null) where T : Element =>
-        root.GetVisualTreeDescendants().OfType<T>().First(e => match?.Invoke(e) ?? true);
-
     private static string[] Texts(Element root) =>
         root.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToArray();
-
-    /// <summary>Taps the button with this text once it is enabled, and waits for its command to finish.</summary>
-    private static async Task TapAsync(TestApp app, Element root, string text)
-    {
-        var button = Find<Button>(root, b => b.Text == text);
-        await app.WaitUntilAsync(() => button.IsEnabled);
-        button.SendClicked();
-        if (button.Command is IAsyncRelayCommand command)
-        {
-            await app.WaitUntilAsync(() => !command.IsRunning);
-            // The command's end is announced after it stops running; the button settles once
-            // that has reached it, before the test goes on.
-            await Task.WhenAny(app.WaitUntilAsync(() => button.IsEnabled, 1000));
-        }
-    }
-
-    /// <summary>A list's row for an item, as the list would realise it.</summary>
-    private static View Row(CollectionView list, object item)
-    {
-        var row = (View)list.ItemTemplate.CreateContent();
-        row.BindingContext = item;
-        row.Parent = list;
-        return row;
-    }
 
     private static Task Sell(DataBaseService db, string method, decimal total) =>
         db.PlaceOrderAsync(new OrderModel
@@ -80,7 +53,7 @@ public class CashTests
         await Sell(db, "TRANSFERENCIA", 1500m);
         await db.AddManualCashMovementAsync("EGRESO", "RETIRO", "Retiro de efectivo", 700m, "EFECTIVO", "ana");
 
-        await TapAsync(app, page, "Actualizar");
+        await app.TapAsync(page, "Actualizar");
 
         Assert.Equal(("Caja abierta", 5000m, 1500m, 2000m, 8500m, 4300m, 4), (vm.SessionStatusLabel, vm.CashTotal, vm.TransferTotal, vm.CardTotal, vm.TotalSales, vm.ExpectedCash, vm.PendingMovementCount));
         Assert.Equal("4 movimiento(s) pendiente(s) de cierre", vm.StatusMessage);
@@ -102,7 +75,7 @@ public class CashTests
             app.Cloud.Data.CashRegisters.Add(new PosCloudApi.CashRegister { Id = 999, CompanyId = admin.CompanyId, BranchId = admin.BranchId!.Value });
 
         app.Answer(true);
-        await TapAsync(app, page, "Abrir caja");
+        await app.TapAsync(page, "Abrir caja");
 
         Assert.Equal((toast, true, "Caja abierta"), (app.Toasts[^1], vm.HasOpenSession, vm.SessionStatusLabel));
         Assert.StartsWith("[alert] Abrir caja:", app.Dialogs[^1]);
@@ -124,17 +97,17 @@ public class CashTests
         await using var _ = app;
 
         app.Answer("12,5", "Propina");
-        await TapAsync(app, page, "Ingreso");
+        await app.TapAsync(page, "Ingreso");
         app.Answer("1.500,50", "Hielo");
-        await TapAsync(app, page, "Egreso");
+        await app.TapAsync(page, "Egreso");
         app.Answer("300");
-        await TapAsync(app, page, "Retiro");
+        await app.TapAsync(page, "Retiro");
         app.Answer("");
-        await TapAsync(app, page, "Ingreso");
+        await app.TapAsync(page, "Ingreso");
         app.Answer("0");
-        await TapAsync(app, page, "Egreso");
+        await app.TapAsync(page, "Egreso");
         app.Answer((object?)null);
-        await TapAsync(app, page, "Retiro");
+        await app.TapAsync(page, "Retiro");
 
         Assert.Equal((12.5m, 1500.50m, 300m, -1788m, 3), (vm.ManualIncome, vm.ManualExpense, vm.Withdrawals, vm.ExpectedCash, vm.PendingMovementCount));
         Assert.Equal(new[] { "RETIRO", "EGRESO_MANUAL", "INGRESO_MANUAL" }, vm.Movements.Select(m => m.Category));
@@ -149,15 +122,15 @@ public class CashTests
         await using var _ = app;
         var db = app.Get<DataBaseService>();
         app.Answer(true);
-        await TapAsync(app, page, "Abrir caja");
-        await TapAsync(app, page, "Cierre caja");
+        await app.TapAsync(page, "Abrir caja");
+        await app.TapAsync(page, "Cierre caja");
         Assert.Equal("No hay movimientos pendientes para liquidar en este período.", app.Toasts[^1]);
         await Sell(db, "EFECTIVO", 5000m);
         app.Answer("1000", "Cambio");
-        await TapAsync(app, page, "Ingreso");
+        await app.TapAsync(page, "Ingreso");
 
         app.Answer("5.950,5");
-        await TapAsync(app, page, "Cierre caja");
+        await app.TapAsync(page, "Cierre caja");
 
         Assert.StartsWith("[prompt] Cierre de caja: Período #", app.Dialogs[^1]);
         Assert.Contains("Efectivo esperado: $6.000", app.Dialogs[^1]);
@@ -186,28 +159,28 @@ public class CashTests
             await db.CloseCashRegisterAsync("ana", "ADMIN", i == 11 ? 1000m : null);
         }
 
-        await TapAsync(app, cashPage, "Historial de cierres");
+        await app.TapAsync(cashPage, "Historial de cierres");
         var page = Assert.IsType<CashCloseHistoryPage>(app.Shell!.CurrentPage);
         var vm = (CashCloseHistoryViewModel)page.BindingContext;
         await app.WaitUntilAsync(() => vm.TotalCount == 11 && !vm.IsLoading);
 
         Assert.Equal(("Página 1 de 2 (11)", 10, 1100m), (vm.PageInfo, vm.Closes.Count, vm.Closes[0].TotalSales));
         Assert.True(vm.Closes.Zip(vm.Closes.Skip(1)).All(p => p.First.ClosedAt >= p.Second.ClosedAt && p.First.Id > p.Second.Id));
-        await TapAsync(app, page, "Siguiente");
+        await app.TapAsync(page, "Siguiente");
         Assert.Equal(("Página 2 de 2 (11)", 100m), (vm.PageInfo, Assert.Single(vm.Closes).TotalSales));
-        await TapAsync(app, page, "Anterior");
+        await app.TapAsync(page, "Anterior");
         Assert.Equal(1, vm.CurrentPage);
 
         var lists = page.GetVisualTreeDescendants().OfType<CollectionView>().ToArray();
         var newest = vm.Closes[0];
-        await TapAsync(app, Row(lists[0], newest), "Ver");
+        await app.TapAsync(Row(lists[0], newest), "Ver");
         await app.WaitUntilAsync(() => vm.SelectedCloseMovements.Count == 2);
         Assert.Same(newest, vm.SelectedClose);
         Assert.Equal(new[] { "Venta Mostrador", "Hielo" }, vm.SelectedCloseMovements.Select(m => m.Concept));
         Assert.Contains("Diferencia: $ -50", Texts(page));
         Assert.Equal(new[] { "Hielo", "EFECTIVO", "$ 50" }, Texts(Row(lists[1], vm.SelectedCloseMovements[1])));
 
-        await TapAsync(app, page, "←");
+        await app.TapAsync(page, "←");
         await app.WaitUntilAsync(() => app.Shell.CurrentPage is CashierPage);
     }
 

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using CommunityToolkit.Mvvm.Input;
 using HeadlessHost;
 using Microsoft.Extensions.DependencyInjection;
 using PosCloudApi;
@@ -135,6 +136,33 @@ public sealed class TestApp : IAsyncDisposable
     {
         await Shell!.GoToAsync(route);
         return (TPage)Shell.CurrentPage;
+    }
+
+    public static T Find<T>(Element root, Func<T, bool>? match = null) where T : Element =>
+        root.GetVisualTreeDescendants().OfType<T>().First(e => match?.Invoke(e) ?? true);
+
+    /// <summary>Taps the button with this text once it is enabled, and waits for its command to finish.</summary>
+    public async Task TapAsync(Element root, string text)
+    {
+        var button = Find<Button>(root, b => b.Text == text);
+        await WaitUntilAsync(() => button.IsEnabled);
+        button.SendClicked();
+        if (button.Command is IAsyncRelayCommand command)
+        {
+            await WaitUntilAsync(() => !command.IsRunning);
+            // The command's end is announced after it stops running; the button settles once
+            // that has reached it, before the test goes on.
+            await Task.WhenAny(WaitUntilAsync(() => button.IsEnabled, 1000));
+        }
+    }
+
+    /// <summary>A list's row for an item, as the list would realise it.</summary>
+    public static View Row(CollectionView list, object item)
+    {
+        var row = (View)list.ItemTemplate.CreateContent();
+        row.BindingContext = item;
+        row.Parent = list;
+        return row;
     }
 
     /// <summary>A GET on the waiters' API, retried while it is still starting.</summary>
