@@ -19,6 +19,10 @@ public partial class MainPage : ContentPage
         base.OnAppearing();
         // Only the page on screen answers the view model's focus requests.
         _viewModel.FocusBarcodeRequested += OnFocusBarcodeRequested;
+        // Once the view model has loaded, each later appearance reloads the catalogue, so products
+        // added, edited or deleted meanwhile show under "Todos" and in the search.
+        if (_viewModel.Categories.Length > 0)
+            await _viewModel.RefreshCatalogAsync();
         await _viewModel.InitializeAsync();
     }
 

@@ -62,6 +62,11 @@ public class AdminPagesTests
         Assert.Equal(("Producto guardado", 13, false), (app.Toasts[^1], vm.TotalCount, vm.IsEditing));
         var created = (await db.GetAllMenuItemsAsync()).Single(m => m.Name == "Licuado");
         Assert.Equal(2500.50m, created.Price);
+        // The home page shows the new product under "Todos" and in its search, with no restart.
+        var home = (HomeViewModel)(await app.GoToAsync<MainPage>("//MainPage")).BindingContext;
+        home.SearchText = "Licuado";
+        await app.WaitUntilAsync(() => home.MenuItems.Any(i => i.Id == created.Id) && home.SelectedCategory!.Name == "Todos");
+        await app.GoToAsync<ManageMenuItemPage>("//ManageMenuItems");
 
         await app.TapAsync(Row(page, created), "Editar");
         Assert.Equal(("Editar producto", "Licuado", "Bebidas"), (vm.EditorTitle, vm.EditName, vm.SelectedCategory!.Name));

@@ -308,6 +308,7 @@ public class SalesTests
         await orders.NextPageCommand.ExecuteAsync(null);
         Assert.Equal(1000m, Assert.Single(orders.Orders).TotalAmountPaid);
 
+        Assert.Contains("Seleccioná un pedido", Texts(page));
         await orders.SelectOrderCommand.ExecuteAsync(orders.Orders[0]);
         Assert.Equal("Empanada de carne", Assert.Single(orders.SelectedOrderItems).Name);
         Assert.Contains("x1", Texts(page));
