@@ -73,7 +73,7 @@ namespace RestaurantPosMAUI.ViewModels
                     CurrentPage = TotalPages;
                     page = await _dataBaseService.GetCashRegisterClosesPagedAsync(CurrentPage, DefaultPageSize);
                     TotalCount = page.TotalCount;
-                    TotalPages = page.TotalPages;
+                    TotalPages = Math.Max(page.TotalPages, page.TotalCount != 0 ? 1 : 0);
                 }
 
                 foreach (var item in page.Items)

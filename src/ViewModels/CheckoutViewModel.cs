@@ -132,9 +132,9 @@ public partial class CheckoutViewModel : ObservableObject
 
         SelectedPaymentMethod = "EFECTIVO";
         // This is formatted with the same culture that the parse uses, so the prefilled text reads
-        // back as a number. N0 rounds to whole units: a total of 42500.60 is prefilled as 42,501,
-        // which gives 0.40 change.
-        CashReceivedText = Total.ToString("N0", CultureInfo.CurrentCulture);
+        // back as a number. It is rounded up to whole units, so it always covers the total: a total
+        // of 42500.40 is prefilled as 42,501, which gives 0.60 change.
+        CashReceivedText = Math.Ceiling(Total).ToString("N0", CultureInfo.CurrentCulture);
         // Lines is a plain property and the other two are computed. If the method was already
         // cash, setting SelectedPaymentMethod raises nothing, so all three are raised by hand.
         OnPropertyChanged(nameof(Lines));
@@ -155,7 +155,7 @@ public partial class CheckoutViewModel : ObservableObject
 
         if (string.IsNullOrWhiteSpace(CashReceivedText))
         {
-            CashReceivedText = value.ToString("N0", CultureInfo.CurrentCulture);
+            CashReceivedText = Math.Ceiling(value).ToString("N0", CultureInfo.CurrentCulture);
         }
     }
 
@@ -165,7 +165,7 @@ public partial class CheckoutViewModel : ObservableObject
 
         if (value == "EFECTIVO" && string.IsNullOrWhiteSpace(CashReceivedText))
         {
-            CashReceivedText = Total.ToString("N0", CultureInfo.CurrentCulture);
+            CashReceivedText = Math.Ceiling(Total).ToString("N0", CultureInfo.CurrentCulture);
         }
     }
 
@@ -181,7 +181,7 @@ public partial class CheckoutViewModel : ObservableObject
 
         if (string.IsNullOrWhiteSpace(CashReceivedText))
         {
-            CashReceivedText = Total.ToString("N0", CultureInfo.CurrentCulture);
+            CashReceivedText = Math.Ceiling(Total).ToString("N0", CultureInfo.CurrentCulture);
         }
     }
 

@@ -415,9 +415,10 @@ namespace RestaurantPosMAUI.ViewModels
         public async Task CompleteCheckoutAsync()
         {
             // The cart and the table context are reset, leaving a fresh counter sale.
-            CartItems.Clear();
+            // The order is let go before the cart is emptied, so the empty cart is not saved onto it.
             _activeOpenOrderId = null;
             _activeTableId = null;
+            CartItems.Clear();
             SelectedTable = null;
             SelectedSaleType = "MOSTRADOR";
             OnPropertyChanged(nameof(IsTableOrderMode));
@@ -784,7 +785,8 @@ namespace RestaurantPosMAUI.ViewModels
             if (string.IsNullOrWhiteSpace(result))
                 return;
 
-            if (!int.TryParse(result, out int taxPercentageResult))
+            // A negative percentage is no valid rate either.
+            if (!int.TryParse(result, out int taxPercentageResult) || taxPercentageResult < 0)
             {
                 await ShowToastSafeAsync("El porcentaje no es válido.");
                 return;

@@ -15,6 +15,8 @@ public partial class ManageMenuItemViewModel : ObservableObject
     private bool _isInitialized;
     private bool _suppressFilterReload;
     private int _editingItemId;
+    private int _loadGeneration;
+    private int _pendingFilterLoads;
     /// <summary>
     /// Items fetched per page.
     /// </summary>
@@ -166,19 +168,23 @@ public partial class ManageMenuItemViewModel : ObservableObject
     private async Task ApplyFiltersAsync()
     {
         IsLoading = true;
+        Interlocked.Increment(ref _pendingFilterLoads);
         try
         {
             await LoadPageAsync(resetSelection: true);
         }
         finally
         {
-            IsLoading = false;
+            // Loads started by quick typing overlap; loading ends with the last of them.
+            if (Interlocked.Decrement(ref _pendingFilterLoads) == 0)
+                IsLoading = false;
         }
     }
 
     private async Task LoadPageAsync(bool resetSelection = true)
     {
-        MenuItems.Clear();
+        // A later load takes over: an earlier one that ends after it shows nothing.
+        var generation = Interlocked.Increment(ref _loadGeneration);
 
         // A positive Id filters by that category. A null FilterCategory or Id 0 means no category
         // filter.
@@ -188,6 +194,8 @@ public partial class ManageMenuItemViewModel : ObservableObject
             DefaultPageSize,
             FilterSearchText,
             categoryId);
+        if (generation != _loadGeneration)
+            return;
 
         TotalCount = result.TotalCount;
         // Forces at least one page whenever there are items, so a total of 5 with a reported 0
@@ -204,10 +212,13 @@ public partial class ManageMenuItemViewModel : ObservableObject
                 DefaultPageSize,
                 FilterSearchText,
                 categoryId);
+            if (generation != _loadGeneration)
+                return;
             TotalCount = result.TotalCount;
-            TotalPages = result.TotalPages;
+            TotalPages = Math.Max(result.TotalPages, result.TotalCount != 0 ? 1 : 0);
         }
 
+        MenuItems.Clear();
         foreach (var item in result.Items)
             MenuItems.Add(item);
 

@@ -161,7 +161,7 @@ namespace RestaurantPosMAUI.ViewModels
                     CurrentPage = TotalPages;
                     page = await _dataBaseService.GetOrdersPagedAsync(CurrentPage, DefaultPageSize);
                     TotalCount = page.TotalCount;
-                    TotalPages = page.TotalPages;
+                    TotalPages = Math.Max(page.TotalPages, page.TotalCount != 0 ? 1 : 0);
                 }
 
                 foreach (var order in page.Items)

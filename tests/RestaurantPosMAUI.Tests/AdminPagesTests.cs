@@ -49,6 +49,12 @@ public class AdminPagesTests
         Assert.Equal(("Flan con dulce de leche", 1), (vm.MenuItems[0].Name, vm.CurrentPage));
         await app.TapAsync(page, "Clear");
         Assert.Equal(12, vm.TotalCount);
+        // Quick typing starts a load per keystroke; the list shows the last one's results, once.
+        foreach (var typed in new[] { "a", "ag", "agua" })
+            vm.FilterSearchText = typed;
+        await app.WaitUntilAsync(() => !vm.IsLoading);
+        Assert.Equal(["Agua mineral sin gas"], vm.MenuItems.Select(i => i.Name));
+        await app.TapAsync(page, "Clear");
 
         await app.TapAsync(page, "New item");
         vm.EditName = " Licuado ";
@@ -63,8 +69,9 @@ public class AdminPagesTests
         var created = (await db.GetAllMenuItemsAsync()).Single(m => m.Name == "Licuado");
         Assert.Equal(2500.50m, created.Price);
         // The home page shows the new product under "Todos" and in its search, with no restart.
-        var home = (HomeViewModel)(await app.GoToAsync<MainPage>("//MainPage")).BindingContext;
+        var home = app.Get<HomeViewModel>();
         home.SearchText = "Licuado";
+        await app.GoToAsync<MainPage>("//MainPage");
         await app.WaitUntilAsync(() => home.MenuItems.Any(i => i.Id == created.Id) && home.SelectedCategory!.Name == "Todos");
         await app.GoToAsync<ManageMenuItemPage>("//ManageMenuItems");
 

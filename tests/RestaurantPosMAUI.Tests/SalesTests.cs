@@ -282,6 +282,15 @@ public class SalesTests
         Assert.Equal(("CLOSED", "TARJETA", 3850m, null), (order.Status, order.PaymentMode, order.TotalAmountPaid, order.CashChange));
         Assert.Equal(("Mostrador", 2), (home.SaleContextTitle, spooler.GetJobs("Caja").Count));
         Assert.Null(await db.GetOpenOrderByTableIdAsync(tables.Tables[1].Id));
+
+        // A total whose cents are below one half: the prefilled cash still covers it.
+        await checkout.CloseTicketPreviewCommand.ExecuteAsync(null);
+        await home.AddToCartCommand.ExecuteAsync(Item(home, "Agua mineral sin gas"));
+        home.CartItems[0].PriceText = "1001";
+        await home.GoToCheckoutCommand.ExecuteAsync(null);
+        checkout = (CheckoutViewModel)Assert.IsType<CheckoutPage>(app.Shell.CurrentPage).BindingContext;
+        await checkout.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal((false, 1102m), (checkout.HasError, (await db.GetOrdersPagedAsync(1, 10)).Items[0].CashAmountReceived));
     }
 
     [Fact]
