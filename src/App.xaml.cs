@@ -113,6 +113,7 @@ public partial class App : Application
             if (w.Page is AppShell)
             {
                 w.Destroying -= OnWindowDestroying;
+                PrepareWindowForClose(w);
                 CloseWindow(w);
             }
         }

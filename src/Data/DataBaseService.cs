@@ -648,7 +648,8 @@ namespace RestaurantPosMAUI.Data
                         continue;
 
                     item.ImagePath = localPath;
-                    await _connection.UpdateAsync(item);
+                    // Only the path is written, so edits made meanwhile to the product are kept.
+                    await _connection.ExecuteAsync("UPDATE MenuItem SET ImagePath = ? WHERE Id = ?", localPath, item.Id);
                 }
                 catch
                 {
@@ -952,6 +953,7 @@ namespace RestaurantPosMAUI.Data
             {
                 OrderId = order.Id,
                 TableId = tableId,
+                Subtotal = subtotal,
                 Total = total,
                 PaymentMethod = paymentMethod,
                 ClosedByUser = closedBy,

@@ -20,6 +20,7 @@ public class PayTableOrderResult
 {
     public long OrderId { get; set; }
     public int TableId { get; set; }
+    public decimal Subtotal { get; set; }
     public decimal Total { get; set; }
     public string PaymentMethod { get; set; } = string.Empty;
     public string ClosedByUser { get; set; } = string.Empty;

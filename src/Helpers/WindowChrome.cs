@@ -20,8 +20,8 @@ namespace RestaurantPosMAUI.Helpers;
 public static class WindowChrome
 {
     /// <summary>
-    /// TryResize passes these as AppWindow pixels, while CenterMauiWindow uses them as
-    /// device-independent units.
+    /// Device-independent units: TryResize scales them to AppWindow pixels, and CenterMauiWindow uses
+    /// them as they are.
     /// </summary>
     public const double LoginWidth  = 920;
     public const double LoginHeight = 620;
@@ -296,7 +296,9 @@ public static class WindowChrome
     {
         try
         {
-            appWindow.Resize(new SizeInt32(width, height));
+            // AppWindow sizes are physical pixels; the layout sizes are scaled by the display's density.
+            var density = DeviceDisplay.Current.MainDisplayInfo.Density;
+            appWindow.Resize(new SizeInt32((int)(width * density), (int)(height * density)));
         }
         catch
         {

@@ -117,6 +117,11 @@ public sealed class AuthApiClient : IAuthApiClient
         CancellationToken cancellationToken = default)
     {
         var baseUrl = _config.AuthApiBaseUrl;
+        if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+        {
+            return (false, null, "La autenticación requiere HTTPS.");
+        }
+
         try
         {
             // The device id is URL-escaped so that reserved characters stay inside one query
@@ -171,13 +176,13 @@ public sealed class AuthApiClient : IAuthApiClient
     }
 
     /// <summary>
-    /// Without a stored session there is no id to send, so no request is made. Server errors are
-    /// ignored.
+    /// Without a stored session there is no id to send, and without HTTPS the token is not sent, so
+    /// no request is made. Server errors are ignored.
     /// </summary>
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         var session = await _sessionService.GetSessionAsync();
-        if (session is null)
+        if (session is null || !_config.AuthApiBaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             return;
         }

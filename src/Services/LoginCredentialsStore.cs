@@ -1,7 +1,8 @@
 namespace RestaurantPosMAUI.Services;
 
 /// <summary>
-/// Persiste las credenciales de login en el dispositivo (SecureStorage, con copia en Preferences).
+/// Persiste las credenciales de login en el dispositivo (SecureStorage; el usuario también en
+/// Preferences, y la contraseña solo si SecureStorage falla).
 /// Si está habilitado "Recordarme", las credenciales se guardan y se cargan
 /// automáticamente en proximas aperturas de la app.
 /// </summary>
@@ -47,7 +48,7 @@ public sealed class LoginCredentialsStore : ILoginCredentialsStore
 
         var cleanUser = username.Trim();
         Preferences.Default.Set(UsernamePrefKey, cleanUser);
-        Preferences.Default.Set(PasswordPrefKey, password);
+        Preferences.Default.Remove(PasswordPrefKey);
 
         try
         {
@@ -56,7 +57,8 @@ public sealed class LoginCredentialsStore : ILoginCredentialsStore
         }
         catch
         {
-            // Si SecureStorage falla (ej. emulador), al menos los Preferences ya están guardados.
+            // Si SecureStorage falla (ej. emulador), la contraseña queda solo en Preferences.
+            Preferences.Default.Set(PasswordPrefKey, password);
         }
     }
 

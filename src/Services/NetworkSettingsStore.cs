@@ -52,7 +52,15 @@ public sealed class NetworkSettingsStore : INetworkSettingsStore
         if (File.Exists(LocalConfigPath))
         {
             var existing = await File.ReadAllTextAsync(LocalConfigPath);
-            root = JsonNode.Parse(existing)?.AsObject() ?? new JsonObject();
+            // Load ignores a file that can't be read as an object; saving then starts afresh.
+            try
+            {
+                root = JsonNode.Parse(existing) as JsonObject ?? new JsonObject();
+            }
+            catch (JsonException)
+            {
+                root = new JsonObject();
+            }
         }
         else
         {

@@ -119,11 +119,17 @@ public class ProfileTests
         Assert.StartsWith("Mesas, pedidos", vm.NetworkModeDescription);
         await TapAsync(app, Find(page, "Guardar red"), "Configuración de red guardada.");
 
-        var json = JsonNode.Parse(File.ReadAllText(Path.Combine(app.AppData, "appconfig.local.json")))!.AsObject();
+        var path = Path.Combine(app.AppData, "appconfig.local.json");
+        var json = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
         Assert.Equal((app.Cloud.BaseUrl, "127.0.0.1"), ((string)json["AuthApiBaseUrl"]!, (string)json["AuthApiHostIp"]!));
         Assert.Equal((true, expected, false), ((bool)json["UseLocalPosApi"]!, (string)json["LocalPosApiBaseUrl"]!, (bool)json["CloudSyncEnabled"]!));
         var config = app.Get<IAppConfigurationService>();
         Assert.Equal((true, expected, false, expected, app.Cloud.BaseUrl), (config.UseLocalPosApi, config.LocalPosApiBaseUrl, config.CloudSyncEnabled, config.PosOperationsBaseUrl, config.AuthApiBaseUrl));
+
+        // A local config that can't be read is replaced by the next save.
+        File.WriteAllText(path, "{ roto");
+        await TapAsync(app, Find(page, "Guardar red"), "Configuración de red guardada.");
+        Assert.Equal(expected, (string)JsonNode.Parse(File.ReadAllText(path))!["LocalPosApiBaseUrl"]!);
     }
 
     [Fact]

@@ -1,12 +1,14 @@
 using System.Collections;
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using PrintSpooler;
 using RestaurantPosMAUI.Data;
 using RestaurantPosMAUI.Models;
 using RestaurantPosMAUI.Pages;
 using RestaurantPosMAUI.Services;
+using RestaurantPosMAUI.Services.LocalPos;
 using RestaurantPosMAUI.ViewModels;
 
 namespace RestaurantPosMAUI.Tests;
@@ -336,7 +338,16 @@ public class SalesTests
     public async Task Waiters_api_on_localhost_takes_a_table_order_sends_it_and_pays_it()
     {
         await using var app = await TestApp.StartAsync();
+        // With its port taken the API can't start and says so; the next sign-in starts it.
+        var taken = new TcpListener(IPAddress.Any, app.LocalPosPort);
+        taken.Start();
         await HomeAsync(app);
+        var api = app.Get<ILocalPosHostService>();
+        await app.WaitUntilAsync(() => !api.IsRunning);
+        taken.Stop();
+        await app.App.LogoutAsync();
+        await HomeAsync(app);
+        Assert.True(api.IsRunning);
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{app.LocalPosPort}") };
         async Task<(HttpStatusCode, JsonElement)> Send(HttpMethod method, string path, object? body = null)
         {

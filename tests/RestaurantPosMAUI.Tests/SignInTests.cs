@@ -66,6 +66,8 @@ public class SignInTests
             Assert.Equal(remember ? Email : "", nextVm.Username);
             Assert.Equal(remember ? Secret : "", nextVm.Password);
             Assert.Equal(remember, (await app.Get<ILoginCredentialsStore>().LoadAsync()).Remember);
+            // The password is kept in secure storage, never in the plain preferences.
+            Assert.Equal("", Preferences.Default.Get("normerio_saved_password_pref", ""));
         }
     }
 

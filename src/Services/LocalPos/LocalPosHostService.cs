@@ -84,6 +84,20 @@ public sealed class LocalPosHostService : ILocalPosHostService
         IsRunning = true;
         ListeningUrl = BuildSuggestedLanUrl(port);
         _runTask = app.RunAsync(cancellationToken);
+        // A run that can't start (the port is taken) ends at once, having disposed the server: the
+        // service then reports stopped, so a later start tries again.
+        _runTask.ContinueWith(run =>
+        {
+            lock (_gate)
+            {
+                if (_runTask != run)
+                    return;
+                _app = null;
+                _runTask = null;
+                IsRunning = false;
+                ListeningUrl = null;
+            }
+        }, TaskContinuationOptions.OnlyOnFaulted);
 
         return Task.CompletedTask;
     }
@@ -456,7 +470,7 @@ public sealed class LocalPosHostService : ILocalPosHostService
                 {
                     orderId = result.OrderId,
                     tableId = result.TableId,
-                    subtotal = result.Total,
+                    subtotal = result.Subtotal,
                     total = result.Total,
                     paymentMethod = result.PaymentMethod,
                     closedByUser = result.ClosedByUser,
