@@ -46,6 +46,9 @@ public class CashTests
         var (app, page, vm) = await OpenCashPageAsync();
         await using var _ = app;
         Assert.Equal(("Sin caja abierta", "Sin movimientos pendientes de cierre", 0), (vm.SessionStatusLabel, vm.StatusMessage, vm.Movements.Count));
+        await app.TapAsync(page, "☰");
+        Assert.True(app.Shell!.FlyoutIsPresented);
+        app.Shell.FlyoutIsPresented = false;
         var db = app.Get<DataBaseService>();
         await db.OpenCashRegisterSessionAsync("ana", "ADMIN");
         await Sell(db, "EFECTIVO", 5000m);
