@@ -180,7 +180,7 @@ public partial class App : Application
 
         try
         {
-            await EndActiveSessionAsync("LOGOUT");
+            await EndActiveSessionAsync(SessionEndReasons.Logout);
 
             try
             {
@@ -239,7 +239,7 @@ public partial class App : Application
         if (_logoutInProgress)
             return;
 
-        await EndActiveSessionAsync("APP_CLOSED");
+        await EndActiveSessionAsync(SessionEndReasons.AppClosed);
     }
 
     private async Task EndActiveSessionAsync(string reason)

@@ -289,7 +289,7 @@ namespace RestaurantPosMAUI.Data
             var end = start.AddDays(1);
 
             var mesaOrders = await _connection.Table<Order>()
-                .Where(o => o.SaleType == "MESA" && o.TableId != null)
+                .Where(o => o.SaleType == SaleTypes.Mesa && o.TableId != null)
                 .ToListAsync();
 
             var result = new Dictionary<int, TableStateInfo>();
@@ -297,11 +297,11 @@ namespace RestaurantPosMAUI.Data
             foreach (var group in mesaOrders.GroupBy(o => o.TableId!.Value))
             {
                 // Only the first OPEN order of the table is taken.
-                var open = group.FirstOrDefault(o => o.Status == "OPEN");
+                var open = group.FirstOrDefault(o => o.Status == OrderStatuses.Open);
                 // Every table order of every day is loaded, but only orders closed within the
                 // chosen day count toward the closed figures.
                 var closedToday = group
-                    .Where(o => o.Status == "CLOSED"
+                    .Where(o => o.Status == OrderStatuses.Closed
                         && o.ClosedAt >= start
                         && o.ClosedAt < end)
                     .ToList();
@@ -679,7 +679,7 @@ namespace RestaurantPosMAUI.Data
                 OpenedAt = now,
                 ClosedAt = now,
                 ClosedByUser = username,
-                Status = "CLOSED",
+                Status = OrderStatuses.Closed,
                 PaymentMode = model.PaymentMode,
                 Subtotal = subtotal,
                 TaxAmount = taxAmount,
@@ -726,8 +726,8 @@ namespace RestaurantPosMAUI.Data
             await EnsureInitializedAsync();
             return await _connection.Table<Order>()
                 .Where(o => o.TableId == tableId
-                    && o.SaleType == "MESA"
-                    && o.Status == "OPEN")
+                    && o.SaleType == SaleTypes.Mesa
+                    && o.Status == OrderStatuses.Open)
                 .FirstOrDefaultAsync();
         }
 
@@ -745,8 +745,8 @@ namespace RestaurantPosMAUI.Data
             {
                 OrderDate = now,
                 OpenedAt = now,
-                Status = "OPEN",
-                SaleType = "MESA",
+                Status = OrderStatuses.Open,
+                SaleType = SaleTypes.Mesa,
                 TableId = tableId,
                 ClosedByUser = username,
                 PaymentMode = string.Empty,
@@ -770,7 +770,7 @@ namespace RestaurantPosMAUI.Data
 
             var order = await _connection.FindAsync<Order>(orderId);
             // Closed or missing orders are left untouched with no error.
-            if (order is null || order.Status != "OPEN")
+            if (order is null || order.Status != OrderStatuses.Open)
                 return;
 
             await _connection.RunInTransactionAsync(conn =>
@@ -835,14 +835,14 @@ namespace RestaurantPosMAUI.Data
 
             // A second close of the same order succeeds without touching it, so no second sale
             // movement is written for it.
-            if (order.Status == "CLOSED")
+            if (order.Status == OrderStatuses.Closed)
                 return (true, null);
 
-            if (order.Status != "OPEN")
+            if (order.Status != OrderStatuses.Open)
                 return (false, "El pedido no está abierto.");
 
             var closedAt = DateTime.Now;
-            order.Status = "CLOSED";
+            order.Status = OrderStatuses.Closed;
             order.ClosedAt = closedAt;
             // OrderDate moves to the close time, so history sorted by OrderDate shows a table
             // order when it was paid, not when it was opened.
@@ -966,7 +966,7 @@ namespace RestaurantPosMAUI.Data
             await EnsureInitializedAsync();
             // If more than one session is OPEN, the most recently opened one is used.
             return await _connection.Table<CashRegisterSession>()
-                .Where(s => s.Status == "OPEN")
+                .Where(s => s.Status == CashRegisterStatuses.Open)
                 .OrderByDescending(s => s.OpenedAt)
                 .FirstOrDefaultAsync();
         }
@@ -1033,18 +1033,18 @@ namespace RestaurantPosMAUI.Data
             // Payment-method totals sum every VENTA row whatever its movement type, while
             // TotalSales counts only INGRESO rows. Sales built by BuildSaleCashMovement are always
             // INGRESO, so both agree for them.
-            var sales = movements.Where(m => m.Category == "VENTA").ToArray();
+            var sales = movements.Where(m => m.Category == CashMovementCategories.Sale).ToArray();
             var totals = new CashDayTotals
             {
                 SalesCount = sales.Length,
-                TotalSales = sales.Where(m => m.MovementType == "INGRESO").Sum(m => m.Amount),
+                TotalSales = sales.Where(m => m.MovementType == CashMovementTypes.Income).Sum(m => m.Amount),
                 CashTotal = SumByPayment(sales, "EFECTIVO"),
                 TransferTotal = SumByPayment(sales, "TRANSFERENCIA"),
                 CardTotal = SumByPayment(sales, "TARJETA"),
                 OtherTotal = SumByPayment(sales, "OTRO"),
-                ManualIncome = movements.Where(m => m.Category == "INGRESO_MANUAL").Sum(m => m.Amount),
-                ManualExpense = movements.Where(m => m.Category == "EGRESO_MANUAL").Sum(m => m.Amount),
-                Withdrawals = movements.Where(m => m.Category == "RETIRO").Sum(m => m.Amount),
+                ManualIncome = movements.Where(m => m.Category == CashMovementCategories.ManualIncome).Sum(m => m.Amount),
+                ManualExpense = movements.Where(m => m.Category == CashMovementCategories.ManualExpense).Sum(m => m.Amount),
+                Withdrawals = movements.Where(m => m.Category == CashMovementCategories.Withdrawal).Sum(m => m.Amount),
                 Movements = movements
             };
 
@@ -1072,7 +1072,7 @@ namespace RestaurantPosMAUI.Data
             {
                 OpenedAt = now,
                 OpenedByUser = username,
-                Status = "OPEN",
+                Status = CashRegisterStatuses.Open,
                 BranchId = branchId
             };
 
@@ -1267,7 +1267,7 @@ namespace RestaurantPosMAUI.Data
                         conn.Update(movement);
                     }
 
-                    openSession.Status = "CLOSED";
+                    openSession.Status = CashRegisterStatuses.Closed;
                     openSession.ClosedAt = now;
                     openSession.ClosedByUser = username;
                     openSession.CloseRecordId = close.Id;
@@ -1364,8 +1364,8 @@ namespace RestaurantPosMAUI.Data
             {
                 CreatedAt = now,
                 BusinessDate = now.Date,
-                MovementType = "INGRESO",
-                Category = "VENTA",
+                MovementType = CashMovementTypes.Income,
+                Category = CashMovementCategories.Sale,
                 Concept = order.TableId is not null
                     ? $"Venta Mesa {order.TableId:00}"
                     : "Venta Mostrador",
@@ -1401,10 +1401,10 @@ namespace RestaurantPosMAUI.Data
             pageSize = Math.Clamp(pageSize, 1, 100);
             // Only closed orders are counted and listed, so open table orders stay out of history.
             var total = await _connection.Table<Order>()
-                .Where(o => o.Status == "CLOSED")
+                .Where(o => o.Status == OrderStatuses.Closed)
                 .CountAsync();
             var items = await _connection.Table<Order>()
-                .Where(o => o.Status == "CLOSED")
+                .Where(o => o.Status == OrderStatuses.Closed)
                 .OrderByDescending(o => o.OrderDate)
                 .Skip((page - 1) * pageSize)
                 .Take(pageSize)

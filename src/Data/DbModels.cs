@@ -1,4 +1,5 @@
 using SQLite;
+using RestaurantPosMAUI.Models;
 namespace RestaurantPosMAUI.Data;
 
 /// <summary>
@@ -12,8 +13,8 @@ public class CashMovement
     /// <summary>
     /// Left unset, a movement is recorded as "INGRESO"/"VENTA".
     /// </summary>
-    public string MovementType { get; set; } = "INGRESO";
-    public string Category { get; set; } = "VENTA";
+    public string MovementType { get; set; } = CashMovementTypes.Income;
+    public string Category { get; set; } = CashMovementCategories.Sale;
     public string Concept { get; set; } = string.Empty;
     public decimal Amount { get; set; }
     public string PaymentMethod { get; set; } = string.Empty;
@@ -65,7 +66,7 @@ public class CashRegisterSession
     /// <summary>
     /// Starts as "OPEN"; ClosedAt, ClosedByUser and CloseRecordId stay null until set.
     /// </summary>
-    public string Status { get; set; } = "OPEN";
+    public string Status { get; set; } = CashRegisterStatuses.Open;
     public DateTime? ClosedAt { get; set; }
     public string? ClosedByUser { get; set; }
     public long? CloseRecordId { get; set; }

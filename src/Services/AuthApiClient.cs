@@ -154,7 +154,7 @@ public sealed class AuthApiClient : IAuthApiClient
     /// </summary>
     public async Task EndSessionAsync(
         string sessionId,
-        string reason = "APP_CLOSED",
+        string reason = SessionEndReasons.AppClosed,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(sessionId))
@@ -190,7 +190,7 @@ public sealed class AuthApiClient : IAuthApiClient
         try
         {
             using var request = await CreateRequestAsync(HttpMethod.Post, $"{_config.AuthApiBaseUrl}/api/auth/logout", authorized: true, cancellationToken);
-            request.Content = JsonContent.Create(new EndSessionRequest { SessionId = session.SessionId, Reason = "LOGOUT" });
+            request.Content = JsonContent.Create(new EndSessionRequest { SessionId = session.SessionId, Reason = SessionEndReasons.Logout });
             await _httpClient.SendAsync(request, cancellationToken);
         }
         catch

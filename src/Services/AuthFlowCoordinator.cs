@@ -34,7 +34,7 @@ public sealed class AuthFlowCoordinator : IAuthFlowCoordinator
 
     public async Task HandleLoginResponseAsync(Page currentPage, LoginResponseData data)
     {
-        if (data.LoginState == "OTP_REQUIRED" && data.OtpChallenge is not null)
+        if (data.LoginState == LoginStates.OtpRequired && data.OtpChallenge is not null)
         {
             var context = GetRequiredService<AuthFlowContext>();
             context.ChallengeToken = data.OtpChallenge.ChallengeToken;

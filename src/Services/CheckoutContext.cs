@@ -8,7 +8,7 @@ namespace RestaurantPosMAUI.Services;
 public sealed class CheckoutContext
 {
     public long? OpenOrderId { get; set; }
-    public string SaleType { get; set; } = "MOSTRADOR";
+    public string SaleType { get; set; } = SaleTypes.Mostrador;
     public int? TableId { get; set; }
     public string? TableName { get; set; }
     public CartModel[] Items { get; set; } = Array.Empty<CartModel>();
@@ -17,7 +17,7 @@ public sealed class CheckoutContext
     public decimal Total { get; set; }
     public int TaxPercentage { get; set; }
 
-    public bool IsTableOrder => SaleType == "MESA" && TableId is not null;
+    public bool IsTableOrder => SaleType == SaleTypes.Mesa && TableId is not null;
 
     public void SetFromCart(
         string saleType,
@@ -45,7 +45,7 @@ public sealed class CheckoutContext
         OpenOrderId = null;
         TableId = null;
         TableName = null;
-        SaleType = "MOSTRADOR";
+        SaleType = SaleTypes.Mostrador;
         Items = Array.Empty<CartModel>();
         Subtotal = 0;
         TaxAmount = 0;

@@ -217,7 +217,7 @@ public partial class CashierViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(concept))
             return;
 
-        await SaveManualMovementAsync("INGRESO", "INGRESO_MANUAL", concept, amount, "EFECTIVO");
+        await SaveManualMovementAsync(CashMovementTypes.Income, CashMovementCategories.ManualIncome, concept, amount, "EFECTIVO");
     }
 
     [RelayCommand]
@@ -237,7 +237,7 @@ public partial class CashierViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(concept))
             return;
 
-        await SaveManualMovementAsync("EGRESO", "EGRESO_MANUAL", concept, amount, "EFECTIVO");
+        await SaveManualMovementAsync(CashMovementTypes.Expense, CashMovementCategories.ManualExpense, concept, amount, "EFECTIVO");
     }
 
     [RelayCommand]
@@ -255,7 +255,7 @@ public partial class CashierViewModel : ObservableObject
 
         // Withdrawals are stored as an outgoing cash movement with their own category and a fixed
         // concept.
-        await SaveManualMovementAsync("EGRESO", "RETIRO", "Retiro de efectivo", amount, "EFECTIVO");
+        await SaveManualMovementAsync(CashMovementTypes.Expense, CashMovementCategories.Withdrawal, "Retiro de efectivo", amount, "EFECTIVO");
     }
 
     [RelayCommand]

@@ -49,7 +49,7 @@ namespace RestaurantPosMAUI.ViewModels
         /// <summary>
         /// Sale type is compared by exact string: "MOSTRADOR" is the counter and "MESA" is a table.
         /// </summary>
-        [ObservableProperty] private string _selectedSaleType = "MOSTRADOR";
+        [ObservableProperty] private string _selectedSaleType = SaleTypes.Mostrador;
         [ObservableProperty] private RestaurantTableModel? _selectedTable;
 
         [ObservableProperty] private RestaurantTableModel[] _restaurantTables = Array.Empty<RestaurantTableModel>();
@@ -59,14 +59,14 @@ namespace RestaurantPosMAUI.ViewModels
         /// Table mode needs both the "MESA" sale type and a chosen table. The sale type alone is
         /// not enough.
         /// </summary>
-        public bool IsTableOrderMode => SelectedSaleType == "MESA" && SelectedTable != null;
-        public bool IsQuickCheckoutVisible => SelectedSaleType == "MOSTRADOR";
+        public bool IsTableOrderMode => SelectedSaleType == SaleTypes.Mesa && SelectedTable != null;
+        public bool IsQuickCheckoutVisible => SelectedSaleType == SaleTypes.Mostrador;
 
         public string SaleContextTitle =>
-            SelectedSaleType == "MESA" && SelectedTable != null ? SelectedTable.DisplayName : "Mostrador";
+            SelectedSaleType == SaleTypes.Mesa && SelectedTable != null ? SelectedTable.DisplayName : "Mostrador";
 
         public bool ShowSwitchToCounter => IsTableOrderMode;
-        public bool ShowSelectTable => SelectedSaleType == "MOSTRADOR";
+        public bool ShowSelectTable => SelectedSaleType == SaleTypes.Mostrador;
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(ShowTrialBanner))]
@@ -280,7 +280,7 @@ namespace RestaurantPosMAUI.ViewModels
             _suppressTableSelectionLoad = true;
             try
             {
-                SelectedSaleType = "MESA";
+                SelectedSaleType = SaleTypes.Mesa;
                 SelectedTable = table;
                 await LoadOpenOrderForSelectedTableAsync();
             }
@@ -361,7 +361,7 @@ namespace RestaurantPosMAUI.ViewModels
         {
             // Only table orders with an open order id are saved. Counter sales are never persisted
             // here.
-            if (_activeOpenOrderId == null || SelectedSaleType != "MESA")
+            if (_activeOpenOrderId == null || SelectedSaleType != SaleTypes.Mesa)
                 return;
 
             // Saves run one at a time, each with the cart as it is when its turn comes, so an
@@ -369,7 +369,7 @@ namespace RestaurantPosMAUI.ViewModels
             await _persistLock.WaitAsync();
             try
             {
-                if (_activeOpenOrderId is not { } orderId || SelectedSaleType != "MESA")
+                if (_activeOpenOrderId is not { } orderId || SelectedSaleType != SaleTypes.Mesa)
                     return;
                 await _dataBaseService.SyncOpenOrderItemsAsync(
                     orderId,
@@ -404,7 +404,7 @@ namespace RestaurantPosMAUI.ViewModels
 
         private void SchedulePersistOpenOrder()
         {
-            if (_activeOpenOrderId == null || SelectedSaleType != "MESA")
+            if (_activeOpenOrderId == null || SelectedSaleType != SaleTypes.Mesa)
                 return;
             _persistCts?.Cancel();
             _persistCts = null;
@@ -420,7 +420,7 @@ namespace RestaurantPosMAUI.ViewModels
             _activeTableId = null;
             CartItems.Clear();
             SelectedTable = null;
-            SelectedSaleType = "MOSTRADOR";
+            SelectedSaleType = SaleTypes.Mostrador;
             OnPropertyChanged(nameof(IsTableOrderMode));
             OnPropertyChanged(nameof(IsQuickCheckoutVisible));
         }
@@ -433,7 +433,7 @@ namespace RestaurantPosMAUI.ViewModels
 
             // Mantener la orden de mesa abierta; solo cambiar el contexto de venta
             await PersistCurrentTableOrderAsync();
-            SelectedSaleType = "MOSTRADOR";
+            SelectedSaleType = SaleTypes.Mostrador;
             // The table's lines stay in its order; the counter starts with an empty cart.
             CartItems.Clear();
         }
@@ -566,7 +566,7 @@ namespace RestaurantPosMAUI.ViewModels
             OnPropertyChanged(nameof(IsTableOrderMode));
             OnPropertyChanged(nameof(IsQuickCheckoutVisible));
             NotifySaleContextChanged();
-            if (value == "MOSTRADOR")
+            if (value == SaleTypes.Mostrador)
             {
                 _ = PersistCurrentTableOrderAsync();
                 _activeOpenOrderId = null;
@@ -583,7 +583,7 @@ namespace RestaurantPosMAUI.ViewModels
             if (_suppressTableSelectionLoad)
                 return;
 
-            if (SelectedSaleType == "MESA" && value != null)
+            if (SelectedSaleType == SaleTypes.Mesa && value != null)
                 _ = LoadOpenOrderForSelectedTableAsync();
         }
 
@@ -813,7 +813,7 @@ namespace RestaurantPosMAUI.ViewModels
             }
 
             // A table sale cannot go to checkout until a table is chosen.
-            if (SelectedSaleType == "MESA" && SelectedTable is null)
+            if (SelectedSaleType == SaleTypes.Mesa && SelectedTable is null)
             {
                 await ShowToastSafeAsync("Seleccioná el número de mesa.");
                 return;
@@ -848,7 +848,7 @@ namespace RestaurantPosMAUI.ViewModels
         {
             // Only counter sales are paid on the spot. Any other sale type goes through
             // CheckoutPage.
-            if (SelectedSaleType != "MOSTRADOR")
+            if (SelectedSaleType != SaleTypes.Mostrador)
             {
                 await GoToCheckoutAsync();
                 return;

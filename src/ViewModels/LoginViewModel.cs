@@ -205,7 +205,7 @@ public partial class LoginViewModel : ObservableObject
 
             // Checked before the token test because this response carries a challenge instead of a
             // token and would otherwise show as an error.
-            if (data?.LoginState == "OTP_REQUIRED" && data.OtpChallenge is not null)
+            if (data?.LoginState == LoginStates.OtpRequired && data.OtpChallenge is not null)
             {
                 // Credentials are saved before the password field is cleared, since saving reads
                 // Password.
@@ -280,7 +280,7 @@ public partial class LoginViewModel : ObservableObject
     private static bool IsSubscriptionExpiredState(string? loginState)
     {
         // Only these two states block access; any other state falls through to the normal checks.
-        return loginState is "TRIAL_EXPIRED" or "SUBSCRIPTION_EXPIRED";
+        return loginState is LoginStates.TrialExpired or LoginStates.SubscriptionExpired;
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public partial class ManageUsersViewModel : ObservableObject
 
     public ObservableCollection<UserItemModel> Users { get; } = [];
     public ObservableCollection<AuthBranch> BranchOptions { get; } = [];
-    public IReadOnlyList<string> RoleOptions { get; } = ["MOZO", "CAJERO"];
+    public IReadOnlyList<string> RoleOptions { get; } = [UserRoles.Mozo, UserRoles.Cajero];
 
     [ObservableProperty]
     private bool _isLoading;
@@ -51,7 +51,7 @@ public partial class ManageUsersViewModel : ObservableObject
     private string _editPassword = string.Empty;
 
     [ObservableProperty]
-    private string _editRole = "MOZO";
+    private string _editRole = UserRoles.Mozo;
 
     [ObservableProperty]
     private AuthBranch? _editBranch;
@@ -158,7 +158,7 @@ public partial class ManageUsersViewModel : ObservableObject
         EditName = string.Empty;
         EditUsername = string.Empty;
         EditPassword = string.Empty;
-        EditRole = "MOZO";
+        EditRole = UserRoles.Mozo;
         // The Count == 0 guard above keeps First() from throwing; the main branch is preferred
         // when present.
         EditBranch = BranchOptions.FirstOrDefault(b => b.IsMain) ?? BranchOptions.First();
@@ -361,8 +361,8 @@ public partial class ManageUsersViewModel : ObservableObject
     /// </summary>
     public static string RoleLabel(string role) => role switch
     {
-        "CAJERO" => "Cajero",
-        "MOZO" => "Mozo",
+        UserRoles.Cajero => "Cajero",
+        UserRoles.Mozo => "Mozo",
         _ => role
     };
 

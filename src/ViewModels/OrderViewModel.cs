@@ -97,7 +97,7 @@ namespace RestaurantPosMAUI.ViewModels
                 TotalAmountPaid = total,
                 TotalItemsCount = orderItems.Sum(i => i.Quantity),
                 SaleType = saleType,
-                TableId = saleType == "MESA" ? tableId : null,
+                TableId = saleType == SaleTypes.Mesa ? tableId : null,
                 Items = orderItems
             };
 

@@ -2,6 +2,7 @@ using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
+using RestaurantPosMAUI.Controls;
 using RestaurantPosMAUI.Models.Auth;
 using RestaurantPosMAUI.Pages;
 using RestaurantPosMAUI.Services;
@@ -71,7 +72,7 @@ public partial class OtpViewModel : ObservableObject
 
         // Only a trimmed length of at least six is checked here, so empty or short input never
         // reaches the server.
-        if (string.IsNullOrWhiteSpace(Code) || Code.Trim().Length < 6)
+        if (string.IsNullOrWhiteSpace(Code) || Code.Trim().Length < OtpInputView.DigitCount)
         {
             ErrorMessage = "Ingresá el código de 6 dígitos.";
             HasError = true;
@@ -95,7 +96,7 @@ public partial class OtpViewModel : ObservableObject
 
                 // For a reset, a successful call is not enough: the server must also report
                 // PASSWORD_RESET_READY.
-                if (!verifyResetResult.Success || verifyResetResult.Data?.LoginState != "PASSWORD_RESET_READY")
+                if (!verifyResetResult.Success || verifyResetResult.Data?.LoginState != LoginStates.PasswordResetReady)
                 {
                     ErrorMessage = string.IsNullOrWhiteSpace(verifyResetResult.Message)
                         ? "Código incorrecto."
@@ -201,8 +202,8 @@ public partial class OtpViewModel : ObservableObject
 
     private static bool IsSubscriptionExpiredState(string? loginState)
     {
-        return loginState == "TRIAL_EXPIRED"
-            || loginState == "SUBSCRIPTION_EXPIRED";
+        return loginState == LoginStates.TrialExpired
+            || loginState == LoginStates.SubscriptionExpired;
     }
 
     private static Page? GetCurrentPage()

@@ -1,6 +1,7 @@
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using RestaurantPosMAUI.Controls;
 using RestaurantPosMAUI.Models.Auth;
 using RestaurantPosMAUI.Services;
 
@@ -90,7 +91,7 @@ public partial class ResetPasswordViewModel : ObservableObject
         // && binds before ||: a code is only demanded when not yet verified, and must then be
         // non-blank and at least 6 characters.
         if (!_flowContext.PasswordResetOtpVerified && string.IsNullOrWhiteSpace(_flowContext.PendingOtpCode) ||
-            (!_flowContext.PasswordResetOtpVerified && _flowContext.PendingOtpCode.Length < 6))
+            (!_flowContext.PasswordResetOtpVerified && _flowContext.PendingOtpCode.Length < OtpInputView.DigitCount))
         {
             ErrorMessage = "Primero ingresá el código de verificación.";
             HasError = true;

@@ -178,7 +178,7 @@ public partial class TablesViewModel : ObservableObject
         var order = await _dataBaseService.GetOrderByIdAsync(table.OpenOrderId.Value);
         // The order may have been closed since the tables were loaded, so the list is reloaded to
         // show current states.
-        if (order is null || order.Status != "OPEN")
+        if (order is null || order.Status != OrderStatuses.Open)
         {
             await ShowToastSafeAsync("El pedido ya no está abierto.");
             await InitializeAsync();
@@ -285,7 +285,7 @@ public partial class TablesViewModel : ObservableObject
             // The order is read again because it may have been closed elsewhere since the checkout
             // dialog opened. Closing it twice is refused here instead.
             var order = await _dataBaseService.GetOrderByIdAsync(_checkoutOrderId.Value);
-            if (order is null || order.Status != "OPEN")
+            if (order is null || order.Status != OrderStatuses.Open)
             {
                 CheckoutError = "El pedido ya fue cerrado.";
                 HasCheckoutError = true;

@@ -104,16 +104,16 @@ public sealed class AuthUser
     public string RoleDisplay =>
         Role switch
         {
-            "ADMIN" => "Administrador",
-            "CAJERO" => "Cajero",
-            "MOZO" => "Mozo",
+            UserRoles.Admin => "Administrador",
+            UserRoles.Cajero => "Cajero",
+            UserRoles.Mozo => "Mozo",
             _ => Role
         };
     /// <summary>
     /// Exact, case-sensitive match: "mozo" counts as neither role.
     /// </summary>
-    public bool IsMozo => Role == "MOZO";
-    public bool IsAdmin => Role == "ADMIN";
+    public bool IsMozo => Role == UserRoles.Mozo;
+    public bool IsAdmin => Role == UserRoles.Admin;
 }
 
 public sealed class AuthBranch
@@ -159,9 +159,9 @@ public sealed class CompanyUser
     public string RoleDisplay =>
         Role switch
         {
-            "ADMIN" => "Administrador",
-            "CAJERO" => "Cajero",
-            "MOZO" => "Mozo",
+            UserRoles.Admin => "Administrador",
+            UserRoles.Cajero => "Cajero",
+            UserRoles.Mozo => "Mozo",
             _ => Role
         };
 }
@@ -174,7 +174,7 @@ public sealed class CreateCompanyUserRequest
     /// <summary>
     /// Role defaults to "MOZO" when the caller leaves it unset.
     /// </summary>
-    public string Role { get; set; } = "MOZO";
+    public string Role { get; set; } = UserRoles.Mozo;
     public int BranchId { get; set; }
 }
 
@@ -184,7 +184,7 @@ public sealed class UpdateCompanyUserRequest
     /// <summary>
     /// Same "MOZO" default as on create.
     /// </summary>
-    public string Role { get; set; } = "MOZO";
+    public string Role { get; set; } = UserRoles.Mozo;
     public int BranchId { get; set; }
     public string? Password { get; set; }
     public bool Active { get; set; } = true;
@@ -231,7 +231,7 @@ public static class SubscriptionDisplay
     /// </summary>
     public static string? BuildTrialBanner(SubscriptionInfo? info)
     {
-        if (info is null || info.Status != "TRIAL" || !info.TrialActive)
+        if (info is null || info.Status != SubscriptionStatuses.Trial || !info.TrialActive)
             return null;
 
         // Negative counts read as "today". Values 3 to 5 get the countdown wording, and 6 or more
