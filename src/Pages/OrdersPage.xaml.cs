@@ -20,13 +20,13 @@ public partial class OrdersPage : ContentPage
 {
     private readonly OrderViewModel _ordersViewModel;
 
-    public OrdersPage(OrderViewModel ordersVireModel)
+    public OrdersPage(OrderViewModel ordersViewModel)
     {
         InitializeComponent();
         // The rows are built in code, bound to the Order and OrderItem names.
-        OrdersCollectionView.ItemTemplate = new DataTemplate(new mi { root = this }.LoadDataTemplate);
+        OrdersCollectionView.ItemTemplate = new DataTemplate(new OrderRowTemplate { root = this }.LoadDataTemplate);
         OrderItemsCollectionView.ItemTemplate = new DataTemplate(new OrderItemTemplateBuilder { root = this }.LoadDataTemplate);
-        _ordersViewModel = ordersVireModel;
+        _ordersViewModel = ordersViewModel;
         this.BindingContext = _ordersViewModel;
     }
 
@@ -40,16 +40,16 @@ public partial class OrdersPage : ContentPage
     private void OnToggleMenuClicked(object sender, EventArgs e)
     {
         // Does nothing unless the current shell is an AppShell.
-        if (Shell.Current is AppShell app)
+        if (Shell.Current is AppShell shell)
         {
-            app.ToggleFlyout();
+            shell.ToggleFlyout();
         }
     }
 }
 
 public partial class OrdersPage : global::Microsoft.Maui.Controls.ContentPage
 {
-    private sealed partial class mi
+    private sealed partial class OrderRowTemplate
     {
         /// <summary>The page whose resources come before the application's.</summary>
         internal OrdersPage? root;
@@ -61,81 +61,80 @@ public partial class OrdersPage : global::Microsoft.Maui.Controls.ContentPage
         internal object LoadDataTemplate()
         {
             var nameScope = new global::Microsoft.Maui.Controls.Internals.NameScope();
-            var root = new global::Microsoft.Maui.Controls.Border() {};
+            var rowBorder = new global::Microsoft.Maui.Controls.Border() {};
             // Each row gets its own name scope, so names registered inside one row never clash
             // with names in another row.
-            global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(root, nameScope);
-            var result = root;
+            global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(rowBorder, nameScope);
             // FindResource throws KeyNotFoundException when a key is missing, so every
             // resource key used in this row must exist in the page or application resources.
-            root.SetValue(global::Microsoft.Maui.Controls.Border.StrokeProperty, FindResource("BorderColor"));
-            root.SetValue(global::Microsoft.Maui.Controls.Border.StrokeThicknessProperty, 1d);
-            root.SetValue(global::Microsoft.Maui.Controls.Border.PaddingProperty, new Thickness(16, 12));
-            root.SetValue(global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Colors.Transparent);
+            rowBorder.SetValue(global::Microsoft.Maui.Controls.Border.StrokeProperty, FindResource("BorderColor"));
+            rowBorder.SetValue(global::Microsoft.Maui.Controls.Border.StrokeThicknessProperty, 1d);
+            rowBorder.SetValue(global::Microsoft.Maui.Controls.Border.PaddingProperty, new Thickness(16, 12));
+            rowBorder.SetValue(global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Colors.Transparent);
             // Star widths add up to 6.1. After the five 4-unit gaps (20 in total) are taken
             // out, the date column gets 1.4/6.1, about 23% of what is left, and the item-count
             // column gets 0.8/6.1, about 13%.
-            var __Grid = new global::Microsoft.Maui.Controls.Grid() {ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(new GridLength(0.9, GridUnitType.Star)), new ColumnDefinition(new GridLength(1.4, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)), new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)) }, ColumnSpacing = 4};
-            var __Label = new global::Microsoft.Maui.Controls.Label() {};
-            __Label.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 0);
+            var rowGrid = new global::Microsoft.Maui.Controls.Grid() {ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(new GridLength(0.9, GridUnitType.Star)), new ColumnDefinition(new GridLength(1.4, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)), new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)), new ColumnDefinition(new GridLength(1, GridUnitType.Star)) }, ColumnSpacing = 4};
+            var idLabel = new global::Microsoft.Maui.Controls.Label() {};
+            idLabel.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 0);
             // The "#{0}" format turns an Id of 42 into "#42".
-            __Label.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.Id), stringFormat: "#{0}"));
-            __Label.SetValue(global::Microsoft.Maui.Controls.Label.FontFamilyProperty, "PoppinsBold");
-            __Label.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
-            __Label.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
-            __Label.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
-            __Grid.Children.Add(__Label);
-            var __Label1 = new global::Microsoft.Maui.Controls.Label() {};
-            __Label1.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 1);
+            idLabel.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.Id), stringFormat: "#{0}"));
+            idLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontFamilyProperty, "PoppinsBold");
+            idLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            idLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
+            idLabel.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            rowGrid.Children.Add(idLabel);
+            var dateLabel = new global::Microsoft.Maui.Controls.Label() {};
+            dateLabel.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 1);
             // This custom date pattern takes its month abbreviation from the current culture.
-            __Label1.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.OrderDate), stringFormat: "{0:dd MMM yyyy HH:mm}"));
-            __Label1.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
-            __Label1.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("SecondaryText"));
-            __Label1.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
-            __Grid.Children.Add(__Label1);
-            var __Label2 = new global::Microsoft.Maui.Controls.Label() {};
-            __Label2.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 2);
+            dateLabel.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.OrderDate), stringFormat: "{0:dd MMM yyyy HH:mm}"));
+            dateLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            dateLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("SecondaryText"));
+            dateLabel.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            rowGrid.Children.Add(dateLabel);
+            var totalLabel = new global::Microsoft.Maui.Controls.Label() {};
+            totalLabel.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 2);
             // The resource is cast to IValueConverter, so a "PesoCurrency" entry of any other
             // type fails with InvalidCastException when the row is built.
-            __Label2.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.TotalAmountPaid), converter: (IValueConverter)FindResource("PesoCurrency")));
-            __Label2.SetValue(global::Microsoft.Maui.Controls.Label.FontFamilyProperty, "PoppinsBold");
-            __Label2.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
-            __Label2.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("Primary"));
-            __Label2.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
-            __Grid.Children.Add(__Label2);
-            var __Label3 = new global::Microsoft.Maui.Controls.Label() {};
-            __Label3.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 3);
-            __Label3.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.PaymentMode)));
-            __Label3.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
-            __Label3.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
-            __Label3.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
-            __Grid.Children.Add(__Label3);
-            var __Label4 = new global::Microsoft.Maui.Controls.Label() {};
-            __Label4.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 4);
-            __Label4.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.TotalItemsCount)));
-            __Label4.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
-            __Label4.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
-            __Label4.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
-            __Grid.Children.Add(__Label4);
-            var __Button = new global::Microsoft.Maui.Controls.Button() {};
-            __Button.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 5);
-            __Button.SetValue(global::Microsoft.Maui.Controls.Button.TextProperty, "Ver");
-            __Button.SetValue(global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, FindResource("Secondary"));
-            __Button.SetValue(global::Microsoft.Maui.Controls.Button.TextColorProperty, Colors.White);
-            __Button.SetValue(global::Microsoft.Maui.Controls.Button.FontFamilyProperty, "PoppinsBold");
-            __Button.SetValue(global::Microsoft.Maui.Controls.Button.FontSizeProperty, 12d);
-            __Button.SetValue(global::Microsoft.Maui.Controls.Button.CornerRadiusProperty, 10);
-            __Button.SetValue(global::Microsoft.Maui.Controls.VisualElement.HeightRequestProperty, 36d);
-            __Button.SetValue(global::Microsoft.Maui.Controls.Button.PaddingProperty, new Thickness(10, 0));
+            totalLabel.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.TotalAmountPaid), converter: (IValueConverter)FindResource("PesoCurrency")));
+            totalLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontFamilyProperty, "PoppinsBold");
+            totalLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            totalLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("Primary"));
+            totalLabel.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            rowGrid.Children.Add(totalLabel);
+            var paymentModeLabel = new global::Microsoft.Maui.Controls.Label() {};
+            paymentModeLabel.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 3);
+            paymentModeLabel.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.PaymentMode)));
+            paymentModeLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            paymentModeLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
+            paymentModeLabel.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            rowGrid.Children.Add(paymentModeLabel);
+            var itemCountLabel = new global::Microsoft.Maui.Controls.Label() {};
+            itemCountLabel.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 4);
+            itemCountLabel.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty, new Binding(nameof(Order.TotalItemsCount)));
+            itemCountLabel.SetValue(global::Microsoft.Maui.Controls.Label.FontSizeProperty, 13d);
+            itemCountLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextColorProperty, FindResource("PrimaryText"));
+            itemCountLabel.SetValue(global::Microsoft.Maui.Controls.View.VerticalOptionsProperty, global::Microsoft.Maui.Controls.LayoutOptions.Center);
+            rowGrid.Children.Add(itemCountLabel);
+            var viewButton = new global::Microsoft.Maui.Controls.Button() {};
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Grid.ColumnProperty, 5);
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Button.TextProperty, "Ver");
+            viewButton.SetValue(global::Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, FindResource("Secondary"));
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Button.TextColorProperty, Colors.White);
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Button.FontFamilyProperty, "PoppinsBold");
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Button.FontSizeProperty, 12d);
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Button.CornerRadiusProperty, 10);
+            viewButton.SetValue(global::Microsoft.Maui.Controls.VisualElement.HeightRequestProperty, 36d);
+            viewButton.SetValue(global::Microsoft.Maui.Controls.Button.PaddingProperty, new Thickness(10, 0));
             // The row's own BindingContext is an Order, so the command is looked up on the
             // nearest ancestor whose BindingContext is an OrderViewModel. If no such ancestor
             // exists, the binding stays unset and the button does nothing.
-            __Button.SetBinding(global::Microsoft.Maui.Controls.Button.CommandProperty, new Binding("SelectOrderCommand", source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(OrderViewModel))));
+            viewButton.SetBinding(global::Microsoft.Maui.Controls.Button.CommandProperty, new Binding("SelectOrderCommand", source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestorBindingContext, typeof(OrderViewModel))));
             // "." passes the whole Order of this row to SelectOrderCommand.
-            __Button.SetBinding(global::Microsoft.Maui.Controls.Button.CommandParameterProperty, new Binding("."));
-            __Grid.Children.Add(__Button);
-            root.SetValue(global::Microsoft.Maui.Controls.Border.ContentProperty, __Grid);
-            return result;
+            viewButton.SetBinding(global::Microsoft.Maui.Controls.Button.CommandParameterProperty, new Binding("."));
+            rowGrid.Children.Add(viewButton);
+            rowBorder.SetValue(global::Microsoft.Maui.Controls.Border.ContentProperty, rowGrid);
+            return rowBorder;
         }
 
         /// <summary>
@@ -172,7 +171,7 @@ public partial class OrdersPage : ContentPage
         /// </summary>
         internal object LoadDataTemplate()
         {
-            var storeShape = new RoundRectangle { CornerRadius = new CornerRadius(14.0) };
+            var cardShape = new RoundRectangle { CornerRadius = new CornerRadius(14.0) };
             var rootBorder = new Border
             {
                 Margin = new Thickness(0.0, 0.0, 0.0, 8.0),
@@ -183,11 +182,11 @@ public partial class OrdersPage : ContentPage
             rootBorder.SetValue(VisualElement.BackgroundColorProperty, GetResource("PageBackground"));
             rootBorder.SetValue(Border.StrokeProperty, GetResource("BorderColor"));
             rootBorder.StrokeThickness = 1.0;
-            rootBorder.StrokeShape = storeShape;
+            rootBorder.StrokeShape = cardShape;
 
             // The fixed 48 column matches the image box, Auto keeps the amount at full width,
             // and the name takes whatever space is left.
-            var root = new Grid
+            var cardGrid = new Grid
             {
                 ColumnDefinitions =
                 {
@@ -198,7 +197,7 @@ public partial class OrdersPage : ContentPage
                 ColumnSpacing = 10.0
             };
 
-            var cardShape = new RoundRectangle { CornerRadius = new CornerRadius(10.0) };
+            var imageShape = new RoundRectangle { CornerRadius = new CornerRadius(10.0) };
             var imgBorder = new Border
             {
                 HeightRequest = 48.0,
@@ -207,7 +206,7 @@ public partial class OrdersPage : ContentPage
             Grid.SetColumn(imgBorder, 0);
             imgBorder.SetValue(VisualElement.BackgroundColorProperty, GetResource("CardBackground"));
             imgBorder.StrokeThickness = 0.0;
-            imgBorder.StrokeShape = cardShape;
+            imgBorder.StrokeShape = imageShape;
 
             // AspectFill scales the picture past its bounds to fill them, so the grid clips
             // the overflow to the 48 by 48 box.
@@ -221,7 +220,7 @@ public partial class OrdersPage : ContentPage
             imageIcon.SetBinding(Image.SourceProperty, new Binding("Icon"));
             imgContainer.Children.Add(imageIcon);
             imgBorder.Content = imgContainer;
-            root.Children.Add(imgBorder);
+            cardGrid.Children.Add(imgBorder);
 
             var stackInfo = new VerticalStackLayout
             {
@@ -246,7 +245,7 @@ public partial class OrdersPage : ContentPage
             labelQty.SetBinding(Label.TextProperty, new Binding("Quantity", stringFormat: "x{0}"));
             labelQty.SetValue(Label.TextColorProperty, GetResource("SecondaryText"));
             stackInfo.Children.Add(labelQty);
-            root.Children.Add(stackInfo);
+            cardGrid.Children.Add(stackInfo);
 
             var labelAmount = new Label();
             Grid.SetColumn(labelAmount, 2);
@@ -257,9 +256,9 @@ public partial class OrdersPage : ContentPage
             labelAmount.FontSize = 13.0;
             labelAmount.SetValue(Label.TextColorProperty, GetResource("Primary"));
             labelAmount.VerticalOptions = LayoutOptions.Center;
-            root.Children.Add(labelAmount);
+            cardGrid.Children.Add(labelAmount);
 
-            rootBorder.Content = root;
+            rootBorder.Content = cardGrid;
 
             return rootBorder;
         }

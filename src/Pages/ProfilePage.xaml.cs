@@ -19,9 +19,9 @@ public partial class ProfilePage : ContentPage
     public ProfilePage()
     {
         InitializeComponent();
-        PrimaryPrinterEntry.SelectedIndexChanged += OnPrimaryPrinterSelectedIndexChanged;
+        PrimaryPrinterPicker.SelectedIndexChanged += OnPrimaryPrinterSelectedIndexChanged;
         DevicesButton.Clicked += OnDevicesClicked;
-        TicketPrintersView.ItemTemplate = new DataTemplate(new PrinterBindings { root = this }.LoadDataTemplate);
+        TicketPrintersView.ItemTemplate = new DataTemplate(new PrinterCardTemplate { root = this }.LoadDataTemplate);
         TicketPrintersEditView.ItemTemplate = CreatePrinterTemplate();
         VersionLabel.Text = $"Versión {AppVersionInfo.Current} ({AppVersionInfo.Build})";
 
@@ -61,7 +61,7 @@ public partial class ProfilePage : ContentPage
     {
         // An index of -1 means nothing is selected, which leaves the primary flags and saved
         // printers unchanged.
-        if (PrimaryPrinterEntry.SelectedIndex < 0)
+        if (PrimaryPrinterPicker.SelectedIndex < 0)
             return;
 
         if (BindingContext is not ProfileViewModel viewModel)
@@ -69,7 +69,7 @@ public partial class ProfilePage : ContentPage
 
         // The picker's index is used to look up TicketPrinters, so the picker must list the
         // printers in the same order.
-        var selectedPrinter = viewModel.TicketPrinters[PrimaryPrinterEntry.SelectedIndex];
+        var selectedPrinter = viewModel.TicketPrinters[PrimaryPrinterPicker.SelectedIndex];
         foreach (var printer in viewModel.TicketPrinters)
         {
             // Comparing by reference keeps exactly one printer primary, even if two printers
@@ -83,7 +83,7 @@ public partial class ProfilePage : ContentPage
 
 public partial class ProfilePage : ContentPage
 {
-    private sealed partial class PrinterBindings
+    private sealed partial class PrinterCardTemplate
     {
         internal ProfilePage root = null!;
 

@@ -39,10 +39,10 @@ public partial class TablesPage : ContentPage
 	private Label PrintStatusLabel;
 	private Button RetryPrintButton;
 	private Button CloseTicketPreviewButton;
-	private HorizontalStackLayout SelectCashPaymentButton;
-	private HorizontalStackLayout SelectCardPaymentButton;
-	private Label SelectedPaymentLabel1;
-	private Label SelectedPaymentLabel2;
+	private HorizontalStackLayout CashSelectedPaymentRow;
+	private HorizontalStackLayout CardSelectedPaymentRow;
+	private Label CashSelectedPaymentLabel;
+	private Label CardSelectedPaymentLabel;
 #nullable restore
 
 	[MemberNotNull(nameof(TablesPageRoot))]
@@ -169,7 +169,7 @@ public partial class TablesPage : ContentPage
 		tablesView.SetBinding(ItemsView.ItemsSourceProperty, nameof(TablesViewModel.Tables));
 
 		var tablesTemplate = new DataTemplate();
-		tablesTemplate.LoadTemplate = new TablesPageTemplate
+		tablesTemplate.LoadTemplate = new TableCardTemplate
 		{
 			_scope0 = nameScope,
 			_scope1 = nameScope,
@@ -1056,13 +1056,13 @@ public partial class TablesPage : ContentPage
 			},
 			ColumnSpacing = 10,
 		};
-		SelectedPaymentLabel1 = new Label { FontSize = 12 };
-		SelectCashPaymentButton = new HorizontalStackLayout { Children = { SelectedPaymentLabel1 } };
-		selectedPaymentGrid.Children.Add(SelectCashPaymentButton);
-		SelectedPaymentLabel2 = new Label { FontSize = 12 };
-		SelectCardPaymentButton = new HorizontalStackLayout { Children = { SelectedPaymentLabel2 } };
-		Grid.SetColumn(SelectCardPaymentButton, 1);
-		selectedPaymentGrid.Children.Add(SelectCardPaymentButton);
+		CashSelectedPaymentLabel = new Label { FontSize = 12 };
+		CashSelectedPaymentRow = new HorizontalStackLayout { Children = { CashSelectedPaymentLabel } };
+		selectedPaymentGrid.Children.Add(CashSelectedPaymentRow);
+		CardSelectedPaymentLabel = new Label { FontSize = 12 };
+		CardSelectedPaymentRow = new HorizontalStackLayout { Children = { CardSelectedPaymentLabel } };
+		Grid.SetColumn(CardSelectedPaymentRow, 1);
+		selectedPaymentGrid.Children.Add(CardSelectedPaymentRow);
 		checkoutBody.Children.Add(selectedPaymentGrid);
 
 		var cashPanel = new VerticalStackLayout
@@ -1384,7 +1384,7 @@ public partial class TablesPage : ContentPage
 	}
 #nullable restore
 
-	private sealed partial class TablesPageTemplate : ItemTemplateValues
+	private sealed partial class TableCardTemplate : ItemTemplateValues
 	{
 	}
 
@@ -1419,11 +1419,11 @@ public partial class TablesPage : ContentPage
         CashPaymentButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.SelectCashPaymentCommand);
         // TwoWay on both payment groups lets a radio choice write SelectedPaymentMethod back,
         // which keeps both labels and the cash panel in step.
-        SelectCashPaymentButton.SetBinding(RadioButtonGroup.SelectedValueProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod, BindingMode.TwoWay);
-        SelectedPaymentLabel1.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod);
+        CashSelectedPaymentRow.SetBinding(RadioButtonGroup.SelectedValueProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod, BindingMode.TwoWay);
+        CashSelectedPaymentLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod);
         CardPaymentButton.SetBinding(Button.CommandProperty, static (TablesViewModel vm) => (ICommand)vm.SelectCardPaymentCommand);
-        SelectCardPaymentButton.SetBinding(RadioButtonGroup.SelectedValueProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod, BindingMode.TwoWay);
-        SelectedPaymentLabel2.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod);
+        CardSelectedPaymentRow.SetBinding(RadioButtonGroup.SelectedValueProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod, BindingMode.TwoWay);
+        CardSelectedPaymentLabel.SetBinding(Label.TextProperty, static (TablesViewModel vm) => vm.SelectedPaymentMethod);
         CashPaymentPanel.SetBinding(VisualElement.IsVisibleProperty, static (TablesViewModel vm) => vm.IsCashPayment);
         // TwoWay so the typed amount reaches CashReceivedText; the entry shows the raw text.
         CashReceivedEntry.SetBinding(Entry.TextProperty, static (TablesViewModel vm) => vm.CashReceivedText, BindingMode.TwoWay);
@@ -1456,16 +1456,16 @@ public partial class TablesPage : ContentPage
     private void OnToggleMenuClicked(object? sender, EventArgs e)
     {
         // Does nothing unless the current shell is an AppShell.
-        if (Shell.Current is AppShell app)
+        if (Shell.Current is AppShell shell)
         {
-            app.ToggleFlyout();
+            shell.ToggleFlyout();
         }
     }
 }
 
 public partial class TablesPage : ContentPage
 {
-    private sealed partial class TablesPageTemplate
+    private sealed partial class TableCardTemplate
     {
         /// <summary>
         /// Builds one table card. The plain bindings here (Number, Name, IsOccupied, StatusLabel,

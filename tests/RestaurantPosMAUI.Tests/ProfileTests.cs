@@ -176,7 +176,7 @@ public class ProfileTests
         var editor = Card(Current(app), reopened.TicketPrinters[0], "TicketPrintersEditView");
         Assert.Equal(["Caja principal", "PRINTER-001", "Caja"], editor.GetVisualTreeDescendants().OfType<Entry>().Select(e => e.Text));
 
-        Current(app).FindByName<Picker>("PrimaryPrinterEntry").SelectedIndex = 0;
+        Current(app).FindByName<Picker>("PrimaryPrinterPicker").SelectedIndex = 0;
         await app.WaitUntilAsync(() => app.Get<IConfiguredPrinterStore>().GetDefaultTicketPrinter()?.Code == "PRINTER-001");
         Assert.Equal([true, false], reopened.TicketPrinters.Select(p => p.IsDefault));
         Assert.Equal("Caja", app.Get<IPrinterSettingsStore>().Load().PrinterTicket80mm);
