@@ -187,9 +187,8 @@ public partial class CashierViewModel : ObservableObject
             // The reload replaces the bound movement collection, so it runs on the main thread.
             await MainThread.InvokeOnMainThreadAsync(InitializeAsync);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             await ShowToastSafeAsync("Ocurrió un error al abrir la caja.");
         }
         finally
@@ -344,22 +343,21 @@ public partial class CashierViewModel : ObservableObject
                 ? countedCash.Value - expectedCash
                 : 0m;
 
-            var variance = countedCash.HasValue
+            var closeMessage = countedCash.HasValue
                 ? $"Caja cerrada. {pendingCount} movimiento(s) liquidado(s). Diferencia: ${diff:N0}"
                 : $"Caja cerrada. {pendingCount} movimiento(s) liquidado(s).";
 
             await ShowToastSafeAsync(
                 syncOk
-                    ? variance
-                    : $"{variance} Sync: {syncMessage}");
+                    ? closeMessage
+                    : $"{closeMessage} Sync: {syncMessage}");
 
             // Siguiente operación: resumen vacío + historial actualizado.
             await MainThread.InvokeOnMainThreadAsync(InitializeAsync);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // El movimiento de cierre ya puede estar guardado en SQLite aunque el frame de popup falle.
-            _ = ex;
             await ShowToastSafeAsync("Ocurrió un error al cerrar la caja. El movimiento pudo haberse guardado parcialmente.");
         }
         finally
@@ -479,9 +477,8 @@ public partial class CashierViewModel : ObservableObject
 
             await MainThread.InvokeOnMainThreadAsync(async () => await toast.Show());
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             // If the toast fails, a plain alert is tried. If that fails too, the error is
             // swallowed.
             try

@@ -357,12 +357,12 @@ public partial class CheckoutViewModel : ObservableObject
 
         // Printing starts after the preview opens, so the ticket is visible whatever the print
         // result is.
-        var (printOk, printError, printerName) = await _ticketService.PrintTicketAsync(ticket);
+        var (printOk, printError, printerCode) = await _ticketService.PrintTicketAsync(ticket);
         if (printOk)
         {
-            PrintStatusMessage = printerName is null
+            PrintStatusMessage = printerCode is null
                 ? "Ticket enviado a la impresora."
-                : $"Ticket enviado a {printerName}.";
+                : $"Ticket enviado a {printerCode}.";
         }
         else
         {
@@ -391,12 +391,12 @@ public partial class CheckoutViewModel : ObservableObject
             return;
         }
 
-        var (printOk, printError, printerName) = await _ticketService.PrintTicketAsync(ticket);
+        var (printOk, printError, printerCode) = await _ticketService.PrintTicketAsync(ticket);
         if (printOk)
         {
-            PrintStatusMessage = printerName is null
+            PrintStatusMessage = printerCode is null
                 ? "Ticket reenviado a la impresora."
-                : $"Ticket reenviado a {printerName}.";
+                : $"Ticket reenviado a {printerCode}.";
             PrintFailed = false;
         }
         else

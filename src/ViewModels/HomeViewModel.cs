@@ -252,8 +252,7 @@ namespace RestaurantPosMAUI.ViewModels
             SelectedCategory = allCategory;
 
             // Catálogo completo
-            var all = await _dataBaseService.GetAllMenuItemsAsync();
-            _allItems = all;
+            _allItems = await _dataBaseService.GetAllMenuItemsAsync();
             _categoryItems = _allItems;
 
             var tables = await _dataBaseService.GetRestaurantTablesAsync();
@@ -482,15 +481,15 @@ namespace RestaurantPosMAUI.ViewModels
                 return;
             }
 
-            Data.MenuItem[] filtered;
+            Data.MenuItem[] categoryItems;
 
             // Id 0 reuses the cached catalog. Other ids query the database for that category.
             if (SelectedCategory.Id == 0)
-                filtered = _allItems;
+                categoryItems = _allItems;
             else
-                filtered = await _dataBaseService.GetMenuItemsByCategoryAsync(SelectedCategory.Id);
+                categoryItems = await _dataBaseService.GetMenuItemsByCategoryAsync(SelectedCategory.Id);
 
-            _categoryItems = filtered;
+            _categoryItems = categoryItems;
             CurrentPage = 1;
             ApplySearchFilter();
         }
@@ -662,7 +661,7 @@ namespace RestaurantPosMAUI.ViewModels
         [RelayCommand]
         private Task AddToCartAsync(Data.MenuItem menuItem) => AddProductToCartAsync(menuItem);
 
-        // ?? Agregar Producto al Carrito ???????????????????????????????
+        // Agregar Producto al Carrito
         public async Task AddProductToCartAsync(Data.MenuItem menuItem)
         {
             if (menuItem is null) return;
@@ -701,27 +700,25 @@ namespace RestaurantPosMAUI.ViewModels
             var existing = CartItems.FirstOrDefault(c => c.itemID == menuItem.Id);
             if (existing is null)
             {
-                Debug.WriteLine("?? New Item added");
-                // The catalog price is converted to decimal so cart sums and tax stay in decimal
-                // arithmetic.
+                Debug.WriteLine("New Item added");
                 CartItems.Add(new CartModel
                 {
                     itemID = menuItem.Id,
                     Icon = menuItem.DisplayImage,
                     HasProductImage = menuItem.HasProductImage,
                     Name = menuItem.Name,
-                    Price = (decimal)menuItem.Price,
+                    Price = menuItem.Price,
                     Quantity = 1
                 });
             }
             else
             {
-                Debug.WriteLine("?? Existing increased by 1");
+                Debug.WriteLine("Existing increased by 1");
                 existing.Quantity++;
             }
         }
 
-        // ?? Incrementar Cantidad ??????????????????????????????????????
+        // Incrementar Cantidad
         [RelayCommand]
         private void IncreaseQuantity(CartModel cartItem)
         {
@@ -730,7 +727,7 @@ namespace RestaurantPosMAUI.ViewModels
             SchedulePersistOpenOrder();
         }
 
-        // ?? Decrementar Cantidad ??????????????????????????????????????
+        // Decrementar Cantidad
         [RelayCommand]
         private void DecreaseQuantity(CartModel cartItem)
         {
@@ -769,7 +766,7 @@ namespace RestaurantPosMAUI.ViewModels
         }
 
         [RelayCommand]
-        private async Task TaxPercentageclickAsync()
+        private async Task EditTaxPercentageAsync()
         {
             var result = await Shell.Current.DisplayPromptAsync(
                 title: "Impuesto",

@@ -212,10 +212,10 @@ public partial class LoginViewModel : ObservableObject
                 await PersistCredentialsAsync();
                 Password = string.Empty;
 
-                var page2 = GetCurrentPage();
-                if (page2 is not null)
+                var currentPage = GetCurrentPage();
+                if (currentPage is not null)
                 {
-                    await _authFlowCoordinator.HandleLoginResponseAsync(page2, data);
+                    await _authFlowCoordinator.HandleLoginResponseAsync(currentPage, data);
                 }
 
                 return;

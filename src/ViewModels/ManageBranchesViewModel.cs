@@ -177,15 +177,15 @@ public partial class ManageBranchesViewModel : ObservableObject
                     IsMain = EditIsMain,
                 };
 
-                var (ok, _, errorMessage) = await _posApiClient.CreateBranchAsync(request);
+                var (ok, _, message) = await _posApiClient.CreateBranchAsync(request);
                 if (!ok)
                 {
-                    await Shell.Current.DisplayAlert("Error", errorMessage, "Ok");
+                    await Shell.Current.DisplayAlert("Error", message, "Ok");
                     return;
                 }
 
                 // On success the message element of the result is shown as the notification.
-                await ShowToastAsync(errorMessage);
+                await ShowToastAsync(message);
             }
             else
             {
@@ -198,14 +198,14 @@ public partial class ManageBranchesViewModel : ObservableObject
                     Active = EditActive,
                 };
 
-                var (ok, _, errorMessage) = await _posApiClient.UpdateBranchAsync(_editingId, request);
+                var (ok, _, message) = await _posApiClient.UpdateBranchAsync(_editingId, request);
                 if (!ok)
                 {
-                    await Shell.Current.DisplayAlert("Error", errorMessage, "Ok");
+                    await Shell.Current.DisplayAlert("Error", message, "Ok");
                     return;
                 }
 
-                await ShowToastAsync(errorMessage);
+                await ShowToastAsync(message);
             }
 
             IsEditing = false;
@@ -244,7 +244,6 @@ public partial class ManageBranchesViewModel : ObservableObject
         IsSaving = true;
         try
         {
-            var requestActive = !branch.Active;
             // The update sends the whole record, so the current values are copied and only Active
             // is flipped.
             var request = new UpdateBranchRequest
@@ -253,7 +252,7 @@ public partial class ManageBranchesViewModel : ObservableObject
                 Address = branch.Address,
                 Phone = branch.Phone,
                 IsMain = branch.IsMain,
-                Active = requestActive,
+                Active = !branch.Active,
             };
 
             var (ok, _, errorMessage) = await _posApiClient.UpdateBranchAsync(branch.Id, request);

@@ -108,10 +108,10 @@ namespace RestaurantPosMAUI.ViewModels
                 taxAmount,
                 taxPercentage);
 
-            // A non-empty second item is an error message. The sale is treated as not saved.
-            if (!string.IsNullOrEmpty(result.Item2))
+            // A non-empty Error is an error message. The sale is treated as not saved.
+            if (!string.IsNullOrEmpty(result.Error))
             {
-                await ShowToastSafeAsync(result.Item2);
+                await ShowToastSafeAsync(result.Error);
                 return false;
             }
 
@@ -267,12 +267,12 @@ namespace RestaurantPosMAUI.ViewModels
             PrintFailed = false;
             IsTicketPreviewOpen = true;
 
-            var (success, error, printerLabel) = await _ticketService.PrintTicketAsync(ticket);
+            var (success, error, printerCode) = await _ticketService.PrintTicketAsync(ticket);
             if (success)
             {
-                PrintStatusMessage = printerLabel is null
+                PrintStatusMessage = printerCode is null
                     ? "Ticket reenviado a la impresora."
-                    : $"Ticket reenviado a {printerLabel}.";
+                    : $"Ticket reenviado a {printerCode}.";
                 PrintFailed = false;
             }
             else
@@ -291,12 +291,12 @@ namespace RestaurantPosMAUI.ViewModels
             if (_lastTicket is null)
                 return;
 
-            var (success, error, printerLabel) = await _ticketService.PrintTicketAsync(_lastTicket);
+            var (success, error, printerCode) = await _ticketService.PrintTicketAsync(_lastTicket);
             if (success)
             {
-                PrintStatusMessage = printerLabel is null
+                PrintStatusMessage = printerCode is null
                     ? "Ticket reenviado a la impresora."
-                    : $"Ticket reenviado a {printerLabel}.";
+                    : $"Ticket reenviado a {printerCode}.";
                 PrintFailed = false;
                 return;
             }

@@ -113,8 +113,7 @@ public partial class ProfileViewModel : ObservableObject
 
             // ToArray runs inside Task.Run so the printer enumeration happens on the background
             // thread and not lazily on the UI thread.
-            var printers = await Task.Run(() => _printerService.GetInstalledPrinters().ToArray());
-            AvailablePrinters = printers;
+            AvailablePrinters = await Task.Run(() => _printerService.GetInstalledPrinters().ToArray());
 
             var settings = _printerSettingsStore.Load();
             SelectedPrinterA4 = ResolveSelection(settings.PrinterA4, AvailablePrinters);

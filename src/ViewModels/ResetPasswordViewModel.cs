@@ -54,8 +54,7 @@ public partial class ResetPasswordViewModel : ObservableObject
         HasError = false;
         // When the view supplies ReadPasswords, its values overwrite the bound properties;
         // otherwise the bound values are kept.
-        var get = ReadPasswords;
-        (NewPassword, ConfirmPassword) = get?.Invoke() ?? (NewPassword, ConfirmPassword);
+        (NewPassword, ConfirmPassword) = ReadPasswords?.Invoke() ?? (NewPassword, ConfirmPassword);
 
         if (string.IsNullOrWhiteSpace(NewPassword) || string.IsNullOrWhiteSpace(ConfirmPassword))
         {

@@ -141,9 +141,9 @@ public class SalesTests
         Assert.Equal((12100m, 1210m, 13310m), (home.Subtotal, home.TaxAmount, home.Total));
         Assert.Contains("$ 2.600", Texts(app.Shell!.CurrentPage));
         app.Answer("150", "21");
-        await home.TaxPercentageclickCommand.ExecuteAsync(null);
+        await home.EditTaxPercentageCommand.ExecuteAsync(null);
         Assert.Equal(("El impuesto no puede ser mayor a 100.", 10), (app.Toasts[^1], home.TaxPercentage));
-        await home.TaxPercentageclickCommand.ExecuteAsync(null);
+        await home.EditTaxPercentageCommand.ExecuteAsync(null);
         Assert.Equal(14641m, home.Total);
 
         await home.PlaceOrderCashCommand.ExecuteAsync(null);
