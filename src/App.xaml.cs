@@ -271,15 +271,15 @@ public partial class App : Application
         var window = new Window(navPage)
         {
             Title = "NormeRio SISTEMAS — Iniciar sesión",
-            Width = 920,
-            Height = 620,
-            MinimumWidth = 920,
-            MinimumHeight = 620,
-            MaximumWidth = 920,
-            MaximumHeight = 620
+            Width = WindowChrome.LoginWidth,
+            Height = WindowChrome.LoginHeight,
+            MinimumWidth = WindowChrome.LoginWidth,
+            MinimumHeight = WindowChrome.LoginHeight,
+            MaximumWidth = WindowChrome.LoginWidth,
+            MaximumHeight = WindowChrome.LoginHeight
         };
 
-        WindowChrome.CenterMauiWindow(window, 920, 620);
+        WindowChrome.CenterMauiWindow(window, WindowChrome.LoginWidth, WindowChrome.LoginHeight);
         WindowChrome.ApplyLoginStyle(window);
 
         return window;
@@ -309,13 +309,13 @@ public partial class App : Application
         var window = new Window(shell)
         {
             Title = "NormeRio SISTEMAS",
-            Width = 1280,
-            Height = 760,
+            Width = WindowChrome.PosWidth,
+            Height = WindowChrome.PosHeight,
             MinimumWidth = 1024,
             MinimumHeight = 600
         };
 
-        WindowChrome.CenterMauiWindow(window, 1280, 760);
+        WindowChrome.CenterMauiWindow(window, WindowChrome.PosWidth, WindowChrome.PosHeight);
         WindowChrome.ApplyPosStyle(window);
 
         return window;

@@ -885,7 +885,7 @@ namespace RestaurantPosMAUI.Data
 
             // The method must equal the first value of one of PaymentMethods.All.
             if (string.IsNullOrWhiteSpace(paymentMethod)
-                || PaymentMethods.All.All(p => p.Item1 != paymentMethod))
+                || PaymentMethods.All.All(p => p.Code != paymentMethod))
             {
                 return (false, "Método de pago inválido.", null);
             }
@@ -1643,11 +1643,11 @@ namespace RestaurantPosMAUI.Data
                 return "Categoría no encontrada.";
 
             // A category with any mapped product cannot be deleted.
-            var hasProducts = await _connection.Table<MenuItemCategoryMapping>()
+            var productMappings = await _connection.Table<MenuItemCategoryMapping>()
                 .Where(m => m.MenuCategoryId == categoryId)
                 .ToListAsync();
 
-            if (hasProducts.Count > 0)
+            if (productMappings.Count > 0)
                 return "No se puede eliminar: hay productos asignados a esta categoría.";
 
             await _connection.DeleteAsync(category);

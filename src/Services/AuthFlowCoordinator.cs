@@ -55,7 +55,7 @@ public sealed class AuthFlowCoordinator : IAuthFlowCoordinator
 
         await _sessionService.SaveSessionAsync(new AuthSession
         {
-            Token = data.Token!,
+            Token = data.Token,
             SessionId = data.SessionId,
             ExpiresAtUtc = data.ExpiresAtUtc,
             User = data.User,

@@ -65,29 +65,29 @@ public sealed class PosApiClient : IPosApiClient
         return (ok, message);
     }
 
-    public async Task<(bool Ok, IReadOnlyList<AuthBranch> Data, string Error)> GetBranchesAsync(CancellationToken cancellationToken = default)
+    public async Task<(bool Ok, IReadOnlyList<AuthBranch> Data, string Message)> GetBranchesAsync(CancellationToken cancellationToken = default)
         => await SendAsync<List<AuthBranch>>(HttpMethod.Get, "/api/branches", null, cancellationToken);
 
-    public Task<(bool Ok, AuthBranch Data, string Error)> CreateBranchAsync(CreateBranchRequest request, CancellationToken cancellationToken = default)
+    public Task<(bool Ok, AuthBranch Data, string Message)> CreateBranchAsync(CreateBranchRequest request, CancellationToken cancellationToken = default)
         => SendAsync<AuthBranch>(HttpMethod.Post, "/api/branches", request, cancellationToken);
 
-    public Task<(bool Ok, AuthBranch Data, string Error)> UpdateBranchAsync(int branchId, UpdateBranchRequest request, CancellationToken cancellationToken = default)
+    public Task<(bool Ok, AuthBranch Data, string Message)> UpdateBranchAsync(int branchId, UpdateBranchRequest request, CancellationToken cancellationToken = default)
         => SendAsync<AuthBranch>(HttpMethod.Put, $"/api/branches/{branchId}", request, cancellationToken);
 
-    public async Task<(bool Ok, IReadOnlyList<CompanyUser> Data, string Error)> GetUsersAsync(CancellationToken cancellationToken = default)
+    public async Task<(bool Ok, IReadOnlyList<CompanyUser> Data, string Message)> GetUsersAsync(CancellationToken cancellationToken = default)
         => await SendAsync<List<CompanyUser>>(HttpMethod.Get, "/api/users", null, cancellationToken);
 
-    public Task<(bool Ok, CompanyUser Data, string Error)> CreateUserAsync(CreateCompanyUserRequest request, CancellationToken cancellationToken = default)
+    public Task<(bool Ok, CompanyUser Data, string Message)> CreateUserAsync(CreateCompanyUserRequest request, CancellationToken cancellationToken = default)
         => SendAsync<CompanyUser>(HttpMethod.Post, "/api/users", request, cancellationToken);
 
-    public Task<(bool Ok, CompanyUser Data, string Error)> UpdateUserAsync(int userId, UpdateCompanyUserRequest request, CancellationToken cancellationToken = default)
+    public Task<(bool Ok, CompanyUser Data, string Message)> UpdateUserAsync(int userId, UpdateCompanyUserRequest request, CancellationToken cancellationToken = default)
         => SendAsync<CompanyUser>(HttpMethod.Put, $"/api/users/{userId}", request, cancellationToken);
 
     /// <summary>
     /// The envelope is read as AuthApiClient reads it. On failure Data may be null (callers check
     /// it).
     /// </summary>
-    private async Task<(bool Ok, T Data, string Error)> SendAsync<T>(
+    private async Task<(bool Ok, T Data, string Message)> SendAsync<T>(
         HttpMethod method,
         string relativePath,
         object? body,

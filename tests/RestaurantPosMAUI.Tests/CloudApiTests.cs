@@ -154,29 +154,29 @@ public class CloudApiTests
     {
         using var env = new TestEnv();
         await using var app = await CloudApp.StartAsync();
-        Assert.Equal("Sesión inválida o vencida. Iniciá sesión nuevamente.", (await app.Pos.GetBranchesAsync()).Error);
+        Assert.Equal("Sesión inválida o vencida. Iniciá sesión nuevamente.", (await app.Pos.GetBranchesAsync()).Message);
         await app.SignInAdminAsync();
 
         var main = Assert.Single((await app.Pos.GetBranchesAsync()).Data);
         var created = await app.Pos.CreateBranchAsync(new CreateBranchRequest { Name = "Norte", Address = "Av. 1", Phone = "123" });
-        Assert.Equal("Sucursal creada.", created.Error);
-        Assert.Equal("El nombre de la sucursal es obligatorio.", (await app.Pos.CreateBranchAsync(new CreateBranchRequest())).Error);
+        Assert.Equal("Sucursal creada.", created.Message);
+        Assert.Equal("El nombre de la sucursal es obligatorio.", (await app.Pos.CreateBranchAsync(new CreateBranchRequest())).Message);
 
         var user = await app.Pos.CreateUserAsync(new CreateCompanyUserRequest { Name = "Mora", Username = "mora", Password = "clave-mozo", BranchId = created.Data.Id });
-        Assert.Equal("Empleado creado.", user.Error);
-        Assert.Equal("Ese usuario ya existe.", (await app.Pos.CreateUserAsync(new CreateCompanyUserRequest { Name = "Otra", Username = "MORA", Password = "clave-mozo", BranchId = main.Id })).Error);
+        Assert.Equal("Empleado creado.", user.Message);
+        Assert.Equal("Ese usuario ya existe.", (await app.Pos.CreateUserAsync(new CreateCompanyUserRequest { Name = "Otra", Username = "MORA", Password = "clave-mozo", BranchId = main.Id })).Message);
 
         var moved = await app.Pos.UpdateUserAsync(user.Data.Id, new UpdateCompanyUserRequest { Name = "Mora", Role = UserRoles.Cajero, BranchId = main.Id, Active = false });
-        Assert.Equal("Empleado actualizado.", moved.Error);
+        Assert.Equal("Empleado actualizado.", moved.Message);
         var listed = (await app.Pos.GetUsersAsync()).Data.Single(u => u.Username == "mora");
         Assert.Equal(("Cajero", "Casa central", false), (listed.RoleDisplay, listed.BranchName, listed.Active));
         Assert.Equal("El usuario está desactivado. Consultá con el administrador.", (await app.LoginAsync("mora", "clave-mozo")).Message);
 
         var closed = await app.Pos.UpdateBranchAsync(created.Data.Id, new UpdateBranchRequest { Name = "Norte", IsMain = true, Active = false });
-        Assert.Equal("Sucursal actualizada.", closed.Error);
+        Assert.Equal("Sucursal actualizada.", closed.Message);
         var branches = (await app.Pos.GetBranchesAsync()).Data;
         Assert.Equal(new[] { ("Casa central", false, true), ("Norte", true, false) }, branches.Select(b => (b.Name, b.IsMain, b.Active)));
-        Assert.Equal("Sucursal inválida.", (await app.Pos.CreateUserAsync(new CreateCompanyUserRequest { Name = "Leo", Username = "leo", Password = "clave-mozo", BranchId = created.Data.Id })).Error);
+        Assert.Equal("Sucursal inválida.", (await app.Pos.CreateUserAsync(new CreateCompanyUserRequest { Name = "Leo", Username = "leo", Password = "clave-mozo", BranchId = created.Data.Id })).Message);
     }
 
     [Fact]

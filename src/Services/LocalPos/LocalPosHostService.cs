@@ -317,7 +317,7 @@ public sealed class LocalPosHostService : ILocalPosHostService
             }
 
             var subtotal = cart.Sum(c => c.Amount);
-            var taxPercentage = (int)order.TaxPercentage;
+            var taxPercentage = order.TaxPercentage;
             var taxAmount = subtotal * taxPercentage / 100m;
             var total = subtotal + taxAmount;
 
@@ -483,7 +483,7 @@ public sealed class LocalPosHostService : ILocalPosHostService
     private async Task<IResult> SyncTableCartResponseAsync(Order order, List<CartModel> cart)
     {
         var subtotal = cart.Sum(c => c.Amount);
-        var taxPercentage = (int)order.TaxPercentage;
+        var taxPercentage = order.TaxPercentage;
         var taxAmount = subtotal * taxPercentage / 100m;
         var total = subtotal + taxAmount;
 
