@@ -440,8 +440,8 @@ public partial class CashCloseHistoryPage : ContentPage
         try
         {
 #if WINDOWS
-            var windows = this.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
-            windows?.SetWindowMinSize(600, 800);
+            var window = this.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
+            window?.SetWindowMinSize(600, 800);
 #endif
         }
         catch { }

@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 namespace RestaurantPosMAUI.Pages;
-using RestaurantPosMAUI.ViewModels;
 using RestaurantPosMAUI.Services;
 using System;
 [Microsoft.Maui.Controls.Xaml.XamlFilePath("Pages\\ManageBranchesPage.xaml")]

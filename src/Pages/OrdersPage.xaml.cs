@@ -5,13 +5,8 @@ using global::Microsoft.Maui;
 using global::Microsoft.Maui.Controls;
 using global::Microsoft.Maui.Graphics;
 using global::RestaurantPosMAUI.Data;
-using global::RestaurantPosMAUI.ViewModels;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using RestaurantPosMAUI.Data;
 using RestaurantPosMAUI;
-using Microsoft.Maui;
-using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace RestaurantPosMAUI.Pages;
